@@ -1,0 +1,5 @@
+namespace SelraRo.Contracts;
+
+public sealed record ClusterDeviceHealthBatch(
+    string SourceNodeId,
+    IReadOnlyList<DeviceHealthDescriptor> Devices);
