@@ -19,7 +19,6 @@ using System.Windows.Interop;
 using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using SelraRo.Client.Controls;
-using SelraRo.Client.Interaction;
 using SelraRo.Client.Models;
 using SelraRo.Client.Services;
 using SelraRo.Client.ViewModels;

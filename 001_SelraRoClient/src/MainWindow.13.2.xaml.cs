@@ -1,5 +1,4 @@
 using Vortice.Mathematics;
-using FfmpegDecoder = SelraRo.Client.Media.H264Decoder;
 using VorticeDirectX = Vortice.Direct3D11;
 using VorticeDxgi = Vortice.DXGI;
 using System.Collections.Concurrent;
@@ -17,7 +16,6 @@ using System.Windows.Threading;
 using Microsoft.Win32;
 using Microsoft.Web.WebView2.Core;
 using SelraRo.Client.Controls;
-using SelraRo.Client.Media;
 using SelraRo.Client.Models;
 using SelraRo.Client.Services;
 using SelraRo.Contracts;

@@ -12,7 +12,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using SelraRo.Client.Models;
 using SelraRo.Client.Services;
-using SelraRo.Client.Web;
 using SelraRo.Contracts;
 using Microsoft.Web.WebView2.Core;
 using System.Windows;

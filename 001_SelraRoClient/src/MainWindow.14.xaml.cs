@@ -18,11 +18,7 @@ using WpfMessageBox = System.Windows.MessageBox;
 using SelraRo.Client.Controls;
 using SelraRo.Client.Models;
 using SelraRo.Client.Services;
-using SelraRo.Client.Native;
-using SelraRo.Client.Ptz3d;
-using SelraRo.Client.Video;
 using SelraRo.Contracts;
-using SelraRo.Ptz3d;
 using Microsoft.Win32;
 
 namespace SelraRo.Client;

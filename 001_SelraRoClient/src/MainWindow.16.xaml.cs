@@ -8,9 +8,6 @@
  * for the next step.
  */
 using SelraRo.Client.Services;
-using SelraRo.Client.DesignSystem;
-using SelraRo.Client.Archive;
-using SelraRo.Client.Dialogs;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using System.Diagnostics.CodeAnalysis;

@@ -8,55 +8,8 @@ namespace SelraRo.Client;
 
 public partial class MainWindow
 {
-    private static DateTimeOffset ResolveContinuousArchiveBoundaryV2(
-        IEnumerable<ArchiveSegmentDescriptor> source,
-        ArchiveSegmentDescriptor current,
-        int direction)
-    {
-        var segments = source.OrderBy(x => x.StartUtc).ToArray();
-        var tolerance = TimeSpan.FromSeconds(1);
-        if (direction >= 0)
-        {
-            var boundary = current.EndUtc;
-            foreach (var segment in segments
-                         .Where(x => x.StartUtc >= current.StartUtc))
-            {
-                if (segment.StartUtc > boundary + tolerance) break;
-                if (segment.EndUtc > boundary) boundary = segment.EndUtc;
-            }
-            return boundary;
-        }
 
-        var localBoundary = current.StartUtc;
-        foreach (var segment in segments
-                     .Where(x => x.StartUtc <= current.StartUtc)
-                     .OrderByDescending(x => x.StartUtc))
-        {
-            if (segment.EndUtc < localBoundary - tolerance) break;
-            if (segment.StartUtc < localBoundary) localBoundary = segment.StartUtc;
-        }
-        return localBoundary;
-    }
 
-    private static DateTimeOffset ResolveDeviceArchiveBoundaryV2(ArchiveSegmentDescriptor current, int direction)
-        => direction >= 0 ? current.EndUtc : current.StartUtc;
-
-    private static DateTimeOffset ResolvePrefetchedServerArchiveBoundaryV2(
-        IEnumerable<ArchiveSegmentDescriptor> source,
-        ArchiveSegmentDescriptor current,
-        int direction)
-    {
-        var segments = source.OrderBy(x => x.StartUtc).ToArray();
-        var currentBoundary = ResolveContinuousArchiveBoundaryV2(segments, current, direction);
-        var tolerance = TimeSpan.FromSeconds(1);
-        if (direction >= 0)
-        {
-            var next = segments.FirstOrDefault(x => x.StartUtc > currentBoundary + tolerance);
-            return next == null ? currentBoundary : ResolveContinuousArchiveBoundaryV2(segments, next, direction);
-        }
-        var previous = segments.LastOrDefault(x => x.EndUtc < currentBoundary - tolerance);
-        return previous == null ? currentBoundary : ResolveContinuousArchiveBoundaryV2(segments, previous, direction);
-    }
 
     private async Task<bool> MoveArchiveCursorToNearestRecordV2Async(bool preferPlaybackDirection)
     {

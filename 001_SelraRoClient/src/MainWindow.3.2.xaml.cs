@@ -15,7 +15,6 @@ using System.Windows.Threading;
 using SelraRo.Client.Models;
 using SelraRo.Client.Services;
 using SelraRo.Client.ViewModels;
-using SelraRo.Client.Win32;
 using SelraRo.Contracts;
 using Microsoft.Web.WebView2.Core;
 

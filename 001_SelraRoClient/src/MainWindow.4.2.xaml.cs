@@ -700,20 +700,4 @@ public partial class MainWindow : Window
 
    internal Task ApplyRemoteViewAsync(SavedViewDescriptor view) => ApplySavedViewV2Async(view);
 
-   internal async Task ClearRemoteViewAsync()
-   {
-    DeactivatePtz3dMode();
-    foreach (var cell in _viewModel.Cells)
-    {
-     ClearCellState(cell);
-    }
-    _viewModel.SelectedCell = _viewModel.Cells.FirstOrDefault();
-    _viewModel.RefreshLayoutMembership();
-    _viewModel.RefreshActiveStreams();
-    _activeWorkstationViewId = null;
-    _viewModel.SelectedFavoriteView = null;
-    _viewModel.FooterStatus = "Монитор очищен удалённо";
-    await RebuildSubscriptionsAsync();
-    PersistWorkspaceNow();
-   }
 }

@@ -31,7 +31,6 @@ using SelraRo.Client;
 using SelraRo.Client.Models;
 using SelraRo.Client.Services;
 using SelraRo.Client.ViewModels;
-using SelraRo.Client.Views;
 using SelraRo.Contracts;
 
 #pragma warning disable CA1416

@@ -25,12 +25,3 @@ public sealed record ArchiveSegmentDescriptor(
     DateTimeOffset EndUtc,
     string RecordType);
 
-public sealed record ArchiveEventDescriptor(
-    string Id,
-    long DoorId,
-    string DoorExternalId,
-    string DoorName,
-    DateTimeOffset TimestampUtc,
-    string Type,
-    string Title,
-    string Description = "");

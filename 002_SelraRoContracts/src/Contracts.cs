@@ -2,32 +2,11 @@ using System.Text.Json;
 
 namespace SelraRo.Contracts;
 
-public sealed record ClientUpdateDescriptor(
-    string Version,
-    string Sha256,
-    string DownloadUrl,
-    bool Mandatory);
-
 public sealed record CameraGroupDescriptor(
     long Id,
     long? ParentId,
     string Name,
     int SortOrder);
-
-public sealed record SavedViewDescriptor(
-    long Id,
-    string Name,
-    string Scope,
-    long? SharedFolderId,
-    string ShareMode,
-    string Layout,
-    string WorkspaceState,
-    string Targets);
-
-public sealed record SharedViewFolderDescriptor(
-    long Id,
-    string Name,
-    string Origin);
 
 public sealed record SavedViewsMessage(
     string Type,

@@ -26,6 +26,8 @@ public sealed record CameraDescriptor(
     bool CanViewArchive = true,
     bool CanExportArchive = true);
 
+public sealed record StreamProfileDescriptor;
+
 public sealed record MapPlacementDescriptor(
     double Longitude,
     double Latitude,

@@ -53,4 +53,9 @@ public static class FlightProtocol
     }
 }
 
+public enum MessageType : byte
+{
+    VideoPacket = 1
+}
+
 public readonly record struct VideoPacket(int CameraId, StreamQuality Quality, long Sequence, byte[] Payload);

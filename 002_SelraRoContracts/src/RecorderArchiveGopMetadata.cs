@@ -21,6 +21,8 @@ public sealed record RecorderArchiveGopMetadata(
     public int PresentationFramesPerSecond { get; init; }
 }
 
+public sealed record RecorderArchiveGop(RecorderArchiveGopMetadata Metadata, byte[] Payload);
+
 public sealed record RecorderArchiveVideoFrameMetadata(
     uint FrameNumber,
     bool IsKeyFrame,

@@ -15,7 +15,6 @@ using System.Buffers;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 using System.Windows;
-using SelraRo.Client.Services.Decode;
 using SelraRo.Contracts;
 
 namespace SelraRo.Client.Services;
