@@ -125,7 +125,7 @@ public partial class EventArchivePreviewWindow : Window
             // Фрагмент не заходит за фактический конец записи.
             var end = segment.EndUtc < at + AfterEvent ? segment.EndUtc : at + AfterEvent;
             var decoder = new LibAvVideoDecoder(
-                _camera.Id, StreamQuality.Original,
+                _camera.Id, StreamQuality.Main,
                 _connection.BuildArchiveStreamUri(_camera.Id, at, end, 1.0, 1, _source),
                 false, false, 1.0, true, 1, false, false, false, null, null, null);
             // From here every handler's identity check passes only for this decoder; a later start

@@ -106,8 +106,8 @@ public partial class MainWindow
                 // taken or the wait fails. Audio and frame decimation are off.
                 await using var decoder = new LibAvVideoDecoder(
                     cameraId,
-                    StreamQuality.Current,
-                    _connection.BuildMediaUri(cameraId, StreamQuality.Current),
+                    cell.Quality,
+                    _connection.BuildMediaUri(cameraId, cell.Quality),
                     allowFrameDecimation: false,
                     enableAudio: false);
                 decoder.FrameReady += frame =>

@@ -479,7 +479,7 @@ public partial class MainWindow : Window
     }
 
     var cameraId = cell.Camera.Id;
-    if (_lastFrames.TryGetValue((cameraId, StreamQuality.Substream), out var firstPreview)
+    if (_lastFrames.TryGetValue((cameraId, StreamQuality.Sub), out var firstPreview)
      || _lastFrames.TryGetValue((cameraId, StreamQuality.Main), out firstPreview))
     {
      cell.Frame = firstPreview;

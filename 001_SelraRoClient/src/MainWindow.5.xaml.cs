@@ -186,10 +186,10 @@ async Task RebuildSubscriptionsAsync(bool workspaceRestore = false)
         {
             ApplyCachedMotionState(cell);
             var cameraId = cell.Camera!.Id;
-            // Archive cells always request low quality, whatever the live quality rules would
+            // Archive cells always request the sub stream, whatever the live quality rules would
             // choose.
             var desiredQuality = cell.IsArchiveMode
-                ? StreamQuality.Low
+                ? StreamQuality.Sub
                 : ResolveDesiredQuality(cell);
             cell.RequestedQuality = desiredQuality;
             if (cell.IsArchiveMode && !cell.IsVisibleInWall)

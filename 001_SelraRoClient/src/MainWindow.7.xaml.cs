@@ -359,7 +359,7 @@ public partial class MainWindow : Window
             try
             {
                 prefetch.Session = CreateDecoderSession(
-                    slot, StreamQuality.Auto, startUtc, endUtc,
+                    slot, StreamQuality.Sub, startUtc, endUtc,
                     true, null, null, true);
                 ClientDiagnostics.Write("archive-segment-prefetch",
                     $"started camera={slot.CameraId} start={startUtc:O} end={endUtc:O} " +

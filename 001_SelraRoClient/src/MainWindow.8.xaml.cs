@@ -99,11 +99,11 @@ namespace SelraRo.Client
                 slotCursorUtc, boundary, speed, slot.ArchiveDirection);
             try
             {
-                // Archive speed handovers always open at StreamQuality.Low, whatever quality the
+                // Archive speed handovers always open at StreamQuality.Sub, whatever quality the
                 // active session uses.
                 var session = CreateDecoderSession(
                     slot,
-                    StreamQuality.Low,
+                    StreamQuality.Sub,
                     handover.StartUtc,
                     handover.EndUtc,
                     false,
@@ -786,8 +786,8 @@ namespace SelraRo.Client
                 var live = liveSlot;
                 // The URI factory captures the slot's camera, so the address is built through the
                 // connection whenever the decoder requests it.
-                var decoder = new LibAvVideoDecoder(live.CameraId, StreamQuality.Low,
-                    () => _connection.BuildMediaUri(live.CameraId, StreamQuality.Low),
+                var decoder = new LibAvVideoDecoder(live.CameraId, StreamQuality.Sub,
+                    () => _connection.BuildMediaUri(live.CameraId, StreamQuality.Sub),
                     true, true, 0, false, 1, false, true, false, null, null, null);
                 decoder.AudioFrameReady += frame => _audioOutput.Write(frame, route);
                 decoder.AudioEnabled = true;

@@ -62,7 +62,7 @@ public partial class HardwareWallWorkspace : UserControl
     /// Права редактирования стены.
     /// </summary>
     public bool CanEdit => WallPicker.SelectedItem is WallChoice wall &&
-        wall.Permission == VideoWallPermission.Manage;
+        wall.Permission == VideoWallPermission.Edit;
 
     public long? SelectedWallId => (WallPicker.SelectedItem as WallChoice)?.Id;
 

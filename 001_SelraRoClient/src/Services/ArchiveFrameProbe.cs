@@ -18,7 +18,7 @@ public static class ArchiveFrameProbe
         // decoder's event handler.
         var completion = new TaskCompletionSource<ArchiveFrameHistory.Entry?>(TaskCreationOptions.RunContinuationsAsynchronously);
         ArchiveFrameHistory.Entry? previous = null;
-        await using var decoder = new LibAvVideoDecoder(cameraId, StreamQuality.Sd, uri);
+        await using var decoder = new LibAvVideoDecoder(cameraId, StreamQuality.Sub, uri);
         decoder.FrameReady += frame =>
         {
             try
