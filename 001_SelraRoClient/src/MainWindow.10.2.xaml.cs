@@ -410,7 +410,7 @@ public partial class MainWindow : Window
         SidebarColumn.MinWidth = _sidebarVisible ? 280 : 0;
         if (_sidebarVisible)
         {
-            SelectTreeCamera(_viewModel.SelectedCell?.Camera, revealSelectedCamera: true);
+            SelectTreeCamera(_viewModel.SelectedCell?.Camera, reveal: true);
         }
         ScheduleQualityEvaluation();
         ScheduleWorkspaceSave();

@@ -127,7 +127,7 @@ public partial class MainWindow : System.Windows.Window
         // this, a slow preceding request can leave the UI cursor on an older
         // time while the recording frame has moved forward.
         SetArchiveCalendarCursor(requestedCalendarUtc);
-        await RebuildSubscriptionsAsync(force: false);
+        await RebuildSubscriptionsAsync(false);
     }
 
     /// <summary>
@@ -159,7 +159,7 @@ public partial class MainWindow : System.Windows.Window
         cell.ArchiveSegments = Array.Empty<ArchiveSegmentDescriptor>();
         cell.StatusLabel = "Возврат к живому видео…";
         StopArchiveRuntimeWhenIdleV2();
-        await RebuildSubscriptionsAsync(force: false);
+        await RebuildSubscriptionsAsync(false);
     }
 
 

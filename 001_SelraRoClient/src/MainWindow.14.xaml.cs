@@ -62,7 +62,7 @@ public partial class MainWindow : Window
         var archiveDay = GetArchiveDayBoundsV2(initialUtc);
         // Only the picked cell's day is awaited here; the other cells get ranges from the
         // neighbour load at the end.
-        await EnsureArchiveRangeV2Async(cell, archiveDay.StartUtc, archiveDay.EndUtc);
+        await EnsureArchiveRangeV2Async(cell, archiveDay.Start, archiveDay.End);
         if (requestVersion != _archiveCalendarRequestVersion) return;
         // A picked date has no guaranteed record at exactly 08:00:00, so
         // locate the nearest record in both directions and start while paused.
@@ -92,10 +92,10 @@ public partial class MainWindow : Window
         // Loading a new day only starts the relocated live/archive subscription.
         // Neighbour metadata has to be refreshed after that, otherwise the wall
         // can keep the old day's event band until an unrelated playback tick.
-        var neighborRange = GetArchiveNeighborRangeV2(archiveDay.StartUtc, archiveDay.EndUtc);
+        var neighborRange = GetArchiveNeighborRangeV2(archiveDay.Start, archiveDay.End);
         // The task is discarded rather than awaited, so the day pick completes without waiting for
         // neighbour metadata.
-        _ = EnsureArchiveRangeForAllAsync(neighborRange.StartUtc, neighborRange.EndUtc);
+        _ = EnsureArchiveRangeForAllAsync(neighborRange.Start, neighborRange.End);
     }
 
     /// <summary>
@@ -148,8 +148,8 @@ public partial class MainWindow : Window
         var archiveDayBounds = GetArchiveDayBoundsV2(request.CalendarUtc);
         await EnsureArchiveRangeForCellsV2Async(
             archiveCells,
-            archiveDayBounds.StartUtc,
-            archiveDayBounds.EndUtc,
+            archiveDayBounds.Start,
+            archiveDayBounds.End,
             default);
         if (sourceVersion != _operatorWorkspaceVersion) return;
         // One cell with a record at its own resolved cursor is enough to keep the cursor in place.
@@ -172,8 +172,8 @@ public partial class MainWindow : Window
         }
         await RebuildSubscriptionsAsync(false);
         RefreshOpenArchiveTailsV2Async();
-        var neighborRange = GetArchiveNeighborRangeV2(archiveDayBounds.StartUtc, archiveDayBounds.EndUtc);
-        _ = EnsureArchiveRangeForAllAsync(neighborRange.StartUtc, neighborRange.EndUtc);
+        var neighborRange = GetArchiveNeighborRangeV2(archiveDayBounds.Start, archiveDayBounds.End);
+        _ = EnsureArchiveRangeForAllAsync(neighborRange.Start, neighborRange.End);
     }
 
     /// <summary>

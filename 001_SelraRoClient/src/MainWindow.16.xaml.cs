@@ -136,7 +136,7 @@ public partial class MainWindow : Window
                 // and cursor it had after its last step.
                 if (_steppedArchiveFrames.TryGetValue(cell, out var present)
                     && present.CameraId == cameraId
-                    && present.Source == sourceKey
+                    && present.SourceKey == sourceKey
                     && present.Cursor == cell.ArchiveCursorUtc)
                 {
                     cachedHistory = present.History;

@@ -19,7 +19,7 @@ public partial class MainWindow
             var archiveCells = _viewModel.Cells.Where(x => x.IsArchiveMode && x.Camera != null).ToArray();
             if (archiveCells.Length == 0 || archiveCells.Any(x => x.HasRecordAt(_archiveCursorUtc))) return false;
             var day = GetArchiveDayBoundsV2(_archiveCursorUtc);
-            await EnsureArchiveRangeForAllAsync(day.StartUtc, day.EndUtc);
+            await EnsureArchiveRangeForAllAsync(day.Start, day.End);
             if (archiveCells.Any(x => x.HasRecordAt(_archiveCursorUtc))) return false;
 
             var segments = archiveCells.SelectMany(x => x.ArchiveSegments).ToArray();
@@ -80,7 +80,7 @@ public partial class MainWindow
                 foreach (var cell in archiveCells) ApplySharedArchiveViewV2(cell);
                 var neighborhood = GetArchiveNeighborRangeV2(_archiveViewStartUtc,
                     _archiveViewStartUtc + _archiveViewDuration);
-                await EnsureArchiveRangeForAllAsync(neighborhood.StartUtc, neighborhood.EndUtc);
+                await EnsureArchiveRangeForAllAsync(neighborhood.Start, neighborhood.End);
             }
 
             var needsTransportChange = false;
@@ -241,7 +241,7 @@ public partial class MainWindow
         }
 
         var openedDay = GetArchiveDayBoundsV2(_archiveCursorUtc);
-        await EnsureArchiveRangeV2Async(cell, openedDay.StartUtc, openedDay.EndUtc);
+        await EnsureArchiveRangeV2Async(cell, openedDay.Start, openedDay.End);
         if (!_viewModel.Cells.Where(x => x.IsArchiveMode).Any(x => x.HasRecordAt(_archiveCursorUtc)))
         {
             _archivePlaying = false;
@@ -254,8 +254,8 @@ public partial class MainWindow
         cell.ArchiveSessionVersion++;
         await RebuildSubscriptionsAsync();
         RefreshOpenArchiveTailsV2Async();
-        var neighbors = GetArchiveNeighborRangeV2(openedDay.StartUtc, openedDay.EndUtc);
-        _ = EnsureArchiveRangeForAllAsync(neighbors.StartUtc, neighbors.EndUtc);
+        var neighbors = GetArchiveNeighborRangeV2(openedDay.Start, openedDay.End);
+        _ = EnsureArchiveRangeForAllAsync(neighbors.Start, neighbors.End);
         UpdateGlobalArchiveToggleStateV2();
     }
 }

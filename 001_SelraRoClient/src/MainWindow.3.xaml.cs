@@ -55,7 +55,7 @@ public partial class MainWindow : Window
     /// Holds at most one tuple per cell, since a later write for the same cell replaces the earlier
     /// one.
     /// </summary>
-    private readonly Dictionary<CameraCellViewModel, (int Frame, string TimeText, DateTimeOffset CapturedUtc, ArchiveFrameHistory History)>
+    private readonly Dictionary<CameraCellViewModel, (int CameraId, string SourceKey, DateTimeOffset Cursor, ArchiveFrameHistory History)>
         _steppedArchiveFrames = new();
 
     private readonly HashSet<CameraCellViewModel> _snapshotRequests = new();
@@ -79,7 +79,7 @@ public partial class MainWindow : Window
     /// Keyed by both camera and quality, so one camera's frames at different stream qualities are
     /// kept apart.
     /// </summary>
-    private readonly Dictionary<(int Camera, StreamQuality Quality), BitmapSource>
+    private readonly Dictionary<(int CameraId, StreamQuality Quality), BitmapSource>
         _lastFrames = new();
     private readonly Dictionary<CameraCellViewModel, CancellationTokenSource> _cellPreviewRequests = new();
     private readonly Dictionary<CameraCellViewModel, CancellationTokenSource> _connectionLostIndicators = new();

@@ -202,7 +202,7 @@ public partial class MainWindow : Window
     {
      PersistWorkspaceNow();
      Hide();
-     await StopPlaybackAsync(preserveSoundState: true);
+     await StopPlaybackAsync(true);
     }
     else
     {
@@ -229,7 +229,7 @@ public partial class MainWindow : Window
     await _playbackGate.WaitAsync();
     try
     {
-     await StopPlaybackCoreAsync(preserveSoundState: false);
+     await StopPlaybackCoreAsync(false);
     }
     finally
     {
@@ -332,7 +332,7 @@ public partial class MainWindow : Window
       Array.Empty<MapSchemeDescriptor>(),
       Array.Empty<MapPortalDescriptor>(),
       Array.Empty<MapLabelDescriptor>());
-     ScheduleMapPackagePrefetch(latestFirst: false);
+     ScheduleMapPackagePrefetch();
      _accessControlDevices = snapshot.AccessControlDevices ?? Array.Empty<AccessControlDeviceDescriptor>();
      _viewModel.SetConfiguration(snapshot);
      var watermarkIdentity = string.IsNullOrWhiteSpace(_connection.ClientIpAddress)

@@ -535,7 +535,7 @@ static bool CanRetainPlaybackSlotV2(PlaybackSlot candidate, CameraCellViewModel 
 private static ArchiveCursorRequest CreateArchiveCursorRequest(
     ArchiveCursorDomain domain,
     DateTimeOffset cursorUtc,
-    Func<DateTimeOffset, DateTimeOffset>? navigationToCalendar)
+    Func<DateTimeOffset, DateTimeOffset>? navigationToCalendar = null)
     => new(domain, cursorUtc,
         domain == ArchiveCursorDomain.Calendar || navigationToCalendar is null
             ? cursorUtc
