@@ -9,4 +9,19 @@ public static class ClientUpdateCoordination
 
     public static string ReadyEventName(int sessionId, int processId) =>
         $@"Local\SelraRo.ClientUpdate.Ready.{sessionId}.{processId}.{Guid.NewGuid():N}";
+
+    // The update service listens here for the updater's requests, one JSON line each way.
+    public const string UpdateServicePipeName = "SelraRo.ClientUpdateService";
 }
+
+// The values of the updater's request-client-update arguments that the update service needs.
+public sealed record ClientUpdateServiceRequest(
+    string PackagePath,
+    string InstallDirectory,
+    string PackageSha256,
+    string ClientExecutable,
+    int ClientProcessId,
+    string Version,
+    string ClientInstanceId);
+
+public sealed record ClientUpdateServiceResult(bool Succeeded, string? Error);
