@@ -671,7 +671,9 @@ public partial class MainWindow : Window
      HardwareWallId = _rememberedHardwareWallId,
      SidebarTab = SidebarTabs.SelectedIndex == 1 ? "views" : "channels",
      ViewsSection = ViewsScopeTabs.SelectedIndex == 1 ? "shared" : "personal",
-     ExpandedSharedViewFolderIds = _viewModel.GetExpandedSharedViewFolderIds().ToList()
+     ExpandedSharedViewFolderIds = _viewModel.GetExpandedSharedViewFolderIds().ToList(),
+     SavedViewId = _activeWorkstationViewId,
+     ViewSelectionPersisted = true
     };
     _monitorCoordinator.SaveClientSettings();
     _monitorCoordinator.ReportWorkstationState();

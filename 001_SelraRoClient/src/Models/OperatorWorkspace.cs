@@ -17,6 +17,19 @@ public sealed record OperatorWorkspaceState(
     OperatorArchiveState Archive,
     long? ViewId);
 
+/// <summary>One grid cell of a zone: its camera (null when empty) and its stream and archive choices.</summary>
+public sealed record OperatorCellState(int? CameraId, StreamQuality Quality, bool Archive, string ArchiveSource, bool ShowEvents);
+
+/// <summary>A zone's archive clock: cursor, visible timeline window and playback.</summary>
+public sealed record OperatorArchiveState(
+    DateTimeOffset CursorUtc,
+    DateTimeOffset ViewStartUtc,
+    TimeSpan ViewDuration,
+    double Speed,
+    int SpeedIndex,
+    int Direction,
+    bool Playing);
+
 public sealed class OperatorWorkspace(string name, OperatorWorkspaceState state)
 {
     public string Name { get; } = name;
