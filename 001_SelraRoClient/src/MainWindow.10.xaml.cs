@@ -498,6 +498,32 @@ public partial class MainWindow : System.Windows.Window
     }
 
     /// <summary>
+    /// Loads one device-local day of events for a tile and merges them into its events. The day
+    /// reserved in LoadingArchiveEventDays is released whatever happens, and only an answer that
+    /// still fits the tile marks the day loaded, so a failed day is asked for again later.
+    /// </summary>
+    private async Task LoadArchiveEventsV2Async(CameraCellViewModel cell, int cameraId, ArchiveDayRange dayRange)
+    {
+        try
+        {
+            var response = await _connection.GetArchiveEventsAsync(cameraId, dayRange.StartUtc, dayRange.EndUtc, _lifetime.Token);
+            if (!cell.IsArchiveMode || cell.Camera?.Id != cameraId) return;
+            if (response?.Events is { Count: > 0 } events)
+                cell.ArchiveEvents = MergeArchiveEventsV2(cell.ArchiveEvents.Concat(events));
+            cell.LoadedArchiveEventDays.Add(dayRange.Day);
+        }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
+        catch (Exception ex)
+        {
+            ClientDiagnostics.Write("archive-events-load", $"camera={cameraId} day={dayRange.Day}: {ex.Message}");
+        }
+        finally
+        {
+            cell.LoadingArchiveEventDays.Remove(dayRange.Day);
+        }
+    }
+
+    /// <summary>
     /// Keeps one event per (DoorId, Id, TimestampUtc) key, the first one seen, then sorts by time
     /// and then by DoorId.
     /// </summary>

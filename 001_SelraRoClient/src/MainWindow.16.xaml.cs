@@ -388,4 +388,37 @@ public partial class MainWindow : Window
             Interlocked.Exchange(ref _archiveFrameStepActive, 0);
         }
     }
+
+    /// <summary>
+    /// Asks a buffered recorder decoder for the picture next to the one it painted last and waits
+    /// until RenderDecoderFrame paints it: by frame identity on a relative recorder clock, by a
+    /// one-tick paused seek on a calendar clock. The frame comes back only when it lies beyond the
+    /// anchor in the step direction. Nothing comes back when the decoder refuses the step, or
+    /// when playback starts, the shared cursor moves, the tile's session changes or the slot gets
+    /// another session before the paint. RequestGeneration is the decoder's generation when the
+    /// step was asked.
+    /// </summary>
+    private async Task<(ArchiveFrameHistory.Entry? Frame, Guid RequestGeneration)> StepBufferedArchivePaintedFrameAsync(
+        CameraCellViewModel cell, PlaybackSlot slot, DecoderSession session, DateTimeOffset anchor, int direction,
+        int cellVersion, DateTimeOffset expectedMaster, CancellationToken cancellationToken)
+    {
+        var generation = session.Decoder.ArchiveGeneration;
+        var stepped = session.Decoder.UsesRelativeRecorderArchiveClock
+            ? session.LastPaintedArchiveIdentity is { } painted && session.Decoder.StepBufferedArchiveFrame(painted, direction)
+            : session.Decoder.StepBufferedArchiveFrame(direction);
+        if (!stepped) return (null, generation);
+        // RenderDecoderFrame holds back new pictures of a paused tile that shows a frame, so the
+        // flag is lowered to let exactly the stepped picture through.
+        cell.ArchiveFrameReady = false;
+        cell.StatusLabel = "Подготовка соседнего кадра…";
+        while (!cell.ArchiveFrameReady)
+        {
+            await Task.Delay(40, cancellationToken);
+            if (_archivePlaying || _archiveCursorUtc != expectedMaster || cell.ArchiveSessionVersion != cellVersion ||
+                !ReferenceEquals(slot.Active, session)) return (null, generation);
+        }
+        return session.LastPresentedNavigationUtc is { } presented && (presented - anchor).Ticks * direction > 0
+            ? (session.FrameHistory.Frames.FirstOrDefault(entry => entry.TimestampUtc == presented), generation)
+            : (null, generation);
+    }
 }

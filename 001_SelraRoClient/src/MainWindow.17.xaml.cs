@@ -118,6 +118,29 @@ public partial class MainWindow : Window
     bool _globalArchiveTransition;
     bool _archiveClockPrimed;
     int _archiveGeneration;
+    bool _operatorWorkspaceSwitching;
+    bool _operatorWorkspaceRestoreFailed;
+    bool _suppressOperatorWorkspaceFork;
+    /// <summary>
+    /// Rises on every workspace switch, so work that began in the previous workspace can tell it
+    /// is stale after its awaits.
+    /// </summary>
+    int _operatorWorkspaceVersion;
+    MonitorWorkspaceSettings? _pendingRestoredViewSelection;
+    bool _savedViewsReceived;
+    int _cameraSearchRevision;
+    bool _archiveWallEnabled;
+    ArchiveWallClock? _archiveWallClock;
+    (CameraCellViewModel Cell, int CameraId, string Source)[]? _archiveWallMembers;
+    ArchiveCursorDomain _archiveCursorDomain;
+    /// <summary>
+    /// The calendar time that matches the shared cursor; null until a cursor is set and after a
+    /// workspace restore.
+    /// </summary>
+    DateTimeOffset? _archiveCalendarContinuationUtc;
+    long _archiveCalendarRequestVersion;
+    string? _snapshotToastPath;
+    DispatcherTimer? _snapshotToastTimer;
 
 
 

@@ -152,7 +152,7 @@ public partial class MainWindow
         button.IsEnabled = false;
         try
         {
-            if (button.IsChecked == true) await EnterGlobalArchiveModeV2Async();
+            if (button.IsChecked == true) await EnterArchiveModeV2Async();
             else await ExitGlobalArchiveModeV2Async();
         }
         finally

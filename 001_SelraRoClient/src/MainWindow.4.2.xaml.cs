@@ -559,7 +559,7 @@ public partial class MainWindow : Window
       return;
      }
 
-     using var stream = new MemoryStream(preview.ImageJpeg, writable: false);
+     using var stream = new MemoryStream(preview.Bytes, writable: false);
      var bitmap = new BitmapImage();
      bitmap.BeginInit();
      bitmap.CacheOption = BitmapCacheOption.OnLoad;
@@ -603,6 +603,7 @@ public partial class MainWindow : Window
      return;
     }
 
+    _pendingRestoredViewSelection = workspace;
     _restoreHardwareWall = workspace.HardwareWallOpen;
     _rememberedHardwareWallId = workspace.HardwareWallId;
     if (workspace.LayoutMode == "6" || workspace.LayoutMode == "8" || workspace.LayoutMode == "13")
@@ -637,6 +638,7 @@ public partial class MainWindow : Window
     SidebarTabs.SelectedIndex = workspace.SidebarTab == "views" ? 1 : 0;
     ViewsScopeTabs.SelectedIndex = workspace.ViewsSection == "shared" ? 1 : 0;
     _viewModel.SetSharedViewExpansionState(workspace.ExpandedSharedViewFolderIds);
+    SynchronizeRestoredViewSelection();
    }
 
    private void ScheduleWorkspaceSave()
@@ -671,7 +673,9 @@ public partial class MainWindow : Window
      HardwareWallId = _rememberedHardwareWallId,
      SidebarTab = SidebarTabs.SelectedIndex == 1 ? "views" : "channels",
      ViewsSection = ViewsScopeTabs.SelectedIndex == 1 ? "shared" : "personal",
-     ExpandedSharedViewFolderIds = _viewModel.GetExpandedSharedViewFolderIds().ToList()
+     ExpandedSharedViewFolderIds = _viewModel.GetExpandedSharedViewFolderIds().ToList(),
+     SavedViewId = _operatorWorkspaces.Active is null ? _activeWorkstationViewId : _operatorWorkspaces.Outside?.ViewId,
+     ViewSelectionPersisted = true
     };
     _monitorCoordinator.SaveClientSettings();
     _monitorCoordinator.ReportWorkstationState();

@@ -87,7 +87,7 @@ public partial class MainWindow
 
         if (wasGlobalArchive)
         {
-            await EnterGlobalArchiveModeV2Async();
+            await EnterArchiveModeV2Async();
         }
         else
         {

@@ -154,6 +154,14 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// The base GOP protocol of a camera: 2 for a camera known to serve version 2 when the server
+    /// offers 2 or more, otherwise 1, which every recorder serves. Version 3 belongs to cadence
+    /// cameras only and is chosen by the caller.
+    /// </summary>
+    private static int SelectBufferedRecorderArchiveProtocol(int serverVersion, bool v2Camera)
+        => v2Camera && serverVersion >= 2 ? 2 : 1;
+
+    /// <summary>
     /// The range is the device-local calendar day holding the cursor, widened to cover every known
     /// segment. For example, with a +03:00 device offset a cursor at 22:30 UTC falls on the next
     /// device day, so the range starts at 21:00 UTC. With no segments the range is exactly that one
@@ -398,8 +406,8 @@ public partial class MainWindow : Window
                 !ReferenceEquals(lifetime, _mapCameraPreviewLifetime)
                 || !_mapInitialized) return;
             var dataUri = "data:image/jpeg;base64," +
-                Convert.ToBase64String(preview.Value.Jpeg);
-            var caption = preview.Value.CapturedAtUtc
+                Convert.ToBase64String(preview.Value.Bytes);
+            var caption = preview.Value.Captured
                 .ToOffset(DeviceUtcOffset)
                 .ToString("dd.MM.yyyy HH:mm:ss");
             // JSON serialization turns both strings into quoted, escaped JavaScript literals;

@@ -2,6 +2,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Media.Imaging;
 using System.IO;
 using System.Linq;
 using System.Net.WebSockets;
@@ -382,6 +383,17 @@ public partial class MainWindow
             ClientDiagnostics.Write("proxy-mode-switch", ex);
             ShowProxyModeSwitchError();
         }
+    }
+
+    /// <summary>
+    /// The new proxy setting stays saved; the operator is told that the streams could not be
+    /// moved to it, and the details are in the client log.
+    /// </summary>
+    private void ShowProxyModeSwitchError()
+    {
+        _viewModel.FooterStatus = "Не удалось переключить режим прокси";
+        MessageBox.Show(this, "Не удалось перестроить видеопотоки под новый режим прокси. Настройка сохранена, подробности записаны в журнал клиента.",
+            "Режим прокси", MessageBoxButton.OK, MessageBoxImage.Warning);
     }
 
     private void LivePlaybackMode_SelectionChanged(object sender, SelectionChangedEventArgs e)

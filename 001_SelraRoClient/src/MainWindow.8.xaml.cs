@@ -499,6 +499,61 @@ namespace SelraRo.Client
         }
 
         /// <summary>
+        /// Gives up the buffered recorder reader of a slot whose first picture is overdue or whose
+        /// source it cannot play, and reopens the same time through the compatibility archive
+        /// stream. The fail-safe allows one fallback per session, and only for the generation it
+        /// watches. The camera is remembered, so its later sessions skip the buffered reader.
+        /// </summary>
+        private bool TryBeginBufferedArchiveFallback(PlaybackSlot slot, DecoderSession session,
+            Guid generation, Exception error)
+        {
+            if (!session.BufferedArchiveFailSafe.TryBeginFallback(generation, session.Decoder.ArchiveGeneration, error))
+                return false;
+            ClientDiagnostics.Write("archive-buffered-fallback",
+                $"camera={slot.CameraId} generation={generation}: {error.Message}");
+            _legacyRecorderArchiveCameras.Add(slot.CameraId);
+            session.ReleasePendingFrame();
+            // As in RecoverArchiveDecoderAsync: the forced rebuild refuses to keep this slot, and
+            // the new version makes late callbacks of the buffered session drop their frames.
+            slot.ForceArchiveTransportRebuild = true;
+            slot.Cell.ArchiveSessionVersion++;
+            slot.Cell.ArchiveFrameReady = false;
+            slot.Cell.IsArchiveMediaLoading = true;
+            slot.Cell.StatusLabel = "Архив устройства · совместимый режим";
+            _ = RebuildSubscriptionsAsync();
+            return true;
+        }
+
+        /// <summary>
+        /// A painted archive picture shows that the tile's source plays, so a terminal failure flag
+        /// is cleared. For a buffered reader only a picture of its current generation counts; one
+        /// from a replaced window says nothing about the new one.
+        /// </summary>
+        private static void MarkBufferedArchiveFramePaintedV2(PlaybackSlot slot, DecoderSession session, Guid? generation)
+        {
+            if (session.Decoder.IsBufferedRecorderArchive && generation != session.Decoder.ArchiveGeneration) return;
+            slot.Cell.ArchivePlaybackFailed = false;
+        }
+
+        /// <summary>
+        /// The third failed open of the same range: the tile stops retrying until the operator
+        /// opens its archive again. The stopped fail-safe keeps a buffered session from painting,
+        /// the failed flag keeps clock and wall reconciliation from reopening it, and its pending
+        /// cursor request is dropped so the shared clock no longer waits for it.
+        /// </summary>
+        private void MarkBufferedArchiveTerminalFailure(PlaybackSlot slot, DecoderSession session)
+        {
+            session.BufferedArchiveFailSafe.Stop();
+            session.ReleasePendingFrame();
+            slot.Cell.ArchivePlaybackFailed = true;
+            slot.Cell.IsArchiveMediaLoading = false;
+            slot.Cell.IsArchivePlaying = false;
+            _archiveCursorRequests.Remove(slot.Cell);
+            ClientDiagnostics.Write("archive-open-terminal",
+                $"camera={slot.CameraId} source={slot.ArchiveSourceKey} range={slot.ArchiveStartUtc:O}..{slot.ArchiveEndUtc:O} failures={slot.ArchiveOpenFailures}");
+        }
+
+        /// <summary>
         /// Periodic archive health pass, which runs only while playing. The Interlocked flag allows
         /// one pass at a time, and an overlapping call returns immediately. Each visible archive
         /// cell that should be playing is checked, and the first repair found (orphan rebuild,

@@ -14,6 +14,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Threading;
 using SelraRo.Client.Controls;
 using SelraRo.Client.Models;
 using SelraRo.Contracts;
@@ -128,6 +129,38 @@ public partial class MainWindow
                     : $"device:{camera.Descriptor.DeviceId}";
             })
             .Select(group => EnsureArchiveRangeForGroupV2Async(group, fromUtc, toUtc, cancellationToken)));
+    }
+
+    /// <summary>
+    /// The cells of one group load one after another, so a recorder answers one index request at
+    /// a time. A cell that shows the same camera and source as one loaded before it takes that
+    /// cell's days and segments first, so EnsureArchiveRangeV2Async asks only for what is still
+    /// missing.
+    /// </summary>
+    private async Task EnsureArchiveRangeForGroupV2Async(
+        IGrouping<string, CameraCellViewModel> group,
+        DateTimeOffset fromUtc,
+        DateTimeOffset toUtc,
+        CancellationToken cancellationToken)
+    {
+        var loaded = new List<CameraCellViewModel>();
+        foreach (var cell in group)
+        {
+            if (loaded.FirstOrDefault(other => other.Camera?.Id == cell.Camera?.Id &&
+                other.ArchiveSourceKey.Equals(cell.ArchiveSourceKey, StringComparison.OrdinalIgnoreCase)) is { } twin)
+            {
+                cell.ArchiveSegments = MergeArchiveSegmentsV2(cell.ArchiveSegments.Concat(twin.ArchiveSegments));
+                UpdateRecordedArchiveDaysV2(cell, twin.ArchiveSegments);
+                cell.LoadedArchiveDays.UnionWith(twin.LoadedArchiveDays);
+                foreach (var range in twin.LoadedArchiveRanges) AddLoadedArchiveRangeV2(cell.LoadedArchiveRanges, range.Start, range.End);
+                foreach (var (day, through) in twin.ArchiveLoadedThroughUtc) cell.ArchiveLoadedThroughUtc[day] = through;
+                PublishRecorderArchiveCoverage(cell);
+                cell.IsArchiveWaitingForRecord = !cell.HasRecordAt(_archiveCursorUtc);
+                cell.ArchiveCalendarRevision++;
+            }
+            await EnsureArchiveRangeV2Async(cell, fromUtc, toUtc, cancellationToken);
+            loaded.Add(cell);
+        }
     }
 
     private async void ArchiveCalendarV2_Loaded(object sender, RoutedEventArgs e)

@@ -292,7 +292,7 @@ public partial class MainWindow
         _layoutBeforeFullscreen = null;
         _viewModel.SetSpecialLayout(mode);
         LayoutMenuButton.IsChecked = false;
-        if (archiveWasActive) await EnterGlobalArchiveModeV2Async();
+        if (archiveWasActive) await EnterArchiveModeV2Async();
         else await RebuildSubscriptionsAsync();
     }
 
@@ -344,7 +344,7 @@ public partial class MainWindow
         _layoutBeforeFullscreen = null;
         _viewModel.SetLayout(rows, columns);
         LayoutMenuButton.IsChecked = false;
-        if (archiveWasActive) await EnterGlobalArchiveModeV2Async();
+        if (archiveWasActive) await EnterArchiveModeV2Async();
         else await RebuildSubscriptionsAsync();
         // The archive toggle is refreshed only after the subscriptions or archive mode have been
         // rebuilt for the new cells.
@@ -621,5 +621,99 @@ public partial class MainWindow
         }, "#F08C8C"));
         e.Handled = true;
         menu.IsOpen = true;
+    }
+
+    /// <summary>
+    /// Sends one change of the saved views and shows the server's answer. Nothing is sent without
+    /// the right to change views; a failure goes to the footer and leaves the lists as they were.
+    /// </summary>
+    private async Task MutateViewV2Async(string action, long? viewId, long? folderId = null,
+        long? targetFolderId = null, string? name = null, bool? favorite = null)
+    {
+        if (!EnsureCanCreateViews()) return;
+        try
+        {
+            SetSavedViewsV2(await _connection.MutateViewAsync(action, viewId, folderId, targetFolderId,
+                name, favorite, _lifetime.Token, null));
+        }
+        catch (OperationCanceledException) when (_lifetime.IsCancellationRequested) { }
+        catch (Exception error) { _viewModel.FooterStatus = "Не удалось изменить виды: " + error.Message; }
+    }
+
+    /// <summary>
+    /// Views change only with the server's right to create them and a live connection; otherwise
+    /// the footer says which is missing.
+    /// </summary>
+    private bool EnsureCanCreateViews()
+    {
+        if (_connection.CanCreateViews && _connection.IsConnected) return true;
+        _viewModel.FooterStatus = _connection.CanCreateViews
+            ? "Нет подключения к серверу"
+            : "Недостаточно прав для изменения видов";
+        return false;
+    }
+
+    /// <summary>
+    /// Returns the trimmed text, or null when the prompt is cancelled or left blank.
+    /// </summary>
+    private string? PromptForText(string title, string prompt, string initialText)
+    {
+        var window = new TextPromptWindow(title, prompt, initialText, false) { Owner = this };
+        if (window.ShowDialog() != true) return null;
+        var text = window.ResultText?.Trim();
+        return string.IsNullOrEmpty(text) ? null : text;
+    }
+
+    private bool ConfirmAction(string title, string message)
+        => new ConfirmDialogWindow(title, message, "УДАЛИТЬ") { Owner = this }.ShowDialog() == true;
+
+    /// <summary>
+    /// The action runs on click, and an error it throws goes to the footer instead of escaping the
+    /// click handler. A colour such as "#F08C8C" marks a destructive item.
+    /// </summary>
+    private MenuItem CreateMenuItem(string header, Func<Task> action, string? foreground = null)
+    {
+        var item = new MenuItem { Header = header };
+        if (foreground is not null)
+            item.Foreground = (Brush)new BrushConverter().ConvertFromString(foreground)!;
+        item.Click += async (_, _) =>
+        {
+            try { await action(); }
+            catch (Exception error) { _viewModel.FooterStatus = error.Message; }
+        };
+        return item;
+    }
+
+    /// <summary>
+    /// Opens a saved view picked in the personal list, the shared tree or the favourites bar. An
+    /// open operator zone keeps its grid and is left first, so the view lands in the resting state
+    /// outside every zone.
+    /// </summary>
+    private async Task OpenSavedViewAsync(SavedViewDescriptor view)
+    {
+        if (_operatorWorkspaceSwitching || _applyingSavedView) return;
+        if (_operatorWorkspaces.Active is not null)
+        {
+            RememberOperatorWorkspace();
+            _operatorWorkspaces.Active = null;
+        }
+        await ApplySavedViewV2Async(view);
+    }
+
+    private async void SavedView_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        // A double click on empty list space opens nothing.
+        if (FindAncestor<ListBoxItem>(e.OriginalSource as DependencyObject)?.DataContext is not SavedViewDescriptor view) return;
+        e.Handled = true;
+        await OpenSavedViewAsync(view);
+    }
+
+    private async void SharedViewsTree_MouseDoubleClick(object sender, MouseButtonEventArgs e)
+    {
+        // A folder keeps the tree's own double click, which expands or collapses it.
+        if (FindAncestor<TreeViewItem>(e.OriginalSource as DependencyObject)?.DataContext is not
+            SavedViewTreeNodeViewModel { View: { } view }) return;
+        e.Handled = true;
+        await OpenSavedViewAsync(view);
     }
 }

@@ -63,6 +63,24 @@ public partial class MainWindow : Window
     }
 
     /// <summary>
+    /// True when the cell's loaded ranges cover `at` and none of its segments does, so the gap is
+    /// known rather than not yet loaded. Ranges and segments are half-open: a segment ending at
+    /// 10:05 leaves 10:05 itself in the gap.
+    /// </summary>
+    private static bool IsKnownWallGap(
+        SelraRo.Client.Models.CameraCellViewModel cell,
+        DateTimeOffset at)
+        => cell.LoadedArchiveRanges.Any(range => at >= range.Start && at < range.End) && !cell.HasRecordAt(at);
+
+    /// <summary>
+    /// The wall position in calendar time: the shared cursor itself in the calendar domain, and
+    /// its calendar continuation while the cursor runs on a recorder's navigation clock.
+    /// </summary>
+    private DateTimeOffset ArchiveWallCalendar => _archiveCursorDomain == ArchiveCursorDomain.Navigation
+        ? _archiveCalendarContinuationUtc ?? _archiveCursorUtc
+        : _archiveCursorUtc;
+
+    /// <summary>
     /// True when `at` lies beyond `picture` in the play direction and the picture sits within one
     /// second of the segment edge being played towards. Example, forward, segment
     /// 10:00:00–10:05:00, picture 10:04:59.5, at 10:04:59.9: the difference is positive, the

@@ -562,6 +562,7 @@ public sealed class CameraCellViewModel : ObservableObject
     {
         ResetArchiveLoading();
         ArchiveCalendarLoadLifetime?.Cancel();
+        ArchivePlaybackFailed = false;
         IsArchiveCalendarLoading = false;
         LoadingArchiveEventDays.Clear();
         IsArchiveWaitingForRecord = false;
@@ -575,6 +576,7 @@ public sealed class CameraCellViewModel : ObservableObject
         ArchiveCalendarLoadLifetime?.Cancel();
         ArchiveSegments = Array.Empty<ArchiveSegmentDescriptor>();
         ArchiveEvents = Array.Empty<ArchiveEventDescriptor>();
+        ArchivePlaybackFailed = false;
         LoadedArchiveDays.Clear();
         LoadedArchiveEventDays.Clear();
         LoadingArchiveEventDays.Clear();
@@ -697,6 +699,11 @@ public sealed class CameraCellViewModel : ObservableObject
         set => Set(ref _archiveFrameReady, value, nameof(ArchiveFrameReady));
     }
     public int ArchiveSessionVersion { get; set; }
+    /// <summary>
+    /// Set when the archive source failed for good; leaving archive or choosing another source
+    /// clears it.
+    /// </summary>
+    public bool ArchivePlaybackFailed { get; set; }
     public CancellationTokenSource? ArchiveCalendarLoadLifetime { get; set; }
     public int ArchiveCalendarRevision
     {
