@@ -674,7 +674,7 @@ public partial class MainWindow : Window
      SidebarTab = SidebarTabs.SelectedIndex == 1 ? "views" : "channels",
      ViewsSection = ViewsScopeTabs.SelectedIndex == 1 ? "shared" : "personal",
      ExpandedSharedViewFolderIds = _viewModel.GetExpandedSharedViewFolderIds().ToList(),
-     SavedViewId = _operatorWorkspaces.Active is null ? _activeWorkstationViewId : _operatorWorkspaces.Outside?.ViewId,
+     SavedViewId = _activeWorkstationViewId,
      ViewSelectionPersisted = true
     };
     _monitorCoordinator.SaveClientSettings();
