@@ -559,7 +559,7 @@ public partial class MainWindow : Window
       return;
      }
 
-     using var stream = new MemoryStream(preview.Bytes, writable: false);
+     using var stream = new MemoryStream(preview.Jpeg, writable: false);
      var bitmap = new BitmapImage();
      bitmap.BeginInit();
      bitmap.CacheOption = BitmapCacheOption.OnLoad;

@@ -406,8 +406,8 @@ public partial class MainWindow : Window
                 !ReferenceEquals(lifetime, _mapCameraPreviewLifetime)
                 || !_mapInitialized) return;
             var dataUri = "data:image/jpeg;base64," +
-                Convert.ToBase64String(preview.Value.Bytes);
-            var caption = preview.Value.Captured
+                Convert.ToBase64String(preview.Value.Jpeg);
+            var caption = preview.Value.CapturedAtUtc
                 .ToOffset(DeviceUtcOffset)
                 .ToString("dd.MM.yyyy HH:mm:ss");
             // JSON serialization turns both strings into quoted, escaped JavaScript literals;
