@@ -603,6 +603,7 @@ public partial class MainWindow : Window
      return;
     }
 
+    _pendingRestoredViewSelection = workspace;
     _restoreHardwareWall = workspace.HardwareWallOpen;
     _rememberedHardwareWallId = workspace.HardwareWallId;
     if (workspace.LayoutMode == "6" || workspace.LayoutMode == "8" || workspace.LayoutMode == "13")
@@ -637,6 +638,7 @@ public partial class MainWindow : Window
     SidebarTabs.SelectedIndex = workspace.SidebarTab == "views" ? 1 : 0;
     ViewsScopeTabs.SelectedIndex = workspace.ViewsSection == "shared" ? 1 : 0;
     _viewModel.SetSharedViewExpansionState(workspace.ExpandedSharedViewFolderIds);
+    SynchronizeRestoredViewSelection();
    }
 
    private void ScheduleWorkspaceSave()
