@@ -119,12 +119,12 @@ public sealed class StandInServer
     private async Task<Session?> LoginAsync(WebSocket socket, IncomingMessage request, HttpContext context)
     {
         var user = request.Type == "login" ? _state.Authenticate(request.Username, request.Password) : null;
-        var session = new Session(socket, user!, RandomNumberGenerator.GetHexString(32, lowercase: true));
         if (user is null)
         {
-            await session.SendAsync(new ErrorMessage("error", "invalid_credentials", "Неверное имя пользователя или пароль.", request.RequestId));
+            await SendAsync(socket, new ErrorMessage("error", "invalid_credentials", "Неверное имя пользователя или пароль.", request.RequestId));
             return null;
         }
+        var session = new Session(socket, user, RandomNumberGenerator.GetHexString(32, lowercase: true));
         _sessions[session.MediaToken] = session;
         var seed = _state.Seed;
         var configuration = _state.Configuration(user);
@@ -240,10 +240,13 @@ public sealed class StandInServer
 
         public async Task SendAsync(object message)
         {
-            var bytes = JsonSerializer.SerializeToUtf8Bytes(message, message.GetType(), FlightProtocol.Json);
             await _sendGate.WaitAsync();
-            try { await socket.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None); }
+            try { await StandInServer.SendAsync(socket, message); }
             finally { _sendGate.Release(); }
         }
     }
+
+    private static Task SendAsync(WebSocket socket, object message) => socket.SendAsync(
+        JsonSerializer.SerializeToUtf8Bytes(message, message.GetType(), FlightProtocol.Json),
+        WebSocketMessageType.Text, true, CancellationToken.None);
 }
