@@ -123,6 +123,8 @@ public partial class MainWindow : Window
      return;
     }
 
+    var (rows, columns) = MapSelectionLayout.ForCount(cameras.Length);
+    _viewModel.SetLayout(rows, columns);
     await ShowCameraPageAsync(cameras.Take(CurrentLayoutCapacity).ToArray(), CurrentLayoutCapacity);
    }
 
