@@ -1,10 +1,7 @@
 /*
- * Checks whether an archive cursor request still belongs to the cell it was sent for by comparing
- * the camera id, archive mode, source key and session version captured at send time with the
- * cell's current values. For buffered recorder archives, the slot's active playback session and
- * decoder generation must also be unchanged. The file also validates camera ids, sets a route
- * rebuild failure status on every cell that holds a camera, and checks a cell for a recording at
- * its resolved calendar time.
+ * Holds the archive cursor request records, validates camera ids, sets a route rebuild failure
+ * status on every cell that holds a camera, and checks a cell for a recording at its resolved
+ * calendar time.
  */
 using System.Net.Http.Json;
 using System.Net.WebSockets;
@@ -70,22 +67,6 @@ public partial class MainWindow : Window
         }
 
         return value;
-    }
-
-    private bool IsArchiveCursorRequestCurrent(ref ArchiveCursorSend @send)
-    {
-        var cell = send.cell;
-        var current = cell.Camera?.Id == send.cameraId
-            && cell.IsArchiveMode == send.clickedArchive
-            && cell.ArchiveSourceKey == send.clickedSource
-            && cell.ArchiveSessionVersion == send.clickedVersion;
-        // When there is no captured session, or it is not a buffered recorder archive, the field
-        // checks alone decide. Otherwise the slot's active session must be that same session with
-        // the same generation.
-        return current && (send.clickedArchiveSession?.Decoder.IsBufferedRecorderArchive != true
-            || _playbackSessions.TryGetValue(cell.Slot, out var active)
-                && active.Active == send.clickedArchiveSession
-                && send.clickedArchiveSession.Decoder.ArchiveGeneration == send.clickedGeneration);
     }
 
     private void RefreshArchiveSessions()

@@ -103,13 +103,11 @@ public partial class MainWindow
                 // TrySetResult on the decoder's callback thread.
                 var completion = new TaskCompletionSource<BitmapSource>(TaskCreationOptions.RunContinuationsAsynchronously);
                 // This decoder lives only for this else block and is disposed once a frame is
-                // taken or the wait fails. Audio and frame decimation are off.
+                // taken or the wait fails. Audio is off until enabled, and so it stays.
                 await using var decoder = new LibAvVideoDecoder(
                     cameraId,
                     cell.Quality,
-                    _connection.BuildMediaUri(cameraId, cell.Quality),
-                    allowFrameDecimation: false,
-                    enableAudio: false);
+                    _connection.BuildMediaUri(cameraId, cell.Quality));
                 decoder.FrameReady += frame =>
                 {
                     var bitmap = BitmapSource.Create(frame.Width, frame.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, frame.Pixels, frame.Stride);

@@ -40,21 +40,18 @@ public partial class MainWindow : System.Windows.Window
                     sessionArchiveSpeed,
                     sessionArchiveDirection,
                     slot.Cell.ArchiveSourceKey),
-                reconnect: false,
-                requirePacketForConnection: false,
-                archiveSpeed: sessionArchiveSpeed,
-                applyNativePacing: true,
-                archiveDirection: sessionArchiveDirection,
+                discardBufferedFramesUntilLiveEdge: false,
+                reconnectOnFailure: false,
+                mediaPlaybackRate: sessionArchiveSpeed,
+                mediaPlaybackDirection: sessionArchiveDirection,
                 pauseAfterFirstFrame: pauseAfterFirstFrame)
             : new LibAvVideoDecoder(
                 slot.CameraId,
                 quality,
                 () => _connection.BuildMediaUri(slot.CameraId, quality),
-                reconnect: true,
-                requirePacketForConnection: true,
-                archiveSpeed: 0,
-                applyNativePacing: true,
-                archiveDirection: 1,
+                reconnectOnFailure: true,
+                mediaPlaybackRate: 0,
+                mediaPlaybackDirection: 1,
                 pauseAfterFirstFrame: false);
         decoder.PresentationFramesPerSecond = ResolvePresentationFramesPerSecond(slot.Cell);
         ApplyPresentationSize(decoder, slot.Cell);

@@ -597,7 +597,7 @@ internal sealed partial class BufferedRecorderArchivePlayer : IDisposable
         {
             token.ThrowIfCancellationRequested();
             if (anchor.AddTicks(
-                RecorderArchiveGopProtocol.GetSourceOffsetMilliseconds(
+                SelraRo.Contracts.RecorderArchiveGopProtocol.GetSourceOffsetMilliseconds(
                     first, candidate) * TimeSpan.TicksPerMillisecond) == sourceUtc) return true;
         }
         return false;

@@ -206,7 +206,7 @@ internal sealed partial class D3D11FrameConverter : IDisposable
 
         var description = new VideoProcessorContentDescription
         {
-            InputFrameFormat = VideoFrameFormat.ProgressiveFrame,
+            InputFrameFormat = VideoFrameFormat.Progressive,
             InputFrameRate = new Rational(30, 1),
             InputWidth = (uint)sourceWidth,
             InputHeight = (uint)sourceHeight,
@@ -248,7 +248,7 @@ internal sealed partial class D3D11FrameConverter : IDisposable
 
         var sourceRectangle = new RawRect(0, 0, sourceWidth, sourceHeight);
         var targetRectangle = new RawRect(0, 0, targetWidth, targetHeight);
-        _videoContext!.VideoProcessorSetStreamFrameFormat(_processor, 0, VideoFrameFormat.ProgressiveFrame);
+        _videoContext!.VideoProcessorSetStreamFrameFormat(_processor, 0, VideoFrameFormat.Progressive);
         _videoContext.VideoProcessorSetStreamSourceRect(_processor, 0, true, sourceRectangle);
         _videoContext.VideoProcessorSetStreamDestRect(_processor, 0, true, targetRectangle);
         _videoContext.VideoProcessorSetOutputTargetRect(_processor, true, targetRectangle);
@@ -322,6 +322,27 @@ internal sealed partial class D3D11FrameConverter : IDisposable
         _enumerator?.Dispose();
         _enumerator = null;
     }
+
+    // The three calls below go straight through the COM vtables, so the converter holds exactly
+    // the references it releases: ID3D11DeviceChild::GetDevice (slot 3) and
+    // ID3D11Device::GetImmediateContext (slot 40) add one each, ID3D11DeviceContext::CopyResource
+    // (slot 47) takes none.
+    private static unsafe nint GetDevicePointerNative(nint deviceChild)
+    {
+        nint device = 0;
+        ((delegate* unmanaged[Stdcall]<nint, nint*, void>)(*(void***)deviceChild)[3])(deviceChild, &device);
+        return device;
+    }
+
+    private static unsafe ID3D11DeviceContext AcquireImmediateContextNative(nint device)
+    {
+        nint context = 0;
+        ((delegate* unmanaged[Stdcall]<nint, nint*, void>)(*(void***)device)[40])(device, &context);
+        return new ID3D11DeviceContext(context);
+    }
+
+    private static unsafe void CopyResourceNative(nint context, nint destination, nint source)
+        => ((delegate* unmanaged[Stdcall]<nint, nint, nint, void>)(*(void***)context)[47])(context, destination, source);
 
     public void Dispose()
     {

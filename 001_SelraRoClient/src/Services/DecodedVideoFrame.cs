@@ -127,7 +127,7 @@ public sealed class DecodedVideoFrame : IDisposable
     /// Null when no gap has been attached. The three instants are stored exactly as internal code
     /// sets them.
     /// </summary>
-    internal (DateTimeOffset Start, DateTimeOffset Readmission, DateTimeOffset End)? BufferedArchiveRecordingGap
+    internal (DateTimeOffset Before, DateTimeOffset After, DateTimeOffset Recording)? BufferedArchiveRecordingGap
     {
         get;
         set;
