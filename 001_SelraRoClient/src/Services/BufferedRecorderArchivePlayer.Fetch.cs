@@ -5,8 +5,8 @@
  * forward; speed changes that keep the source go to the session's control URI, and the session is
  * closed there when it ends. Otherwise windows of recorded GOPs are fetched ahead of the cursor
  * until the reserve the buffer policy asks for is covered. Each response is given source timing
- * against the cached pins (or the provenance of the current timing lineage when the cache holds
- * none) and then cached; a timing break at a proven recording boundary ends the source so the
+ * against the cached pins (or, on the relative clock, the provenance of the current timing lineage
+ * when the cache holds none) and then cached; a timing break at a proven recording boundary ends the source so the
  * present loop restarts timing there. Native rejections fall back to windows, a window request the
  * server does not know marks the server unsupported, and transport failures and fetch timeouts are
  * retried.
@@ -236,7 +236,9 @@ internal sealed partial class BufferedRecorderArchivePlayer
             lock (_gate)
             {
                 pins = _cache.TimingPins;
-                provenance = pins.Count == 0 ? _timingProvenance : null;
+                // Only the relative clock is carried over an emptied cache; a calendar response
+                // finds its own phase.
+                provenance = pins.Count == 0 && UsesRelativeClock ? _timingProvenance : null;
             }
             var timing = provenance is { } lineage
                 ? builder.CompleteDisjoint(pins, lineage, gops)
