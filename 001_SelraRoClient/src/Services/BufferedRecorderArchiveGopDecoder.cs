@@ -58,6 +58,7 @@ internal static partial class BufferedRecorderArchiveGopDecoder
             throw new InvalidDataException("Recorder GOP holds no picture for the request.");
         var last = validateOnly ? frames.Count - 1 : wanted.Max();
         var pictures = new Dictionary<int, DecodedVideoFrame>();
+        var published = new HashSet<int>();
         var reservations = new Queue<IDisposable>();
         var reserved = false;
 
@@ -107,7 +108,7 @@ internal static partial class BufferedRecorderArchiveGopDecoder
                         var sourceUtc = BufferedRecorderArchiveWindowTiming.MapFrameUtc(gop, metadata);
                         var mediaSeconds = (sourceUtc - gop.Metadata.SourceStartUtcSecond).TotalSeconds;
                         decoded?.Invoke(new VideoFrameTiming(Stopwatch.GetTimestamp(), mediaSeconds, false, 0));
-                        if (!wanted.Contains(frameIndex) || pictures.ContainsKey(frameIndex)) continue;
+                        if (!wanted.Contains(frameIndex) || pictures.ContainsKey(frameIndex) || published.Contains(frameIndex)) continue;
                         ValidateDimensions(frame->width, frame->height);
                         var (width, height) = fullResolution
                             ? (frame->width, frame->height)
@@ -158,23 +159,24 @@ internal static partial class BufferedRecorderArchiveGopDecoder
                             }
                         };
                         prepared?.Invoke(new VideoFrameTiming(Stopwatch.GetTimestamp(), mediaSeconds, false, Stopwatch.GetElapsedTime(started).TotalMilliseconds));
-                        pictures.Add(frameIndex, picture);
-                        if (publish is not null) { pictures.Remove(frameIndex); publish(picture); pictures[frameIndex] = null!; }
+                        // A published picture belongs to the callback from here on.
+                        if (publish is null) pictures.Add(frameIndex, picture);
+                        else { published.Add(frameIndex); publish(picture); }
                     }
                     finally { ffmpeg.av_frame_unref(frame); }
                 }
             }
-            if (preview is not null) preview.Consumed = wanted.TakeWhile(pictures.ContainsKey).Count();
-            else if (!validateOnly && wanted.Any(i => !pictures.ContainsKey(i)))
+            if (preview is not null) preview.Consumed = wanted.TakeWhile(i => pictures.ContainsKey(i) || published.Contains(i)).Count();
+            else if (!validateOnly && wanted.Any(i => !pictures.ContainsKey(i) && !published.Contains(i)))
                 throw new InvalidDataException("Recorder GOP did not decode every requested picture.");
-            var result = wanted.Where(pictures.ContainsKey).Select(i => pictures[i]).Where(picture => picture is not null).ToList();
+            var result = wanted.Where(pictures.ContainsKey).Select(i => pictures[i]).ToList();
             pictures.Clear();
             return result;
         }
         finally
         {
-            // Pictures still listed here were not handed over; published ones are null entries.
-            foreach (var picture in pictures.Values) picture?.Dispose();
+            // Pictures still listed here were not handed over.
+            foreach (var picture in pictures.Values) picture.Dispose();
             while (reservations.Count > 0) reservations.Dequeue().Dispose();
             if (scaler != null) ffmpeg.sws_freeContext(scaler);
             if (frame != null) ffmpeg.av_frame_free(&frame);
