@@ -103,12 +103,11 @@ public partial class MainWindow
                 // TrySetResult on the decoder's callback thread.
                 var completion = new TaskCompletionSource<BitmapSource>(TaskCreationOptions.RunContinuationsAsynchronously);
                 // This decoder lives only for this else block and is disposed once a frame is
-                // taken or the wait fails. Audio and frame decimation are off.
+                // taken or the wait fails. Audio is off until enabled, and so it stays.
                 await using var decoder = new LibAvVideoDecoder(
                     cameraId,
                     cell.Quality,
-                    _connection.BuildMediaUri(cameraId, cell.Quality),
-                    reconnectOnFailure: false);
+                    _connection.BuildMediaUri(cameraId, cell.Quality));
                 decoder.FrameReady += frame =>
                 {
                     var bitmap = BitmapSource.Create(frame.Width, frame.Height, 96, 96, System.Windows.Media.PixelFormats.Bgra32, null, frame.Pixels, frame.Stride);
@@ -187,45 +186,5 @@ public partial class MainWindow
                 && ReferenceEquals(currentSlot.Active, clickedArchiveSession)
                 && currentSlot.Active.Decoder.ArchiveGeneration == clickedGeneration;
         }
-    }
-
-    /// <summary>
-    /// Slides the notice in with the saved file's size and path. It closes by itself after six
-    /// seconds; a newer snapshot replaces it and starts the six seconds again.
-    /// </summary>
-    private void ShowSnapshotToast(string path, int width, int height)
-    {
-        _snapshotToastPath = path;
-        SnapshotToastTitle.Text = $"Стоп-кадр сохранён · {width}×{height}";
-        SnapshotToastPath.Text = path;
-        SnapshotToast.Visibility = Visibility.Visible;
-        SnapshotToastOffset.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty,
-            new DoubleAnimation(24, 0, TimeSpan.FromMilliseconds(180)) { EasingFunction = new CubicEase() });
-        if (_snapshotToastTimer is null)
-        {
-            _snapshotToastTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
-            _snapshotToastTimer.Tick += (_, _) => HideSnapshotToast();
-        }
-        _snapshotToastTimer.Stop();
-        _snapshotToastTimer.Start();
-    }
-
-    private void HideSnapshotToast()
-    {
-        _snapshotToastTimer?.Stop();
-        SnapshotToast.Visibility = Visibility.Collapsed;
-    }
-
-    private void SnapshotToastClose_Click(object sender, RoutedEventArgs e) => HideSnapshotToast();
-
-    /// <summary>
-    /// Opens the folder in Explorer with the saved file selected.
-    /// </summary>
-    private void SnapshotToastFolder_Click(object sender, RoutedEventArgs e)
-    {
-        HideSnapshotToast();
-        if (_snapshotToastPath is not { } path) return;
-        try { System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{path}\""); }
-        catch (Exception error) { _viewModel.FooterStatus = "Не удалось открыть папку: " + error.Message; }
     }
 }
