@@ -11,17 +11,17 @@ namespace SelraRo.Contracts;
 public sealed record AccessJournalRequest(
     string Operation,
     string? Query = null,
-    string? Id = null,
+    string? Object = null,
     string? ParentKind = null,
     string? ParentId = null,
     string? PersonId = null,
     string? DoorId = null,
-    DateTimeOffset? FromUtc = null,
-    DateTimeOffset? ToUtc = null,
+    DateTimeOffset? From = null,
+    DateTimeOffset? To = null,
     int Page = 0,
-    int PageSize = 50,
+    int Limit = 50,
     string? Cursor = null,
-    string? EventTypeId = null);
+    string? Type = null);
 
 public sealed record AccessJournalEventType(string Id, string Name);
 

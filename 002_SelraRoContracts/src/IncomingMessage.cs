@@ -75,4 +75,6 @@ public sealed class IncomingMessage
     public IReadOnlyList<int>? WatchedChannelIds { get; set; }
 
     public string Command { get; set; } = string.Empty;
+
+    public AccessJournalRequest? Journal { get; set; }
 }

@@ -89,7 +89,7 @@ public partial class HardwareWallWorkspace : UserControl
 
         await RunAsync(async () =>
         {
-            var response = await api.SendAsync(null, "walls", cancellationToken: lifetime.Token);
+            var response = await api.SendAsync(null, "walls", null, lifetime.Token);
             rendering = true;
             WallPicker.ItemsSource = Items(response).Select(wall => new WallChoice(
                     long.Parse(S(wall, "id")), S(wall, "name"),

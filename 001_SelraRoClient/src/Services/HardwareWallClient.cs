@@ -48,9 +48,9 @@ public sealed class HardwareWallClient : IHardwareWallClient, IDisposable
         CancellationToken ct)
     {
         using var msg = Request(
-            operation is null ? HttpMethod.Get : HttpMethod.Post,
-            operation is null ? "/api/video-walls" : $"/api/video-walls/{id}/command");
-        if (operation is not null)
+            id is null ? HttpMethod.Get : HttpMethod.Post,
+            id is null ? "/api/video-walls" : $"/api/video-walls/{id}/command");
+        if (id is not null && operation is not null)
             msg.Content = JsonContent.Create(
                 new VideoWallCommand(
                     operation,
