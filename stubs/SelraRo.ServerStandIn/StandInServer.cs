@@ -179,6 +179,9 @@ public sealed class StandInServer
                     await session.SendAsync(point);
                     await BroadcastAsync(other => other.AccessControlSubscribed ? point with { RequestId = null } : null);
                     break;
+                case "access_journal":
+                    await session.SendAsync(_state.Journal.Answer(user, request));
+                    break;
                 case "access_control_subscription":
                     session.AccessControlSubscribed = request.Enabled && user.CanUseAccessControl;
                     break;

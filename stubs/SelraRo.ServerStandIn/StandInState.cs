@@ -23,7 +23,8 @@ public sealed record StandInSeed(string ClusterId, string NodeId, string NodeNam
     IReadOnlyList<StandInUser> Users, IReadOnlyList<CameraGroupDescriptor> Groups,
     IReadOnlyList<CameraDescriptor> Cameras, IReadOnlyList<StandInSegment> Segments,
     IReadOnlyList<SharedViewFolderDescriptor> SharedFolders, IReadOnlyList<StandInView> Views,
-    IReadOnlyList<AccessControlDeviceDescriptor> AccessControlDevices, IReadOnlyList<StandInWallSeed> VideoWalls);
+    IReadOnlyList<AccessControlDeviceDescriptor> AccessControlDevices, IReadOnlyList<StandInWallSeed> VideoWalls,
+    StandInJournalSeed AccessJournal);
 
 /// <summary>A refused request; the control channel answers it with an ErrorMessage.</summary>
 public sealed class StandInError(string code, string message) : Exception(message)
@@ -58,10 +59,12 @@ public sealed class StandInState
         _accessDevices = [.. seed.AccessControlDevices];
         _nextId = _views.Select(view => view.View.Id).Concat(_folders.Select(folder => folder.Id)).DefaultIfEmpty().Max() + 1;
         Walls = seed.VideoWalls.Select(wall => new VideoWallStandIn(wall, Camera)).ToArray();
+        Journal = new AccessJournalStandIn(seed.AccessJournal);
     }
 
     public StandInSeed Seed { get; }
     public IReadOnlyList<VideoWallStandIn> Walls { get; }
+    public AccessJournalStandIn Journal { get; }
     private TimeSpan DeviceOffset => TimeSpan.FromMinutes(Seed.DeviceUtcOffsetMinutes);
 
     public static StandInState Load(string path) =>
