@@ -187,4 +187,44 @@ public partial class MainWindow
                 && currentSlot.Active.Decoder.ArchiveGeneration == clickedGeneration;
         }
     }
+
+    /// <summary>
+    /// Slides the notice in with the saved file's size and path. It closes by itself after six
+    /// seconds; a newer snapshot replaces it and starts the six seconds again.
+    /// </summary>
+    private void ShowSnapshotToast(string path, int width, int height)
+    {
+        _snapshotToastPath = path;
+        SnapshotToastTitle.Text = $"Стоп-кадр сохранён · {width}×{height}";
+        SnapshotToastPath.Text = path;
+        SnapshotToast.Visibility = Visibility.Visible;
+        SnapshotToastOffset.BeginAnimation(System.Windows.Media.TranslateTransform.YProperty,
+            new DoubleAnimation(24, 0, TimeSpan.FromMilliseconds(180)) { EasingFunction = new CubicEase() });
+        if (_snapshotToastTimer is null)
+        {
+            _snapshotToastTimer = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(6) };
+            _snapshotToastTimer.Tick += (_, _) => HideSnapshotToast();
+        }
+        _snapshotToastTimer.Stop();
+        _snapshotToastTimer.Start();
+    }
+
+    private void HideSnapshotToast()
+    {
+        _snapshotToastTimer?.Stop();
+        SnapshotToast.Visibility = Visibility.Collapsed;
+    }
+
+    private void SnapshotToastClose_Click(object sender, RoutedEventArgs e) => HideSnapshotToast();
+
+    /// <summary>
+    /// Opens the folder in Explorer with the saved file selected.
+    /// </summary>
+    private void SnapshotToastFolder_Click(object sender, RoutedEventArgs e)
+    {
+        HideSnapshotToast();
+        if (_snapshotToastPath is not { } path) return;
+        try { System.Diagnostics.Process.Start("explorer.exe", $"/select,\"{path}\""); }
+        catch (Exception error) { _viewModel.FooterStatus = "Не удалось открыть папку: " + error.Message; }
+    }
 }
