@@ -131,25 +131,6 @@ public partial class MainWindow : System.Windows.Window
     }
 
     /// <summary>
-    /// Marking the routed event handled keeps the click from bubbling to parent elements.
-    /// </summary>
-    private async void ArchivePlayPause_Click(object sender, RoutedEventArgs e)
-    {
-        e.Handled = true;
-        await ToggleArchivePlaybackV2Async();
-    }
-
-    private async void ArchiveClose_Click(object sender, RoutedEventArgs e)
-    {
-        e.Handled = true;
-        // The tile is taken from the button's DataContext; any other sender is ignored.
-        if ((sender as FrameworkElement)?.DataContext is CameraCellViewModel cell)
-        {
-            await ExitArchiveAsync(cell);
-        }
-    }
-
-    /// <summary>
     /// Archive mode is cleared and the segments emptied before the rebuild, so the subscription
     /// rebuild sees this tile as live.
     /// </summary>

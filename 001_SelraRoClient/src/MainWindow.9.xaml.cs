@@ -617,27 +617,4 @@ public partial class MainWindow : Window
         foreach (var cell in _viewModel.Cells.Where(x => x.IsArchiveMode && !HasBufferedArchivePlayerV2(x)))
             cell.ArchiveCursorUtc = cell.IsVisibleInWall ? _archiveCursorUtc : ArchiveWallCalendar;
     }
-
-    /// <summary>
-    /// Entering the archive copies the global direction, speed, play state and cursor into the cell
-    /// so it joins the others in step. The day containing the cursor is loaded before subscriptions
-    /// are rebuilt.
-    /// </summary>
-    private async void ArchiveToggle_Click(object sender, RoutedEventArgs e)
-    {
-        e.Handled = true;
-        if (sender is not FrameworkElement { DataContext: CameraCellViewModel cell } ||
-            cell.Camera is null || !cell.HasArchive) return;
-        if (cell.IsArchiveMode) { await ExitArchiveAsync(cell); return; }
-        if (cell == _ptz3dModeCell) DeactivatePtz3dMode();
-        _viewModel.SelectedCell = cell;
-        SetArchiveSourceV2(cell, _monitorCoordinator.PreferredArchiveSource(cell.Camera.Descriptor));
-        cell.IsArchiveMode = true;
-        cell.ArchiveDirection = _archiveDirection;
-        cell.ArchiveSpeed = _archiveSpeed; cell.ArchiveSpeedIndex = _archiveSpeedIndex;
-        cell.IsArchivePlaying = _archivePlaying; cell.ArchiveCursorUtc = _archiveCursorUtc;
-        cell.StatusLabel = "Загрузка шкалы архива…";
-        await LoadArchiveDayAsync(cell, _archiveCursorUtc);
-        await RebuildSubscriptionsAsync(false);
-    }
 }

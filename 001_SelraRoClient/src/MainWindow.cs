@@ -245,27 +245,6 @@ public partial class MainWindow
         }
     }
 
-    private async void LayoutButton_Click(object sender, RoutedEventArgs e)
-    {
-        // The tag is "rows x columns", with rows first: "2x3" gives 2 rows and 3 columns. Tags
-        // that are malformed or not numeric are ignored.
-        if (sender is not Button { Tag: string layout }) return;
-        var parts = layout.Split('x');
-        if (parts.Length != 2 || !int.TryParse(parts[0], out int rows) || !int.TryParse(parts[1], out int columns)) return;
-        // While the hardware wall is active, only the wall's grid changes and the local grid is
-        // left as it is.
-        if (_hardwareWallActive)
-        {
-            await HardwareWall.SetGridAsync(rows, columns);
-            return;
-        }
-        // Every local layout path clears _layoutBeforeFullscreen before replacing the grid.
-        _layoutBeforeFullscreen = null;
-        _viewModel.SetLayout(rows, columns);
-        await RebuildSubscriptionsAsync();
-        UpdateGlobalArchiveToggleStateV2();
-    }
-
     private async void LayoutPresetV2_Click(object sender, RoutedEventArgs e)
     {
         if (sender is not Button { Tag: string layout }) return;
