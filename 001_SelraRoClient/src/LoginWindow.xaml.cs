@@ -75,7 +75,7 @@ public partial class LoginWindow : Window
         }
 
         SetBusy("Подключение к серверу…");
-        _connection ??= new ServerConnection(Settings.ClientInstanceId);
+        _connection ??= new ServerConnection(Settings.ClientInstanceId, ClientProductInfo.Version);
         try
         {
             // As in the reconnect loop, a server that does not answer within 20 s counts as unreachable.
