@@ -3,9 +3,12 @@
  * then requests answered with their RequestId and state pushes to the other sessions), the HTTP
  * API the client calls with Bearer <media token> (archive timeline, calendar and events, video
  * walls), and the live and archive media URLs, which carry the token in their query and serve the
- * video file given on the command line (404 without one, or where nothing was recorded).
+ * video file given on the command line (404 without one, or where nothing was recorded). The
+ * archive export (ExportAsync) serves that file too, cut into the files of the range.
  */
+using System.Buffers.Binary;
 using System.Collections.Concurrent;
+using System.IO.Compression;
 using System.Net.WebSockets;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -51,6 +54,9 @@ public sealed class StandInServer
         app.MapGet("/api/archive/cameras/{id:int}/events",
             (HttpContext context, int id, DateTimeOffset fromUtc, DateTimeOffset toUtc) =>
                 Api(context, _ => _state.Events(id, fromUtc, toUtc)));
+        app.MapGet("/api/archive/cameras/{id:int}/export",
+            (HttpContext context, int id, DateTimeOffset fromUtc, DateTimeOffset toUtc, string source, string format) =>
+                ExportAsync(context, id, fromUtc, toUtc, source, format));
         app.MapGet("/api/video-walls", (HttpContext context) =>
             Api(context, user => WallRights(user).Walls.Select(wall => wall.Descriptor(_state.Seed.NodeId)).ToArray()));
         app.MapPost("/api/video-walls/{id:long}/command", (HttpContext context, long id, VideoWallCommand command) =>
@@ -87,6 +93,58 @@ public sealed class StandInServer
             return Results.NotFound();
         return Results.File(_video, new FileExtensionContentTypeProvider().TryGetContentType(_video, out var type)
             ? type : "application/octet-stream", enableRangeProcessing: true);
+    }
+
+    /// <summary>
+    /// The export as ArchiveExportProtocol frames it: manifest.json in the first response, then each
+    /// file of the manifest as zip parts of the video file (up to 1 MiB each); 0 ends every response
+    /// and -1 the stream. Without a video file it answers 404, as media does.
+    /// </summary>
+    private async Task ExportAsync(HttpContext context, int cameraId, DateTimeOffset fromUtc, DateTimeOffset toUtc,
+        string source, string format)
+    {
+        IReadOnlyList<ArchiveExportPartDescriptor>? parts = null;
+        var refusal = Api(context, _ => parts = format != ArchiveExportProtocol.Format
+            ? throw new StandInError("invalid_request", $"Формат экспорта «{format}» не поддерживается.")
+            : _state.ExportParts(cameraId, fromUtc, toUtc, source, Path.GetExtension(_video ?? ""),
+                _video is null ? 0 : new FileInfo(_video).Length));
+        if (parts is null || _video is null)
+        {
+            await (parts is null ? refusal : Results.NotFound()).ExecuteAsync(context);
+            return;
+        }
+        context.Response.ContentType = ArchiveExportProtocol.ContentType;
+        var body = context.Response.Body;
+        await WritePartAsync(body, "manifest.json", JsonSerializer.SerializeToUtf8Bytes(
+            new ArchiveExportManifest(ArchiveExportProtocol.Version, parts), FlightProtocol.Json));
+        await WriteLengthAsync(body, ArchiveExportProtocol.EndPartFrame);
+        var buffer = new byte[1024 * 1024];
+        foreach (var part in parts)
+        {
+            await using var video = File.OpenRead(_video);
+            for (int read; (read = await video.ReadAsync(buffer, context.RequestAborted)) > 0;)
+                await WritePartAsync(body, part.FileName, buffer.AsMemory(0, read));
+            await WriteLengthAsync(body, ArchiveExportProtocol.EndPartFrame);
+        }
+        await WriteLengthAsync(body, ArchiveExportProtocol.EndExportFrame);
+    }
+
+    /// <summary>One zip part: its length, then a zip archive holding the one entry.</summary>
+    private static async Task WritePartAsync(Stream body, string entryName, ReadOnlyMemory<byte> content)
+    {
+        using var zip = new MemoryStream();
+        using (var archive = new ZipArchive(zip, ZipArchiveMode.Create, leaveOpen: true))
+        await using (var entry = archive.CreateEntry(entryName, CompressionLevel.Fastest).Open())
+            await entry.WriteAsync(content);
+        await WriteLengthAsync(body, (int)zip.Length);
+        await body.WriteAsync(zip.GetBuffer().AsMemory(0, (int)zip.Length));
+    }
+
+    private static async Task WriteLengthAsync(Stream body, int length)
+    {
+        var bytes = new byte[4];
+        BinaryPrimitives.WriteInt32LittleEndian(bytes, length);
+        await body.WriteAsync(bytes);
     }
 
     private async Task RunSessionAsync(HttpContext context)

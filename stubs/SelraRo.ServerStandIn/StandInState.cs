@@ -352,6 +352,23 @@ public sealed class StandInState
         }
     }
 
+    /// <summary>The files an export of the range holds: its recorded spans cut into hours, named by their device-local start.</summary>
+    public IReadOnlyList<ArchiveExportPartDescriptor> ExportParts(int cameraId, DateTimeOffset from, DateTimeOffset to,
+        string source, string extension, long bytes)
+    {
+        lock (_gate)
+        {
+            if (!RequireArchive(cameraId).CanExportArchive) throw new StandInError("forbidden", "Нет права экспорта архива.");
+            var parts = new List<ArchiveExportPartDescriptor>();
+            foreach (var segment in Clipped(cameraId, from, to, source))
+                for (var start = segment.StartUtc; start < segment.EndUtc; start = start.AddHours(1))
+                    parts.Add(new ArchiveExportPartDescriptor(parts.Count,
+                        $"{cameraId}_{start.ToOffset(DeviceOffset):yyyyMMdd_HHmmss}{extension}", extension, bytes, start,
+                        start.AddHours(1) < segment.EndUtc ? start.AddHours(1) : segment.EndUtc));
+            return parts;
+        }
+    }
+
     public bool IsRecorded(int cameraId, string source, DateTimeOffset atUtc)
     {
         lock (_gate) return Clipped(cameraId, atUtc, atUtc.AddTicks(1), source).Any();
