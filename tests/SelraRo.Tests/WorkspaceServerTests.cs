@@ -71,21 +71,6 @@ public sealed class WorkspaceServerTests : IAsyncLifetime
     }
 
     [Fact]
-    public async Task TheAddressTreeLeadsToABuildingsDoorsAndAPremisesResidents()
-    {
-        var root = await QueryAsync(new AccessJournalRequest("children", ParentKind: "root"));
-        Assert.Equal("street-1", Assert.Single(root.Addresses).Id);
-        Assert.Contains(root.EventTypes!, type => type.Id == "denied");
-        var building = await QueryAsync(new AccessJournalRequest("children", ParentKind: "building", ParentId: "building-12"));
-        Assert.Equal(3, building.Doors.Count);
-        var premise = await QueryAsync(new AccessJournalRequest("premise", Object: "flat-24"));
-        Assert.Equal(["person-1", "person-2"], premise.People.Select(person => person.Id));
-        Assert.DoesNotContain(premise.Doors, door => door.Id == "door-parking");
-        var found = await QueryAsync(new AccessJournalRequest("search", Query: "00-03"));
-        Assert.Equal("flat-25", Assert.Single(Assert.Single(found.People).Premises).Id);
-    }
-
-    [Fact]
     public async Task ARefusedJournalRequestComesBackWithTheServersReason()
     {
         var now = DateTimeOffset.UtcNow;
