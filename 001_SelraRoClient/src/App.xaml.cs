@@ -46,9 +46,9 @@ public partial class App : Application
         ShowLogin(loginResume: ClientUpdateService.TryConsumeLoginResume());
     }
 
-    private void ShowLogin(bool suppressAutoLogin = false, ClientLoginResume? loginResume = null)
+    private void ShowLogin(bool suppressAutoLogin = false, ClientLoginResume? loginResume = null, string loginError = "")
     {
-        var login = new LoginWindow(suppressAutoLogin, loginResume);
+        var login = new LoginWindow(suppressAutoLogin, loginResume, loginError);
         var loginResult = login.ShowDialog();
         if (loginResult != true || login.Connection == null)
         {
@@ -79,7 +79,7 @@ public partial class App : Application
         Shutdown();
     }
 
-    internal void ReturnToLogin(MultiMonitorCoordinator coordinator)
+    internal void ReturnToLogin(MultiMonitorCoordinator coordinator, string loginError = "")
     {
         if (_returningToLogin)
         {
@@ -95,7 +95,7 @@ public partial class App : Application
                 _monitorCoordinator = null;
             }
             _returningToLogin = false;
-            ShowLogin(suppressAutoLogin: true);
+            ShowLogin(suppressAutoLogin: true, loginError: loginError);
         }));
     }
 

@@ -22,9 +22,11 @@ public partial class LoginWindow : Window
     private readonly CancellationTokenSource _lifetime = new();
     private ServerConnection? _connection;
 
-    public LoginWindow(bool suppressAutoLogin, ClientLoginResume? loginResume)
+    public LoginWindow(bool suppressAutoLogin, ClientLoginResume? loginResume, string loginError = "")
     {
         InitializeComponent();
+        // The reason a running session was sent back here (rejected credentials on reconnect).
+        if (loginError.Length > 0) ShowError(loginError);
         Settings = ClientSettings.Load();
         AddressBox.Text = loginResume?.ServerAddress ?? Settings.ServerAddress;
         var port = loginResume?.ServerPort ?? Settings.ServerPort;

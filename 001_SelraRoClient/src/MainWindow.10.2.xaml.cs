@@ -369,6 +369,13 @@ public partial class MainWindow : Window
                 }
                 continue;
             }
+            // The buffered recorder reader changes its rate in place.
+            if (_playbackSessions.TryGetValue(cell.Slot, out var buffered)
+                && buffered.IsArchive && buffered.Active?.Decoder.IsBufferedRecorderArchive == true)
+            {
+                ApplyBufferedArchiveSpeed(buffered, _archiveSpeed);
+                continue;
+            }
             if (!_playbackSessions.TryGetValue(cell.Slot, out var playback) ||
                 !TryBeginArchiveSpeedHandover(playback, _archiveSpeed))
             {
@@ -434,7 +441,7 @@ public partial class MainWindow : Window
 
     private void ReturnToLogin()
     {
-        _monitorCoordinator.ReturnToLogin();
+        _monitorCoordinator.ReturnToLogin(_viewModel.LoginError);
     }
 
     protected override void OnClosing(CancelEventArgs e)

@@ -382,6 +382,7 @@ public partial class MainWindow : Window
 
     UpdateTreeSortControls();
     HardwareWallMenuButton.Visibility = snapshot.CanControlVideoWalls ? Visibility.Visible : Visibility.Collapsed;
+    _viewModel.CanUseAccessControl = _connection.CanUseAccessControl;
     if (!snapshot.CanControlVideoWalls && _hardwareWallActive)
     {
      await CloseHardwareWallAsync();

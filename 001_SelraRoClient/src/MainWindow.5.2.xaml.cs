@@ -44,7 +44,10 @@ public partial class MainWindow : System.Windows.Window
                 discardBufferedFramesUntilLiveEdge: false,
                 mediaPlaybackRate: sessionArchiveSpeed,
                 mediaPlaybackDirection: sessionArchiveDirection,
-                pauseAfterFirstFrame: pauseAfterFirstFrame)
+                pauseAfterFirstFrame: pauseAfterFirstFrame,
+                bufferedArchive: UseBufferedRecorderArchive(slot)
+                    ? CreateBufferedArchiveOptions(slot, sessionStartUtc, sessionArchiveDirection)
+                    : null)
             : new LibAvVideoDecoder(
                 slot.CameraId,
                 quality,
@@ -130,6 +133,10 @@ public partial class MainWindow : System.Windows.Window
                     return;
                 }
                 if (slot.Active != session)
+                    return;
+                // A recorder source the buffered reader cannot play goes to the compatibility stream.
+                if (session.Decoder.IsBufferedRecorderArchive && TryBeginBufferedArchiveFallback(
+                        slot, session, session.Decoder.ArchiveGeneration, exception))
                     return;
                 if (!_archivePlaying)
                 {

@@ -23,6 +23,18 @@ namespace SelraRo.Client;
 public partial class MainWindow : Window
 {
     /// <summary>
+    /// A device archive plays through the buffered recorder reader when the rollout or the
+    /// operator's opt-in allows it, the server offers recorder GOP windows and the camera has not
+    /// fallen back to the compatibility stream; the server archive always plays as a stream.
+    /// </summary>
+    private bool UseBufferedRecorderArchive(PlaybackSlot slot) =>
+        !slot.Cell.IsServerArchiveMode && BufferedRecorderArchiveFailSafe.IsEnabled(
+            RecorderArchiveRolloutPolicy.IsEnabled(_settings.BufferedRecorderArchiveOptIn,
+                _settings.ForceLegacyRecorderArchive, _connection.LatestTopology?.ClusterId),
+            _connection.RecorderArchiveGopVersion > 0,
+            _legacyRecorderArchiveCameras.Contains(slot.CameraId));
+
+    /// <summary>
     /// Protocol precedence is: cadence cameras always use 3, otherwise persistent playback forces
     /// 2, otherwise the value from SelectBufferedRecorderArchiveProtocol stands. The session
     /// callbacks are left null for cadence cameras, so the decoder falls back to the windowed GOP

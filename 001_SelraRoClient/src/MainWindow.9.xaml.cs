@@ -423,6 +423,8 @@ public partial class MainWindow : Window
             {
                 FrameworkContentElement frameworkContent => frameworkContent.Parent ?? frameworkContent.TemplatedParent,
                 ContentElement content => ContentOperations.GetParent(content),
+                // A popup's content has no visual path to the popup; its logical parent leads there.
+                FrameworkElement { Parent: System.Windows.Controls.Primitives.Popup popup } => popup,
                 Visual or Visual3D => VisualTreeHelper.GetParent(source),
                 _ => LogicalTreeHelper.GetParent(source)
             };

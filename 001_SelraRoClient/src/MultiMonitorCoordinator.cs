@@ -313,14 +313,14 @@ public sealed class MultiMonitorCoordinator : IAsyncDisposable
         _app.RequestIntentionalShutdown("user-close");
     }
 
-    public void ReturnToLogin()
+    public void ReturnToLogin(string loginError = "")
     {
         if (_shuttingDown) return;
         foreach (var window in _windows.Values) window.PersistWorkspaceNow();
         SaveActiveMonitorSelection();
         _shuttingDown = true;
         foreach (var window in _windows.Values.ToArray()) window.CloseFromCoordinator();
-        _app.ReturnToLogin(this);
+        _app.ReturnToLogin(this, loginError);
     }
 
     public async ValueTask DisposeAsync()

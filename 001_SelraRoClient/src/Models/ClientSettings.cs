@@ -35,6 +35,10 @@ public sealed class ClientSettings
     public List<string> CachedServerEndpoints { get; set; } = [];
     public List<long> FavoriteViewOrder { get; set; } = [];
     public Dictionary<int, string> ArchiveSourcePreferences { get; set; } = [];
+    // The operator's own choice for the buffered recorder archive (RecorderArchiveRolloutPolicy):
+    // the opt-in turns it on beyond the build's rollout, force-legacy keeps the stream player.
+    public bool BufferedRecorderArchiveOptIn { get; set; }
+    public bool ForceLegacyRecorderArchive { get; set; }
     public List<string> ActiveMonitorKeys { get; set; } = [];
     public Dictionary<string, MonitorWorkspaceSettings> MonitorWorkspaces { get; set; } = [];
 
