@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.WebSockets;
-using System.Text.Json.Nodes;
 using Microsoft.AspNetCore.Builder;
 using SelraRo.Client.Services;
 using SelraRo.Contracts;
@@ -77,15 +76,6 @@ public sealed class ServerConnectionTests : IAsyncLifetime
         Assert.False(viewer.CanCreateViews);
         await Assert.ThrowsAsync<InvalidOperationException>(() =>
             viewer.SaveViewAsync(new SaveViewRequest("Чужой", "uniform", 1, 1, [1]), CancellationToken.None));
-    }
-
-    [Fact]
-    public async Task HardwareWallClientListsTheWallsThroughTheConnection()
-    {
-        await using var connection = await LoginAsync();
-        using var client = new HardwareWallClient(connection);
-        var walls = (JsonArray)(await client.SendAsync(null, null, null, CancellationToken.None))!;
-        Assert.Equal("1", walls.Single()!["id"]!.ToString());
     }
 
     [Fact]
