@@ -141,7 +141,6 @@ public sealed class LiveStreamHub : IAsyncDisposable
                 foreach (var viewer in Viewers) viewer.RaiseState();
             });
             lock (_hub._gate) _decoder = decoder;
-            UpdatePresentationRate();
         }
 
         /// <summary>
