@@ -68,8 +68,9 @@ internal sealed partial class BufferedRecorderArchivePlayer
                 }
                 // Before anything was shown, repeated transport failures end the run, so the
                 // view can fall back to compatible playback.
-                if (!presented && ++failures >= 3) throw new BufferedRecorderArchiveTransportException(error);
-                await Task.Delay(Math.Min(2000, 250 << Math.Min(failures++, 3)), token).ConfigureAwait(false);
+                failures++;
+                if (!presented && failures >= 3) throw new BufferedRecorderArchiveTransportException(error);
+                await Task.Delay(Math.Min(2000, 250 << Math.Min(failures - 1, 3)), token).ConfigureAwait(false);
             }
             finally
             {
