@@ -841,8 +841,8 @@ namespace SelraRo.Client
                 var live = liveSlot;
                 // The URI factory captures the slot's camera, so the address is built through the
                 // connection whenever the decoder requests it.
-                var decoder = new LibAvVideoDecoder(live.CameraId, StreamQuality.Sub,
-                    () => _connection.BuildMediaUri(live.CameraId, StreamQuality.Sub),
+                var decoder = new LibAvVideoDecoder(live.CameraId, StreamQuality.Main,
+                    () => _connection.BuildMediaUri(live.CameraId, StreamQuality.Main),
                     true, true, 0, false, 1, false, true, false, null, null, null);
                 decoder.AudioFrameReady += frame => _audioOutput.Write(frame, route);
                 decoder.AudioEnabled = true;
