@@ -1,6 +1,7 @@
 // Stand-in for SelraRo.ClientWatchdog.exe, which this repository does not hold. It serves only the verb
 // that the client runs (ClientWatchdogService.Start): watch <state file> waits for the client process
 // named in the state file to exit and starts it again unless the client marked that exit intentional.
+// It leaves as soon as the state file says the exit is intentional, since the client waits for it then.
 // The restarted client starts a watchdog of its own, so this one exits either way.
 using System.Diagnostics;
 using System.Text.Json;
@@ -16,7 +17,9 @@ if (state is null || state.IntentionalExit) return 0;
 try
 {
     using var client = Process.GetProcessById(state.ProcessId);
-    await client.WaitForExitAsync();
+    var exited = client.WaitForExitAsync();
+    while (await Task.WhenAny(exited, Task.Delay(250)) != exited)
+        if (ReadState(statePath)?.IntentionalExit == true) return 0;
 }
 catch (ArgumentException)
 {

@@ -1,7 +1,7 @@
 // Stand-in for SelraRo.Updater.exe, which this repository does not hold. It serves only the two verbs
 // that the client runs (ClientUpdateService): install-client-update-service registers and starts the
 // update service; request-client-update hands the update to that service over its pipe and starts the
-// client again once it is installed.
+// client again, updated or, where the update was refused or failed, as it was.
 using System.Diagnostics;
 using System.Globalization;
 using System.IO.Pipes;
@@ -55,23 +55,31 @@ static async Task<int> RequestClientUpdateAsync(string[] args)
     }
     var request = new ClientUpdateServiceRequest(args[1], installDirectory, args[3], executable,
         int.Parse(args[5], CultureInfo.InvariantCulture), args[6], args[7]);
-    await using var pipe = new NamedPipeClientStream(".", ClientUpdateCoordination.UpdateServicePipeName,
-        PipeDirection.InOut, PipeOptions.Asynchronous);
-    await pipe.ConnectAsync(30_000);
-    using var reader = new StreamReader(pipe);
-    await using var writer = new StreamWriter(pipe) { AutoFlush = true };
-    await writer.WriteLineAsync(JsonSerializer.Serialize(request, FlightProtocol.Json));
-    var line = await reader.ReadLineAsync();
-    var result = line is null ? null : JsonSerializer.Deserialize<ClientUpdateServiceResult>(line, FlightProtocol.Json);
-    if (result is not { Succeeded: true })
+    string? error;
+    try
     {
-        Console.Error.WriteLine(result?.Error ?? "The client update service gave no answer.");
-        return 1;
+        await using var pipe = new NamedPipeClientStream(".", ClientUpdateCoordination.UpdateServicePipeName,
+            PipeDirection.InOut, PipeOptions.Asynchronous);
+        await pipe.ConnectAsync(30_000);
+        using var reader = new StreamReader(pipe);
+        await using var writer = new StreamWriter(pipe) { AutoFlush = true };
+        await writer.WriteLineAsync(JsonSerializer.Serialize(request, FlightProtocol.Json));
+        var line = await reader.ReadLineAsync();
+        var result = line is null ? null : JsonSerializer.Deserialize<ClientUpdateServiceResult>(line, FlightProtocol.Json);
+        error = result is { Succeeded: true } ? null : result?.Error ?? "The client update service gave no answer.";
     }
+    catch (Exception exception) when (exception is TimeoutException or IOException)
+    {
+        error = "The client update service is not reachable: " + exception.Message;
+    }
+    // The install directory holds a working client either way: the new one, or the old one that the
+    // service refused to replace or restored.
     using var client = Process.Start(new ProcessStartInfo(Path.Combine(installDirectory, executable))
     {
         WorkingDirectory = installDirectory,
         UseShellExecute = false
     });
-    return 0;
+    if (error is null) return 0;
+    Console.Error.WriteLine(error);
+    return 1;
 }
