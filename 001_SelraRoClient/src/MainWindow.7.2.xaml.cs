@@ -571,20 +571,30 @@ public partial class MainWindow
         }
     }
 
-    private async void MainWindow_PreviewKeyDown(
-        object sender,
-        KeyEventArgs e)
+    /// <summary>
+    /// Window-wide shortcuts, checked in priority order: locked states, text input, hardware wall,
+    /// archive stepping, top bar, playback, then PTZ presets.
+    /// </summary>
+    private async void MainWindow_PreviewKeyDown(object sender, KeyEventArgs e)
     {
-        if (Keyboard.FocusedElement
-            is System.Windows.Controls.Primitives.TextBoxBase or PasswordBox)
+        // While the workspace is switching or a saved view is being applied, every key is
+        // swallowed except Alt+F4, which WPF reports as SystemKey, so the window can still close.
+        if (_operatorWorkspaceSwitching || _applyingSavedView)
+        {
+            if (e.SystemKey != Key.F4)
+                e.Handled = true;
             return;
+        }
 
+        // Keys typed into text or password boxes are left to those controls.
+        if (Keyboard.FocusedElement is TextBoxBase or PasswordBox)
+            return;
         if (_hardwareWallActive)
         {
-            if (HardwareWallScenes.IsKeyboardFocusWithin)
-                return;
-            if (!e.IsRepeat &&
-                e.Key is Key.Enter or Key.Escape or Key.Delete)
+            // When the hardware wall is active, other shortcuts are off, and only Enter, Escape
+            // and Delete are forwarded; other keys pass through unhandled.
+            if (HardwareWallScenes.IsKeyboardFocusWithin) return;
+            if (!e.IsRepeat && e.Key is Key.Enter or Key.Escape or Key.Delete)
             {
                 e.Handled = true;
                 await HardwareWall.HandleKeyAsync(e.Key);
@@ -592,17 +602,14 @@ public partial class MainWindow
             return;
         }
 
-        if (!e.IsRepeat &&
-            e.Key is Key.Left or Key.Right &&
-            !_archivePlaying)
+        // Frame stepping comes before the IsRepeat check, so holding an arrow key keeps stepping;
+        // it applies when any cell is in archive mode, not only the selected one.
+        if (e.Key is Key.Left or Key.Right
+            && _viewModel.Cells.Any(cell => cell.IsArchiveMode))
         {
-            if (_viewModel.Cells.Any(cell => cell.IsArchiveMode))
-            {
-                e.Handled = true;
-                await StepArchiveFrameV2Async(
-                    e.Key == Key.Right ? 1 : -1);
-                return;
-            }
+            e.Handled = true;
+            await StepArchiveFrameV2Async(e.Key == Key.Right ? 1 : -1);
+            return;
         }
 
         if (e.IsRepeat)
@@ -614,51 +621,44 @@ public partial class MainWindow
             ToggleTopBar();
             return;
         }
-
-        if (e.Key == Key.Space &&
-            _viewModel.SelectedCell is
-            { IsArchiveMode: true })
+        if (e.Key == Key.Space
+            && _viewModel.SelectedCell is { IsArchiveMode: true } archiveSelection)
         {
             e.Handled = true;
             await ToggleArchivePlaybackV2Async();
             return;
         }
 
+        // Digit keys become a preset number by their offset from zero, e.g. D5 − D0 = 5 and
+        // NumPad3 − NumPad0 = 3; any other key gives 0, which means no preset.
         var preset = e.Key switch
         {
-            Key.D1 or Key.NumPad1 => 1,
-            Key.D2 or Key.NumPad2 => 2,
-            Key.D3 or Key.NumPad3 => 3,
-            Key.D4 or Key.NumPad4 => 4,
-            Key.D5 or Key.NumPad5 => 5,
-            Key.D6 or Key.NumPad6 => 6,
-            Key.D7 or Key.NumPad7 => 7,
-            Key.D8 or Key.NumPad8 => 8,
-            Key.D9 or Key.NumPad9 => 9,
+            >= Key.D1 and <= Key.D9 => e.Key - Key.D0,
+            >= Key.NumPad1 and <= Key.NumPad9 => e.Key - Key.NumPad0,
             _ => 0
         };
-
-        if (preset == 0 ||
-            _viewModel.SelectedCell?.IsArchiveMode == true ||
-            _viewModel.SelectedCell?.Camera is not { HasPtz: true } camera)
+        // A preset jump applies only to a selected live cell with a PTZ camera; archive cells
+        // ignore digit keys.
+        if (preset <= 0
+            || _viewModel.SelectedCell is not { IsArchiveMode: false } cell
+            || cell.Camera?.HasPtz != true)
             return;
 
         e.Handled = true;
         try
         {
             await _connection.ControlPtzAsync(
-                camera.Id,
+                cell.Camera!.Id,
                 "goto_preset",
                 (int)Math.Round(PtzSpeedSlider.Value),
                 false,
                 preset,
                 cancellationToken: _lifetime.Token);
-            _viewModel.FooterStatus =
-                $"PTZ: предустановка {preset}";
+            _viewModel.FooterStatus = $"PTZ: предустановка {preset}";
         }
-        catch (Exception exception)
+        catch (Exception ex)
         {
-            _viewModel.FooterStatus = $"PTZ: {exception.Message}";
+            _viewModel.FooterStatus = "PTZ: " + ex.Message;
         }
     }
 

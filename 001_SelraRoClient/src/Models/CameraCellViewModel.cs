@@ -676,7 +676,7 @@ public sealed class CameraCellViewModel : ObservableObject
         get => _archiveSpeedIndex;
         set => Set(ref _archiveSpeedIndex, value, nameof(ArchiveSpeedIndex));
     }
-    public string ArchiveSpeedLabel => $"x{ArchiveSpeed:0}";
+    public string ArchiveSpeedLabel => $"x{ArchiveSpeed:0.#}";
     public bool IsArchiveWaitingForRecord
     {
         get => _isArchiveWaitingForRecord;
