@@ -84,15 +84,16 @@ public partial class MainWindow : Window
 
    private async Task PublishPrefetchedMapAssetsAsync(CancellationToken cancellationToken)
    {
-    if (!_mapInitialized || MapWebView.CoreWebView2 is null)
+    if (!_mapInitialized)
     {
      return;
     }
 
-    // Marshal through the standard configuration path on the UI thread.
+    // Marshal through the standard configuration path on the UI thread: the prefetch runs on the
+    // thread pool, and the WebView2 control may be read only on its own thread.
     await Dispatcher.InvokeAsync(async () =>
     {
-     if (!cancellationToken.IsCancellationRequested)
+     if (!cancellationToken.IsCancellationRequested && MapWebView.CoreWebView2 is not null)
      {
       await PushMapConfigurationAsync();
      }
