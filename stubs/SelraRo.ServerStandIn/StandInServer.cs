@@ -63,6 +63,8 @@ public sealed class StandInServer
             Api(context, user => (WallRights(user).Walls.FirstOrDefault(wall => wall.Id == id)
                     ?? throw new StandInError("wall_not_found", "Видеостена не найдена."))
                 .Apply(command.Operation, command.Arguments)));
+        app.MapGet("/api/maps/{id:long}/package", (HttpContext context, long id, string version) =>
+            Api(context, _ => Results.File(_state.Maps.Package(id, version), "application/zip")));
         app.MapGet("/media/live/{id:int}", (int id, string? token) => Media(token, id, null));
         app.MapGet("/media/archive/{id:int}", (int id, string? token, DateTimeOffset startUtc, string source) =>
             Media(token, id, (source, startUtc)));
@@ -71,13 +73,13 @@ public sealed class StandInServer
     private StandInState WallRights(StandInUser user) => user.CanControlVideoWalls
         ? _state : throw new StandInError("forbidden", "Нет права управлять видеостенами.");
 
-    /// <summary>Answers for the session whose media token the Bearer header carries.</summary>
+    /// <summary>Answers for the session whose media token the Bearer header carries (JSON, unless the answer is a result).</summary>
     private IResult Api(HttpContext context, Func<StandInUser, object> answer)
     {
         var header = context.Request.Headers.Authorization.ToString();
         if (!header.StartsWith("Bearer ", StringComparison.Ordinal) || !_sessions.TryGetValue(header[7..], out var session))
             return Results.Json(new { error = "Нет действующего входа." }, FlightProtocol.Json, statusCode: 401);
-        try { return Results.Json(answer(session.User), FlightProtocol.Json); }
+        try { return answer(session.User) switch { IResult result => result, var value => Results.Json(value, FlightProtocol.Json) }; }
         catch (StandInError error)
         {
             return Results.Json(new { error = error.Message }, FlightProtocol.Json,

@@ -24,7 +24,7 @@ public sealed record StandInSeed(string ClusterId, string NodeId, string NodeNam
     IReadOnlyList<CameraDescriptor> Cameras, IReadOnlyList<StandInSegment> Segments,
     IReadOnlyList<SharedViewFolderDescriptor> SharedFolders, IReadOnlyList<StandInView> Views,
     IReadOnlyList<AccessControlDeviceDescriptor> AccessControlDevices, IReadOnlyList<StandInWallSeed> VideoWalls,
-    StandInJournalSeed AccessJournal);
+    StandInJournalSeed AccessJournal, StandInMapSeed? Maps = null);
 
 /// <summary>A refused request; the control channel answers it with an ErrorMessage.</summary>
 public sealed class StandInError(string code, string message) : Exception(message)
@@ -60,11 +60,13 @@ public sealed class StandInState
         _nextId = _views.Select(view => view.View.Id).Concat(_folders.Select(folder => folder.Id)).DefaultIfEmpty().Max() + 1;
         Walls = seed.VideoWalls.Select(wall => new VideoWallStandIn(wall, Camera)).ToArray();
         Journal = new AccessJournalStandIn(seed.AccessJournal);
+        Maps = new MapStandIn(seed.Maps);
     }
 
     public StandInSeed Seed { get; }
     public IReadOnlyList<VideoWallStandIn> Walls { get; }
     public AccessJournalStandIn Journal { get; }
+    public MapStandIn Maps { get; }
     private TimeSpan DeviceOffset => TimeSpan.FromMinutes(Seed.DeviceUtcOffsetMinutes);
 
     public static StandInState Load(string path) =>
@@ -83,6 +85,7 @@ public sealed class StandInState
     {
         lock (_gate)
             return new ConfigurationSnapshotMessage("configuration", _revision, [.. _cameras], Seed.Groups,
+                Maps: Maps.Configuration,
                 AccessControlDevices: user.CanUseAccessControl ? [.. _accessDevices] : [],
                 CanCreateViews: user.CanCreateViews, CanRebootDevices: user.CanRebootDevices,
                 License: new LicenseStatusDescriptor("unlicensed", Seed.NodeId, 0, _cameras.Count, 0,

@@ -4,6 +4,7 @@ using Xunit;
 
 namespace SelraRo.Tests;
 
+[Collection("XDG_DATA_HOME")]
 public class ClientSettingsTests
 {
     private static string Values(ClientSettings settings) =>
