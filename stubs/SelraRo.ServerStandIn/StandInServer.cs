@@ -4,7 +4,9 @@
  * API the client calls with Bearer <media token> (archive timeline, calendar and events, video
  * walls), and the live and archive media URLs, which carry the token in their query and serve the
  * video file given on the command line (404 without one, or where nothing was recorded). The
- * archive export (ExportAsync) serves that file too, cut into the files of the range.
+ * archive export (ExportAsync) names one file per recorded hour of the range and sends the whole
+ * video file as each of them. Previews, the client update and the administrator's endpoint are in
+ * StandInServer.Jobs.cs.
  */
 using System.Buffers.Binary;
 using System.Collections.Concurrent;
@@ -17,7 +19,7 @@ using SelraRo.Contracts;
 
 namespace SelraRo.ServerStandIn;
 
-public sealed class StandInServer
+public sealed partial class StandInServer
 {
     private readonly StandInState _state;
     private readonly string? _video;
@@ -66,18 +68,19 @@ public sealed class StandInServer
         app.MapGet("/media/live/{id:int}", (int id, string? token) => Media(token, id, null));
         app.MapGet("/media/archive/{id:int}", (int id, string? token, DateTimeOffset startUtc, string source) =>
             Media(token, id, (source, startUtc)));
+        MapJobs(app);
     }
 
     private StandInState WallRights(StandInUser user) => user.CanControlVideoWalls
         ? _state : throw new StandInError("forbidden", "Нет права управлять видеостенами.");
 
-    /// <summary>Answers for the session whose media token the Bearer header carries.</summary>
+    /// <summary>Answers for the session whose media token the Bearer header carries; an IResult answer goes out as it is.</summary>
     private IResult Api(HttpContext context, Func<StandInUser, object> answer)
     {
         var header = context.Request.Headers.Authorization.ToString();
         if (!header.StartsWith("Bearer ", StringComparison.Ordinal) || !_sessions.TryGetValue(header[7..], out var session))
             return Results.Json(new { error = "Нет действующего входа." }, FlightProtocol.Json, statusCode: 401);
-        try { return Results.Json(answer(session.User), FlightProtocol.Json); }
+        try { var result = answer(session.User); return result as IResult ?? Results.Json(result, FlightProtocol.Json); }
         catch (StandInError error)
         {
             return Results.Json(new { error = error.Message }, FlightProtocol.Json,
@@ -188,7 +191,7 @@ public sealed class StandInServer
         var configuration = _state.Configuration(user);
         await session.SendAsync(new AuthenticatedMessage("authenticated", FlightProtocol.Version, Guid.NewGuid().ToString("N"),
             user.DisplayName, configuration.Revision, session.MediaToken, context.Connection.LocalPort, seed.ClusterId, seed.NodeId,
-            FlightProtocol.ProductVersion, IsAdministrator: user.IsAdministrator,
+            FlightProtocol.ProductVersion, ClientUpdate: _update, IsAdministrator: user.IsAdministrator,
             ClientIpAddress: context.Connection.RemoteIpAddress?.ToString() ?? "", CanCreateViews: user.CanCreateViews,
             CanRebootDevices: user.CanRebootDevices, License: configuration.License,
             CanControlVideoWalls: user.CanControlVideoWalls, CanUseAccessControl: user.CanUseAccessControl));
@@ -199,6 +202,7 @@ public sealed class StandInServer
                 FlightProtocol.ConfigurationSchemaVersion, DateTimeOffset.UtcNow)], "", ""));
         await session.SendAsync(_state.Health());
         foreach (var state in _state.RecordingStates()) await session.SendAsync(state);
+        foreach (var state in StreamAndMotionStates()) await session.SendAsync(state);
         return session;
     }
 
@@ -252,7 +256,8 @@ public sealed class StandInServer
                     await BroadcastAsync(_ => recording with { RequestId = null });
                     break;
                 case "workstation_state":
-                    break; // accepted: the stand-in sends no workstation commands
+                    session.Monitors = request.Monitors ?? []; // kept for the administrator's workstation commands
+                    break;
                 default:
                     throw new StandInError("unknown_request", $"Неизвестный запрос «{request.Type}».");
             }
@@ -298,6 +303,7 @@ public sealed class StandInServer
         public StandInUser User => user;
         public string MediaToken => mediaToken;
         public bool AccessControlSubscribed { get; set; }
+        public IReadOnlyList<WorkstationMonitorDescriptor> Monitors { get; set; } = [];
 
         public async Task SendAsync(object message)
         {

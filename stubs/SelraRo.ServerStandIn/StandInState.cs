@@ -1,8 +1,9 @@
 /*
  * Stand-in for the SelraRo server: its in-memory state, seeded from standin.json, and the rules
  * that each control request applies to it (users, cameras and their doors and PTZ presets,
- * recorded segments, saved views, access-control points). Every answer is computed from the
- * request and this state. The licence stays unlicensed, so the client keeps its demo watermark.
+ * recorded segments, saved views, access-control points, recorders' health details). Every answer
+ * is computed from the request and this state. The licence stays unlicensed, so the client keeps
+ * its demo watermark.
  */
 using System.Text.Json;
 using SelraRo.Contracts;
@@ -24,7 +25,7 @@ public sealed record StandInSeed(string ClusterId, string NodeId, string NodeNam
     IReadOnlyList<CameraDescriptor> Cameras, IReadOnlyList<StandInSegment> Segments,
     IReadOnlyList<SharedViewFolderDescriptor> SharedFolders, IReadOnlyList<StandInView> Views,
     IReadOnlyList<AccessControlDeviceDescriptor> AccessControlDevices, IReadOnlyList<StandInWallSeed> VideoWalls,
-    StandInJournalSeed AccessJournal);
+    StandInJournalSeed AccessJournal, IReadOnlyDictionary<long, RecorderHealthDescriptor> Recorders);
 
 /// <summary>A refused request; the control channel answers it with an ErrorMessage.</summary>
 public sealed class StandInError(string code, string message) : Exception(message)
@@ -91,12 +92,17 @@ public sealed class StandInState
                 CanControlVideoWalls: user.CanControlVideoWalls);
     }
 
-    /// <summary>Every device the cameras name, reported online as of now.</summary>
+    /// <summary>Every device the cameras name, reported online as of now; a seeded recorder with its details, checked now.</summary>
     public DeviceHealthMessage Health()
     {
+        var now = DateTimeOffset.UtcNow;
         lock (_gate)
             return new DeviceHealthMessage("device_health", _cameras.Select(camera => camera.DeviceId).Distinct()
-                .Select(device => new DeviceHealthDescriptor(device, true, DateTimeOffset.UtcNow)).ToArray());
+                .Select(device => new DeviceHealthDescriptor(device, true, now,
+                    Recorder: Seed.Recorders.TryGetValue(device, out var recorder)
+                        ? recorder with { CheckedUtc = now, ChannelInventory = recorder.ChannelInventory is { } channels
+                            ? channels with { CheckedUtc = now } : null }
+                        : null)).ToArray());
     }
 
     public IReadOnlyList<RecordingStateMessage> RecordingStates()
@@ -233,6 +239,11 @@ public sealed class StandInState
                 _views.Where(view => view.Owner is null).Select(Shown).OrderBy(view => view.SortOrder).ToArray(),
                 _folders.OrderBy(folder => folder.SortOrder).ToArray());
         }
+    }
+
+    public SavedViewDescriptor? View(long id)
+    {
+        lock (_gate) return _views.FirstOrDefault(view => view.View.Id == id)?.View;
     }
 
     /// <summary>A personal view of the same name is overwritten, as the client finds saved views by name.</summary>

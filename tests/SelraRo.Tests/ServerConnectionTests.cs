@@ -1,5 +1,7 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.WebSockets;
+using System.Security.Cryptography;
 using Microsoft.AspNetCore.Builder;
 using SelraRo.Client.Services;
 using SelraRo.Contracts;
@@ -12,13 +14,15 @@ namespace SelraRo.Tests;
 public sealed class ServerConnectionTests : IAsyncLifetime
 {
     private readonly string _video = Path.GetTempFileName();
+    private readonly string _package = Path.Combine(Path.GetTempPath(), $"{Guid.NewGuid():N}.zip");
     private WebApplication _server = null!;
     private string _endpoint = "";
 
     public async Task InitializeAsync()
     {
         await File.WriteAllBytesAsync(_video, [1, 2, 3, 4]);
-        _server = StandInServer.Create(["--urls", "http://127.0.0.1:0", _video]);
+        using (var package = ZipFile.Open(_package, ZipArchiveMode.Create)) package.CreateEntry("SelraRo.Client.exe");
+        _server = StandInServer.Create(["--urls", "http://127.0.0.1:0", "--update-package", _package, "--update-version", "99.0.0", _video]);
         await _server.StartAsync();
         _endpoint = new UriBuilder(_server.Urls.First()) { Scheme = "ws", Path = "ws" }.Uri.ToString();
     }
@@ -27,6 +31,7 @@ public sealed class ServerConnectionTests : IAsyncLifetime
     {
         await _server.DisposeAsync();
         File.Delete(_video);
+        File.Delete(_package);
     }
 
     private async Task<ServerConnection> LoginAsync(string user = "operator", string password = "operator")
@@ -89,6 +94,44 @@ public sealed class ServerConnectionTests : IAsyncLifetime
         Assert.Equal(HttpStatusCode.OK, (await http.GetAsync(recorded)).StatusCode);
         var gap = connection.BuildArchiveStreamUri(3, now.AddDays(-1), now, 1, 1, "server_archive");
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync(gap)).StatusCode);
+    }
+
+    [Fact]
+    public async Task AViewTheAdministratorAppliesReachesTheMonitorThatReportedIt()
+    {
+        const string monitor = @"\\.\DISPLAY2";
+        await using var connection = await LoginAsync();
+        var applied = new TaskCompletionSource<WorkstationApplyViewMessage>();
+        connection.WorkstationApplyViewReceived += message => applied.TrySetResult(message);
+        await connection.ReportWorkstationStateAsync([new WorkstationMonitorDescriptor(monitor, "Монитор 2", 1, 1, "uniform")],
+            new WorkstationHardwareDescriptor("cpu", 1, []), []);
+        await connection.GetViewsAsync(CancellationToken.None); // answered after the report is kept
+        using var http = new HttpClient();
+        var answer = await http.PostAsync(
+            $"{_server.Urls.First()}/admin/monitor-view?monitor={Uri.EscapeDataString(monitor)}&viewId=10", null);
+        Assert.Equal(HttpStatusCode.OK, answer.StatusCode);
+        var command = await applied.Task.WaitAsync(TimeSpan.FromSeconds(10));
+        Assert.Equal((monitor, 10L), (command.MonitorKey, command.View?.Id));
+    }
+
+    [Fact]
+    public async Task TheUpdateOfferedAtLoginDownloadsWithItsAnnouncedHash()
+    {
+        await using var connection = await LoginAsync();
+        var update = connection.OfferedClientUpdate!;
+        var path = await connection.DownloadClientUpdateAsync();
+        Assert.Equal(Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(_package))), update.PackageSha256);
+        Assert.Equal(update.PackageSha256, Convert.ToHexString(SHA256.HashData(File.ReadAllBytes(path))));
+        File.Delete(path);
+    }
+
+    [Fact]
+    public async Task ACameraPreviewIsAnImageAndAnUnrecordedMomentHasNone()
+    {
+        await using var connection = await LoginAsync();
+        var preview = await connection.GetCameraPreviewAsync(1, CancellationToken.None);
+        Assert.Equal("BM"u8.ToArray(), preview!.Value.Jpeg[..2]);
+        Assert.Null(await connection.GetArchivePreviewAsync(4, new DateTimeOffset(2025, 2, 1, 0, 0, 0, TimeSpan.Zero), CancellationToken.None));
     }
 
     [Fact]
