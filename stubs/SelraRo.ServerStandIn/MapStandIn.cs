@@ -17,17 +17,17 @@ public sealed record StandInMapSchemeSeed(long Id, string Name, bool IsRoot, int
     double West, double South, double East, double North, double DoorMinZoom = 18d);
 
 public sealed record StandInMapSeed(IReadOnlyList<StandInMapSchemeSeed> Schemes,
-    IReadOnlyList<MapPortalDescriptor>? Portals, IReadOnlyList<MapLabelDescriptor>? Labels);
+    IReadOnlyList<MapPortalDescriptor> Portals, IReadOnlyList<MapLabelDescriptor> Labels);
 
 public sealed class MapStandIn
 {
     private const string Image = "map.svg";
     private readonly Dictionary<long, (string Version, byte[] Package)> _packages = [];
 
-    public MapStandIn(StandInMapSeed? seed)
+    public MapStandIn(StandInMapSeed seed)
     {
         var schemes = new List<MapSchemeDescriptor>();
-        foreach (var scheme in seed?.Schemes ?? [])
+        foreach (var scheme in seed.Schemes)
         {
             var package = Build(scheme);
             var sha256 = Convert.ToHexString(SHA256.HashData(package));
@@ -37,7 +37,7 @@ public sealed class MapStandIn
             schemes.Add(new MapSchemeDescriptor(scheme.Id, scheme.Name, scheme.IsRoot, scheme.SortOrder, version,
                 sha256, package.Length, scheme.DoorMinZoom));
         }
-        Configuration = new MapConfigurationDescriptor(schemes, seed?.Portals ?? [], seed?.Labels ?? []);
+        Configuration = new MapConfigurationDescriptor(schemes, seed.Portals, seed.Labels);
     }
 
     public MapConfigurationDescriptor Configuration { get; }

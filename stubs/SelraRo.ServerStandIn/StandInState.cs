@@ -26,7 +26,7 @@ public sealed record StandInSeed(string ClusterId, string NodeId, string NodeNam
     IReadOnlyList<SharedViewFolderDescriptor> SharedFolders, IReadOnlyList<StandInView> Views,
     IReadOnlyList<AccessControlDeviceDescriptor> AccessControlDevices, IReadOnlyList<StandInWallSeed> VideoWalls,
     StandInJournalSeed AccessJournal, IReadOnlyDictionary<long, RecorderHealthDescriptor> Recorders,
-    StandInMapSeed? Maps = null);
+    StandInMapSeed Maps);
 
 /// <summary>A refused request; the control channel answers it with an ErrorMessage.</summary>
 public sealed class StandInError(string code, string message) : Exception(message)
