@@ -193,7 +193,10 @@ public partial class ArchiveExportWindow : Window, INotifyPropertyChanged
             TimelineSegments = cache.Segments;
         }
         catch (OperationCanceledException) { }
-        catch { }
+        catch (Exception ex)
+        {
+            if (version == _loadVersion) ValidationText.Text = $"Не удалось загрузить шкалу архива: {ex.Message}";
+        }
     }
 
     private async Task StartPreviewAsync(bool play, int retry = 0)
