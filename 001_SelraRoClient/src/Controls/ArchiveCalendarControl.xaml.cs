@@ -23,6 +23,11 @@ public partial class ArchiveCalendarControl : UserControl
         _displayDate = DeviceToday();
         DataContextChanged += OnDataContextChanged;
         Unloaded += (_, _) => ObserveContext(null);
+        Loaded += (_, _) =>
+        {
+            ObserveContext(DataContext as INotifyPropertyChanged);
+            RefreshDays();
+        };
         RefreshDays();
     }
 
