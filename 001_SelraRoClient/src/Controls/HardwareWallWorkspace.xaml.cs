@@ -118,6 +118,7 @@ public partial class HardwareWallWorkspace : UserControl
         lifetime?.Cancel();
         lifetime?.Dispose();
         lifetime = null;
+        busy = false;
         SceneChoices = [];
         ScenesChanged?.Invoke(SceneChoices);
         inputs = [];
@@ -158,9 +159,12 @@ public partial class HardwareWallWorkspace : UserControl
         }
         finally
         {
-            busy = false;
-            WallPicker.IsEnabled = true;
-            UpdateSelection();
+            if (ReferenceEquals(session, lifetime))
+            {
+                busy = false;
+                WallPicker.IsEnabled = true;
+                UpdateSelection();
+            }
         }
     }
 
