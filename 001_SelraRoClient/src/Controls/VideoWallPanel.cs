@@ -35,7 +35,7 @@ public sealed class VideoWallPanel : Panel
         var children = InternalChildren.Cast<UIElement>().Where(child => child.Visibility != Visibility.Collapsed).ToArray();
         var rects = BuildRects(LayoutMode, Rows, Columns, children.Length, size);
         // Each child is measured against its own cell's size rather than the whole panel's.
-        for (var index = 0; index < children.Length; index++) children[index].Measure(rects[index].Size);
+        for (var index = 0; index < children.Length; index++) children[index].Measure(index < rects.Count ? rects[index].Size : new Size(0, 0));
         return size;
     }
 
@@ -43,7 +43,7 @@ public sealed class VideoWallPanel : Panel
     {
         var children = InternalChildren.Cast<UIElement>().Where(child => child.Visibility != Visibility.Collapsed).ToArray();
         var rects = BuildRects(LayoutMode, Rows, Columns, children.Length, finalSize);
-        for (var index = 0; index < children.Length; index++) children[index].Arrange(rects[index]);
+        for (var index = 0; index < children.Length; index++) children[index].Arrange(index < rects.Count ? rects[index] : new Rect());
         foreach (var child in InternalChildren.Cast<UIElement>().Where(child => child.Visibility == Visibility.Collapsed)) child.Arrange(Rect.Empty);
         return finalSize;
     }
