@@ -220,7 +220,8 @@ public partial class MainWindow : Window
                         // position of 5.04 s against a target of 5.00 s gives the anchor plus 40
                         // ms.
                         probeResult = new ArchiveFrameHistory.Entry(
-                            anchor + (bufferedMediaPosition - target), previous,
+                            anchor + TimeSpan.FromTicks(
+                                (bufferedMediaPosition - target).Ticks * stepSlot.ArchiveDirection), previous,
                             buffered.SourceTimestamp);
                     }
 
