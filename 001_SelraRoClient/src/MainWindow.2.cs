@@ -106,6 +106,7 @@ public partial class MainWindow
         // Capturing the mouse sends the button-up to this button even if the pointer has moved off
         // it.
         Mouse.Capture(button);
+        e.Handled = true;
         try
         {
             await _connection.ControlPtzAsync(
