@@ -107,8 +107,9 @@ public partial class MainWindow : Window
             var doorsJson = JsonSerializer.Serialize(doors, FlightProtocol.Json);
             await MapWebView.ExecuteScriptAsync($"window.flightMapSetDoors?.({doorsJson});");
         }
-        catch
+        catch (Exception exception)
         {
+            ClientDiagnostics.Write("map-cameras", exception.ToString());
         }
     }
 
@@ -395,6 +396,11 @@ public partial class MainWindow : Window
                     _mapPackagePrefetchFailures = task.Result;
                     if (task.Result > 0)
                         ScheduleMapPackageRetry();
+                }
+                lock (_mapPackagePrefetchSync)
+                {
+                    if (ReferenceEquals(_mapPackagePrefetchLifetime, lifetime))
+                        _mapPackagePrefetchLifetime = null;
                 }
                 lifetime.Dispose();
             }, CancellationToken.None, TaskContinuationOptions.ExecuteSynchronously, TaskScheduler.Default);
