@@ -98,8 +98,9 @@ public partial class MainWindow
             var doorsJson = JsonSerializer.Serialize(allDoors, FlightProtocol.Json);
             await MapWebView.ExecuteScriptAsync($"window.flightMapSetDoors?.({doorsJson});");
         }
-        catch
+        catch (Exception exception)
         {
+            ClientDiagnostics.Write("map-cameras", exception.ToString());
         }
     }
 
