@@ -82,7 +82,8 @@ namespace SelraRo.Client
                 // The prefetch is dropped because the handover opens its own session from the
                 // current cursor.
                 slot.ArchivePrefetch = null;
-                _ = DisposeDecoderSessionAsync(stalePrefetch);
+                if (!ReferenceEquals(stalePrefetch, slot.Active))
+                    _ = DisposeDecoderSessionAsync(stalePrefetch);
             }
             // The new speed goes to the still-active decoder right away, so the old session plays
             // at the new rate until the replacement paints its first frame.
@@ -814,6 +815,7 @@ namespace SelraRo.Client
                 }
                 else if (selectedArchive)
                 {
+                    liveSlot = null;
                     selectedSlot = slot;
                     selectedKey = routeKey;
                 }
