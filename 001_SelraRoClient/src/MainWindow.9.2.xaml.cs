@@ -336,8 +336,8 @@ public partial class MainWindow : System.Windows.Window
     {
         e.Handled = true;
         if (_archivePlaying)
-            _archiveCursorUtc = _archiveClockBaseUtc + TimeSpan.FromTicks(
-                (long)((DateTimeOffset.UtcNow - _archiveClockStartedUtc).Ticks * _archiveSpeed * _archiveDirection));
+            _archiveCursorUtc = ClampArchiveClockToDecodedMedia(_archiveClockBaseUtc + TimeSpan.FromTicks(
+                (long)((DateTimeOffset.UtcNow - _archiveClockStartedUtc).Ticks * _archiveSpeed * _archiveDirection)));
         _archivePlaying = !_archivePlaying;
         if (_archivePlaying)
             RestartArchiveClock();
