@@ -245,7 +245,7 @@ public sealed class ArchiveExportFile : ObservableObject
             return;
         Attempt = status.Attempt;
         // The stall clock restarts on new bytes or a stage change.
-        if (status.DownloadedBytes > SourceBytes || Stage != status.Stage)
+        if (status.DownloadedBytes > SourceBytes || Stage != (status.Stage == ArchiveExportFileStage.Received ? ArchiveExportFileStage.Receiving : status.Stage))
             _lastChange = now;
         SourceBytes = status.DownloadedBytes;
         SourceTotal = status.TotalBytes;
