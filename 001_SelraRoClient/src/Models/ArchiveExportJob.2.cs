@@ -84,7 +84,7 @@ public sealed class ArchiveExportJob : ObservableObject
     public string StartLabel => StartUtc.ToOffset(TimeSpan.FromHours(5)).ToString("dd.MM.yyyy  HH:mm:ss");
 
     public string DurationLabel => Duration.TotalHours >= 1
-        ? Duration.ToString("hh\\:mm\\:ss")
+        ? $"{(int)Duration.TotalHours:00}:{Duration:mm\\:ss}"
         : Duration.ToString("mm\\:ss");
 
     public ArchiveExportStatus Status
