@@ -93,7 +93,7 @@ namespace SelraRo.Client.Models
         /// Hours are shown only from one hour up: 90 minutes gives 01:30:00, and 5 minutes gives
         /// 05:00.
         /// </summary>
-        public string DurationLabel => Duration.TotalHours >= 1 ? Duration.ToString(@"hh\:mm\:ss") : Duration.ToString(@"mm\:ss");
+        public string DurationLabel => Duration.TotalHours >= 1 ? $"{(long)Duration.TotalHours:00}:{Duration.Minutes:00}:{Duration.Seconds:00}" : Duration.ToString(@"mm\:ss");
 
         public ArchiveExportStatus Status
         {
