@@ -95,6 +95,7 @@ public sealed class CameraCellViewModel : ObservableObject
                 Raise(nameof(ArchiveSourceLabel));
                 Raise(nameof(IsArchiveLoading));
                 Raise(nameof(IsArchiveMediaLoading));
+                Raise(nameof(ArchiveStatusLabel));
                 Raise(nameof(IsArchiveCalendarLoading));
                 Raise(nameof(ArchiveLoadingRanges));
                 Raise(nameof(ArchiveLoadingFromUtc));
@@ -349,9 +350,9 @@ public sealed class CameraCellViewModel : ObservableObject
     private IReadOnlyList<ArchiveEventDescriptor> _archiveEvents = Array.Empty<ArchiveEventDescriptor>();
     private bool _showArchiveEvents = true;
     private DateTimeOffset _archiveCursorUtc = DateTimeOffset.UtcNow;
-    private DateTimeOffset _archiveDayStartUtc = DateTimeOffset.UtcNow.Date;
+    private DateTimeOffset _archiveDayStartUtc = new(DateTimeOffset.UtcNow.Date, TimeSpan.Zero);
     private TimeSpan _archiveViewDuration = TimeSpan.FromDays(1);
-    private DateTimeOffset _archiveViewStartUtc = DateTimeOffset.UtcNow.Date;
+    private DateTimeOffset _archiveViewStartUtc = new(DateTimeOffset.UtcNow.Date, TimeSpan.Zero);
     private bool _isArchivePlaying = true;
     private int _archiveDirection = 1;
     private double _archiveSpeed = 1;
