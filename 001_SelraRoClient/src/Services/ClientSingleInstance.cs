@@ -82,11 +82,17 @@ public sealed class ClientSingleInstance : IDisposable
             {
                 ClientDiagnostics.Write("single-instance-cleanup", ex);
             }
+            finally
+            {
+                if (!ReferenceEquals(process, visible))
+                    process.Dispose();
+            }
         }
 
         if (visible is not null)
         {
             Activate(visible);
+            visible.Dispose();
             mutex.Dispose();
             return null;
         }
