@@ -61,9 +61,9 @@ public sealed class HardwareWallClient : IHardwareWallClient, IDisposable
 
         using var response = await http.SendAsync(msg, ct);
         var text = await response.Content.ReadAsStringAsync(ct);
-        JsonNode? result;
+        JsonNode? result = null;
         try { result = JsonNode.Parse(text); }
-        catch (JsonException) { throw new HttpRequestException("Сервер вернул некорректный ответ видеостены."); }
+        catch (JsonException) { if (response.IsSuccessStatusCode) throw new HttpRequestException("Сервер вернул некорректный ответ видеостены."); }
         if (!response.IsSuccessStatusCode)
             throw new InvalidOperationException(result?["error"]?.ToString()
                                                 ?? $"Ошибка сервера: {(int)response.StatusCode}");
