@@ -744,6 +744,8 @@ public sealed partial class LibAvVideoDecoder : IAsyncDisposable
     private void WaitAfterPausedFrame(CancellationToken cancellationToken)
     {
         if(Volatile.Read(ref _playbackPaused)==0) return;
+        _playbackPauseGate.Reset();
+        if(Volatile.Read(ref _playbackPaused)==0) { _playbackPauseGate.Set(); return; }
         while(true)
         {
             var remaining=Volatile.Read(ref _frameStepBudget);
@@ -752,7 +754,6 @@ public sealed partial class LibAvVideoDecoder : IAsyncDisposable
             if(remaining>1) return;
             break;
         }
-        _playbackPauseGate.Reset();
         _playbackPauseGate.Wait(cancellationToken);
     }
 
@@ -907,10 +908,10 @@ public sealed partial class LibAvVideoDecoder : IAsyncDisposable
         var generation=wanted?player!.Generation:Guid.Empty;
         // Comparing under the lock lets concurrent callers that want the same generation queue
         // just one task.
-        lock(_bufferedAudioGate) { if(_bufferedAudioGeneration==generation) return; _bufferedAudioGeneration=generation; }
+        long version;
         // Tasks that queued earlier find this version moved on and return without touching the
         // reader.
-        var version=Interlocked.Increment(ref _bufferedAudioVersion);
+        lock(_bufferedAudioGate) { if(_bufferedAudioGeneration==generation) return; _bufferedAudioGeneration=generation; version=Interlocked.Increment(ref _bufferedAudioVersion); }
         _=Task.Run(async()=>
         {
             await _bufferedAudioGate.WaitAsync().ConfigureAwait(false);
