@@ -600,7 +600,7 @@ public sealed class MainViewModel : ObservableObject
     {
         if (nodes.Count == 0) return;
         var ordered = nodes
-            .OrderBy(x => x.SortOrder)
+            .OrderBy(x => manualSort ? x.SortOrder : 0)
             .ThenBy(x => x.Name, NaturalStringComparer.Instance)
             .ToArray();
         nodes.Clear();
