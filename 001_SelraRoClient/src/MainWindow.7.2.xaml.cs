@@ -464,6 +464,7 @@ public partial class MainWindow
 
         _activePtzCommand = command;
         Mouse.Capture(button);
+        e.Handled = true;
         try
         {
             await _connection.ControlPtzAsync(
@@ -477,8 +478,6 @@ public partial class MainWindow
         {
             _viewModel.FooterStatus = $"PTZ: {exception.Message}";
         }
-
-        e.Handled = true;
     }
 
     private async void PtzButton_Up(
