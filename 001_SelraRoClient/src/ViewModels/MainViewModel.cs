@@ -1146,14 +1146,14 @@ public sealed class MainViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Sorts by SortOrder, then by natural name, and recurses into groups; the list is refilled by
-    /// clearing and re-adding.
+    /// Sorts by SortOrder in manual mode, then by natural name, and recurses into groups; the list
+    /// is refilled by clearing and re-adding.
     /// </summary>
     private static void SortTree(IList<CameraTreeNodeViewModel> nodes, bool manualSort)
     {
         if (nodes.Count == 0) return;
         var ordered = nodes
-            .OrderBy(x => x.SortOrder)
+            .OrderBy(x => manualSort ? x.SortOrder : 0)
             .ThenBy(x => x.Name, NaturalStringComparer.Instance)
             .ToArray();
         nodes.Clear();
