@@ -95,6 +95,25 @@ public sealed class ArchiveExportManagerTests : IDisposable
         Assert.Equal((ArchiveExportFileStage.Unknown, "Экспорт прерван."), (job.Files[1].Stage, job.Files[1].Detail));
     }
 
+    [Fact]
+    public void ARangeOfMoreThanADayIsLabelledWithAllItsHours()
+    {
+        var job = new ArchiveExportJob(Camera, "server_archive", Start, Start.AddHours(25).AddMinutes(3));
+
+        Assert.Equal("25:03:00", job.DurationLabel);
+    }
+
+    [Fact]
+    public void APartTheServerHoldsWithoutNewBytesIsShownAsStalled()
+    {
+        var file = new ArchiveExportFile(new ArchiveExportPartDescriptor(0, "a.ts", "ts", 3, Start, Start.AddHours(1)));
+        var held = new ArchiveExportFileStatus(0, ArchiveExportFileStage.Received, 3, 3, 1, null);
+        file.ObserveSource(held, Start);
+        file.ObserveSource(held, Start.AddSeconds(7));
+
+        Assert.Equal("Передача на ПК · без новых данных 7 с", file.StageLabel);
+    }
+
     /// <summary>The manifest's response, then the first file in one part when its bytes are given.</summary>
     private static byte[] Frames(string[] names, byte[]? first = null)
     {
