@@ -129,10 +129,10 @@ public partial class MainWindow : Window
                              !_readyMapAssets.ContainsKey(item.Id)))
                 {
                     var latest = await _connection.FindLatestCachedMapPackageAsync(scheme.Id, _lifetime.Token);
-                    if (latest is not null && string.Equals(latest.Value.Item1, scheme.AssetVersion, StringComparison.Ordinal))
+                    if (latest is not null && string.Equals(latest.Value.Version, scheme.AssetVersion, StringComparison.Ordinal))
                         _readyMapAssets[scheme.Id] = (
-                            latest.Value.Item1,
-                            $"https://flightmap-data.local/{scheme.Id}/{Uri.EscapeDataString(latest.Value.Item1)}");
+                            latest.Value.Version,
+                            $"https://flightmap-data.local/{scheme.Id}/{Uri.EscapeDataString(latest.Value.Version)}");
                 }
             }
             if (acquirePackages)
@@ -159,8 +159,8 @@ public partial class MainWindow : Window
                             var latest = await _connection.FindLatestCachedMapPackageAsync(scheme.Id, _lifetime.Token);
                             if (latest is not null)
                                 _readyMapAssets[scheme.Id] = (
-                                    latest.Value.Item1,
-                                    $"https://flightmap-data.local/{scheme.Id}/{Uri.EscapeDataString(latest.Value.Item1)}");
+                                    latest.Value.Version,
+                                    $"https://flightmap-data.local/{scheme.Id}/{Uri.EscapeDataString(latest.Value.Version)}");
                         }
                     }));
             }
@@ -170,7 +170,7 @@ public partial class MainWindow : Window
                 {
                     _readyMapAssets.TryGetValue(item.Id, out var ready);
                     var usable = !string.IsNullOrWhiteSpace(item.AssetVersion) &&
-                                 string.Equals(ready.Item1, item.AssetVersion, StringComparison.Ordinal);
+                                 string.Equals(ready.Version, item.AssetVersion, StringComparison.Ordinal);
                     return new
                     {
                         id = item.Id,
@@ -178,9 +178,9 @@ public partial class MainWindow : Window
                         isRoot = item.IsRoot,
                         sortOrder = item.SortOrder,
                         doorMinZoom = item.DoorMinZoom,
-                        assetVersion = usable ? ready.Item1 : string.Empty,
-                        baseUrl = usable && !string.IsNullOrWhiteSpace(ready.Item2)
-                            ? ready.Item2
+                        assetVersion = usable ? ready.Version : string.Empty,
+                        baseUrl = usable && !string.IsNullOrWhiteSpace(ready.BaseUrl)
+                            ? ready.BaseUrl
                             : "https://flightmap.local"
                     };
                 }),
@@ -368,7 +368,7 @@ public partial class MainWindow : Window
         foreach (var ready in _readyMapAssets.ToArray())
         {
             if (!acceptedVersions.TryGetValue(ready.Key, out var accepted) ||
-                !string.Equals(accepted, ready.Value.Item1, StringComparison.Ordinal))
+                !string.Equals(accepted, ready.Value.Version, StringComparison.Ordinal))
                 _readyMapAssets.TryRemove(ready.Key, out _);
         }
         if (schemes.Length == 0)

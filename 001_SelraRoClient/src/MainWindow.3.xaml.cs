@@ -146,7 +146,7 @@ public partial class MainWindow : Window
     /// A `ConcurrentDictionary`, so it can be read and written from more than one thread without
     /// taking a lock.
     /// </summary>
-    private readonly ConcurrentDictionary<long, (string Path, string MimeType)> _readyMapAssets = new();
+    private readonly ConcurrentDictionary<long, (string Version, string BaseUrl)> _readyMapAssets = new();
     private readonly object _mapPackagePrefetchSync = new();
     private string _mapPackagePrefetchFingerprint = string.Empty;
 
