@@ -242,7 +242,7 @@ public partial class MainWindow
         var dayBounds = GetArchiveDayBoundsV2(targetUtc);
         // The target day is loaded before anything is searched, so its segments are present in
         // ArchiveSegments.
-        await EnsureArchiveRangeV2Async(cell, dayBounds.Item1, dayBounds.Item2);
+        await EnsureArchiveRangeV2Async(cell, dayBounds.Start, dayBounds.End);
 
         var targetDay = targetUtc.ToOffset(DeviceUtcOffset).Date;
         // A segment belongs to the day on which it starts, so one that crosses midnight counts
@@ -275,7 +275,7 @@ public partial class MainWindow
             // bounds match the device's calendar day.
             var localDay = new DateTimeOffset(candidateDay.Day.ToDateTime(TimeOnly.MinValue), DeviceUtcOffset);
             var bounds = GetArchiveDayBoundsV2(localDay.ToUniversalTime());
-            await EnsureArchiveRangeV2Async(cell, bounds.Item1, bounds.Item2);
+            await EnsureArchiveRangeV2Async(cell, bounds.Start, bounds.End);
             var segments = cell.ArchiveSegments
                 .Where(x => DateOnly.FromDateTime(x.StartUtc.ToOffset(DeviceUtcOffset).Date) == candidateDay.Day)
                 .ToArray();
