@@ -26,10 +26,10 @@ public partial class MainWindow
 {
     private async Task EnterArchiveModeV2Async()
     {
-        SelraRo.Client.Models.CameraCellViewModel[] second = _viewModel.Cells
+        SelraRo.Client.Models.CameraCellViewModel[] archiveCapableCells = _viewModel.Cells
             .Where(x => x.IsVisibleInWall && x.Camera != null && x.HasArchive)
             .ToArray();
-        if (second.Length == 0) return;
+        if (archiveCapableCells.Length == 0) return;
 
         SelraRo.Client.Models.CameraCellViewModel[] archiveCells = _viewModel.Cells.Where(x => x.IsArchiveMode)
             .ToArray();
@@ -37,8 +37,8 @@ public partial class MainWindow
         {
             _archivePlaying = false;
             _archiveClockPrimed = false;
-            var tempDate = _archiveCursorUtc.ToOffset(DeviceUtcOffset);
-            _archiveViewStartUtc = new DateTimeOffset(tempDate.Date, DeviceUtcOffset).ToUniversalTime();
+            var deviceCursor = _archiveCursorUtc.ToOffset(DeviceUtcOffset);
+            _archiveViewStartUtc = new DateTimeOffset(deviceCursor.Date, DeviceUtcOffset).ToUniversalTime();
             _archiveViewDuration = TimeSpan.FromDays(1);
         }
         else
@@ -47,7 +47,7 @@ public partial class MainWindow
         }
 
         DeactivatePtz3dMode();
-        foreach (SelraRo.Client.Models.CameraCellViewModel camera in second)
+        foreach (SelraRo.Client.Models.CameraCellViewModel camera in archiveCapableCells)
         {
             if (!camera.IsArchiveMode)
             {
@@ -61,20 +61,20 @@ public partial class MainWindow
         }
 
         (DateTimeOffset Start, DateTimeOffset End) range = GetArchiveDayBoundsV2(_archiveCursorUtc);
-        await EnsureArchiveRangeForCellsV2Async(second, range.Start, range.End, default);
-        if (!second.Any(x => x.HasRecordAt(_archiveCursorUtc)))
+        await EnsureArchiveRangeForCellsV2Async(archiveCapableCells, range.Start, range.End, default);
+        if (!archiveCapableCells.Any(x => x.HasRecordAt(_archiveCursorUtc)))
         {
             _archivePlaying = false;
             await MoveArchiveCursorToNearestRecordV2Async(false);
         }
 
-        foreach (SelraRo.Client.Models.CameraCellViewModel camera2 in second)
+        foreach (SelraRo.Client.Models.CameraCellViewModel camera in archiveCapableCells)
         {
-            camera2.ArchiveCursorUtc = _archiveCursorUtc;
-            camera2.IsArchivePlaying = _archivePlaying;
-            camera2.IsArchiveWaitingForRecord = !camera2.HasRecordAt(_archiveCursorUtc);
-            camera2.ArchiveFrameReady = false;
-            camera2.ArchiveSessionVersion++;
+            camera.ArchiveCursorUtc = _archiveCursorUtc;
+            camera.IsArchivePlaying = _archivePlaying;
+            camera.IsArchiveWaitingForRecord = !camera.HasRecordAt(_archiveCursorUtc);
+            camera.ArchiveFrameReady = false;
+            camera.ArchiveSessionVersion++;
         }
 
         await RebuildSubscriptionsAsync();
@@ -140,9 +140,9 @@ public partial class MainWindow
                     return;
                 }
 
-                foreach (var day2 in archiveCalendar.RecordedDays)
+                foreach (var recordedDay in archiveCalendar.RecordedDays)
                 {
-                    cell.ArchiveRecordedDays.Add(day2);
+                    cell.ArchiveRecordedDays.Add(recordedDay);
                 }
 
                 DateOnly currentLocalDay = DateOnly.FromDateTime(DateTimeOffset.UtcNow.ToOffset(DeviceUtcOffset).Date);
