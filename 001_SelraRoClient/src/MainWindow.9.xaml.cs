@@ -219,10 +219,9 @@ public partial class MainWindow : Window
                     else _viewModel.ResizeLayoutPreservingAssignments(_viewModel.Rows, _viewModel.Columns);
                 }
 
-                var capacity = targetCapacity;
                 // The starting slot is kept inside capacity. With capacity 12 and a saved slot of
                 // 20, filling starts at slot 11.
-                firstSlot = Math.Clamp(firstSlot, 0, capacity - 1);
+                firstSlot = Math.Clamp(firstSlot, 0, targetCapacity - 1);
                 target = _viewModel.Cells[Math.Min(firstSlot, _viewModel.Cells.Count - 1)];
                 // FillCurrentLayout returns how many cameras were placed. When that is fewer than
                 // the group size, the footer reports added of total and names the cell limit.
@@ -232,7 +231,7 @@ public partial class MainWindow : Window
                 target = _viewModel.Cells[firstSlot];
                 _viewModel.FooterStatus = added == cameras.Length
                     ? $"Группа добавлена: {added} камер"
-                    : $"Добавлено {added} из {cameras.Length} камер — достигнут предел {capacity} ячеек";
+                    : $"Добавлено {added} из {cameras.Length} камер — достигнут предел {targetCapacity} ячеек";
             }
             else if (e.Data.GetData(VideoCellDragFormat) is CameraCellViewModel source && source != target)
             {
