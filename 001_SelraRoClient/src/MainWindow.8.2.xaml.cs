@@ -203,7 +203,7 @@ public partial class MainWindow
             ? Visibility.Visible : Visibility.Collapsed;
         _loadingSettingsPopup = false;
         SettingsPopup.IsOpen = true;
-        Dispatcher.BeginInvoke((Func<bool>)(() => LivePlaybackModeComboBox.Focus()), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+        Dispatcher.BeginInvoke(() => LivePlaybackModeComboBox.Focus(), System.Windows.Threading.DispatcherPriority.ApplicationIdle);
     }
 
     private void AutoStartSetting_Changed(object sender, RoutedEventArgs e)
