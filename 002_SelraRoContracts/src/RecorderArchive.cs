@@ -362,16 +362,16 @@ public static class RecorderArchiveGopProtocolV2
     {
         // Holds the whole-second calendar difference in milliseconds, used only to pick how many
         // times the 16-bit clock wrapped.
-        long calendarTicks = (frame.SourceUtcSecond.UtcTicks - first.SourceUtcSecond.UtcTicks)
+        long calendarMilliseconds = (frame.SourceUtcSecond.UtcTicks - first.SourceUtcSecond.UtcTicks)
             / TimeSpan.TicksPerMillisecond;
-        long intervalTicks = frame.Clock16 - (long)first.Clock16;
+        long clockMilliseconds = frame.Clock16 - (long)first.Clock16;
         // Rounds to the wrap count that brings the clock closest to the calendar. For example,
         // Clock16 going from 65000 to 500 with a 1000 ms calendar gap gives interval -64500, (1000
         // + 64500) / 65536 ≈ 0.9995, rounded to 1, so the offset is 1036 ms.
         long rollovers = (long)Math.Round(
-            (calendarTicks - intervalTicks) / 65_536d,
+            (calendarMilliseconds - clockMilliseconds) / 65_536d,
             MidpointRounding.AwayFromZero);
-        return checked(intervalTicks + rollovers * 65_536L);
+        return checked(clockMilliseconds + rollovers * 65_536L);
     }
 
     public static DateTimeOffset MapFrameUtc(
