@@ -186,9 +186,9 @@ public static class RecorderArchiveGopProtocolV2
             var length = BinaryPrimitives.ReadUInt32LittleEndian(span[12..]);
             // Only type 0xF1 with length 24 takes the short form without a trailer; every other
             // record needs at least 32 bytes and a trailer.
-            var isAudio = type == 0xF1 && length == 24;
+            var isShortRecord = type == 0xF1 && length == 24;
             if (type is not ((>= 0xFC and <= 0xFD) or (>= 0xF0 and <= 0xF1))
-                || length > span.Length || !isAudio && length < 32)
+                || length > span.Length || !isShortRecord && length < 32)
             {
                 throw new InvalidDataException("Invalid DHAV GOP record length/type.");
             }
@@ -196,7 +196,7 @@ public static class RecorderArchiveGopProtocolV2
             // The last 8 bytes of a long record must be the lowercase tag followed by the record
             // length again; for example, a 100-byte record ends with the tag at 92 and the value
             // 100 at 96.
-            if (!isAudio && (!span.Slice(total - 8, 4).SequenceEqual("dhav"u8)
+            if (!isShortRecord && (!span.Slice(total - 8, 4).SequenceEqual("dhav"u8)
                 || BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(total - 4, 4)) != length))
             {
                 throw new InvalidDataException("Invalid DHAV GOP record footer.");

@@ -104,12 +104,12 @@ public static class RecorderArchiveGopProtocol
             var length = BinaryPrimitives.ReadUInt32LittleEndian(remaining[12..]);
             // Only a type 0xf1 record of exactly 24 bytes skips the 32-byte minimum and the
             // footer; both minimums keep offset advancing, so the loop always ends.
-            var isLargeStreamFrame = frameType == 0xf1 && length == 24;
-            if (frameType is not (0xf0 or 0xf1 or 0xfc or 0xfd) || length > remaining.Length || !isLargeStreamFrame && length < 32)
+            var isShortRecord = frameType == 0xf1 && length == 24;
+            if (frameType is not (0xf0 or 0xf1 or 0xfc or 0xfd) || length > remaining.Length || !isShortRecord && length < 32)
                 throw new InvalidDataException("Invalid DHAV GOP record length/type.");
             // Every other record ends with the lowercase dhav marker followed by its own length
             // repeated.
-            if (!isLargeStreamFrame && (!remaining.Slice((int)length - 8, 4).SequenceEqual("dhav"u8) || BinaryPrimitives.ReadUInt32LittleEndian(remaining.Slice((int)length - 4, 4)) != length))
+            if (!isShortRecord && (!remaining.Slice((int)length - 8, 4).SequenceEqual("dhav"u8) || BinaryPrimitives.ReadUInt32LittleEndian(remaining.Slice((int)length - 4, 4)) != length))
                 throw new InvalidDataException("Invalid DHAV GOP record footer.");
             // Types 0xfc and 0xfd are video records, taken from Frames in order, with 0xfd being
             // the key frame; other accepted types are skipped.
