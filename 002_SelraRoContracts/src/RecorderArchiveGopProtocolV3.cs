@@ -110,12 +110,12 @@ public static class RecorderArchiveGopProtocolV3
             throw new InvalidDataException("GOP metadata exceeds the protocol limit.");
         // Bytes 0–3 hold the metadata length and bytes 4–7 the payload length, both as
         // little-endian uint, the layout ReadGopAsync parses.
-        var envelope = new byte[8];
-        BinaryPrimitives.WriteUInt32LittleEndian(envelope, (uint)json.Length);
-        BinaryPrimitives.WriteUInt32LittleEndian(envelope.AsSpan(4), (uint)gop.Payload.Length);
+        var prefix = new byte[8];
+        BinaryPrimitives.WriteUInt32LittleEndian(prefix, (uint)json.Length);
+        BinaryPrimitives.WriteUInt32LittleEndian(prefix.AsSpan(4), (uint)gop.Payload.Length);
         // The three writes are separate, so a failure or cancellation between them leaves a
         // partial GOP on the destination.
-        await destination.WriteAsync(envelope, cancellationToken).ConfigureAwait(false);
+        await destination.WriteAsync(prefix, cancellationToken).ConfigureAwait(false);
         await destination.WriteAsync(json, cancellationToken).ConfigureAwait(false);
         await destination.WriteAsync(gop.Payload, cancellationToken).ConfigureAwait(false);
     }
