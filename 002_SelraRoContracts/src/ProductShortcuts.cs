@@ -70,7 +70,7 @@ public static class ProductShortcuts
                         // An advertised shortcut has no plain target path, so Windows Installer is
                         // asked first; null means an ordinary shortcut.
                         var advertisedTarget = ResolveAdvertisedTarget(path);
-                        var target = (string)(advertisedTarget ?? (string)shortcut.TargetPath);
+                        var target = advertisedTarget ?? (string)shortcut.TargetPath;
                         // Targets that are not fully qualified, including the empty string from an
                         // uninstalled component, never match, so those shortcuts are left alone.
                         if (!SamePath(target, executable)) continue;

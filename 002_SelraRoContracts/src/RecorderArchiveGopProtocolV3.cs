@@ -389,7 +389,7 @@ public static class RecorderArchiveGopProtocolV3
         ArgumentNullException.ThrowIfNull(frame);
         RequireSupportedFramesPerSecond(fps);
         var distance = unchecked(frame.FrameNumber - first.FrameNumber);
-        if (distance > (uint)(MaximumSourceSpanMilliseconds / FramePeriodMilliseconds))
+        if (distance > MaximumSourceSpanMilliseconds / FramePeriodMilliseconds)
             throw new InvalidDataException("Estimated GOP cadence exceeds the source span limit.");
         return distance * FramePeriodMilliseconds;
     }
