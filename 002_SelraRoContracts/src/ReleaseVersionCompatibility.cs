@@ -26,11 +26,11 @@ public static class ReleaseVersionCompatibility
         if (leftLegacy < 0 && rightLegacy < 0) return false;
         // For example, "2026.10.10-videowall" becomes [0, 6, 0, 382, 3] and "1.2" becomes [1, 2],
         // so comparing 0 with 1 makes the legacy build sort first.
-        int[] l = Parts(left, leftLegacy), r = Parts(right, rightLegacy);
-        for (int i = 0; i < Math.Max(l.Length, r.Length); i++)
+        int[] leftParts = Parts(left, leftLegacy), rightParts = Parts(right, rightLegacy);
+        for (int i = 0; i < Math.Max(leftParts.Length, rightParts.Length); i++)
         {
-            int li = i < l.Length ? l[i] : 0, ri = i < r.Length ? r[i] : 0;
-            comparison = li.CompareTo(ri);
+            int leftPart = i < leftParts.Length ? leftParts[i] : 0, rightPart = i < rightParts.Length ? rightParts[i] : 0;
+            comparison = leftPart.CompareTo(rightPart);
             if (comparison != 0) break;
         }
         return true;
