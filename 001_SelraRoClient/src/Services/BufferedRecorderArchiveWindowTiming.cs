@@ -172,7 +172,7 @@ namespace SelraRo.Client.Services
         /// Pin for _last as this timing placed it, usable as a reference for the next response; its
         /// relative clock is filled only under protocols 2 and 3.
         /// </summary>
-        public Pin Reference => new(_last.Number, _last.Clock, new DateTimeOffset(_last.CalendarTicks, TimeSpan.Zero), new DateTimeOffset(checked(_anchorTicks + _lastOffset * 10_000), TimeSpan.Zero))
+        public Pin Reference => new(_last.Number, _last.Clock, new DateTimeOffset(_last.CalendarTicks, TimeSpan.Zero), new DateTimeOffset(checked(_anchorTicks + _lastOffset * TimeSpan.TicksPerMillisecond), TimeSpan.Zero))
         {
             RelativeClockMilliseconds = UsesRelativeTiming(_protocolVersion) ? checked(_relativeAnchorMilliseconds + _lastOffset) : null,
             PresentationFramesPerSecond = _presentationFramesPerSecond
@@ -255,7 +255,7 @@ namespace SelraRo.Client.Services
                 throw new BufferedRecorderArchiveUnsupportedSourceTimingException("outside_response_span");
             // Milliseconds to ticks at 10,000 per millisecond; checked arithmetic throws rather
             // than wrapping on an extreme anchor.
-            var ticks = checked(_anchorTicks + offset * 10_000);
+            var ticks = checked(_anchorTicks + offset * TimeSpan.TicksPerMillisecond);
             // Even inside the span, the mapped time must still fall within this frame's own
             // calendar window.
             var (calendarLow, calendarHigh) = CalendarBounds(point, _protocolVersion);
@@ -380,7 +380,7 @@ namespace SelraRo.Client.Services
         {
             // Calendar difference in whole milliseconds, the coarse reference the clock or cadence
             // must agree with.
-            var calendar = (frame.CalendarTicks - first.CalendarTicks) / 10_000;
+            var calendar = (frame.CalendarTicks - first.CalendarTicks) / TimeSpan.TicksPerMillisecond;
             if (protocolVersion == 3)
             {
                 long expected;
@@ -530,7 +530,7 @@ namespace SelraRo.Client.Services
                     // each frame limits it to [calendarLow - ticks, calendarHigh - ticks).
                     // Protocol 1 example: calendar second C and offset 400 ms give an anchor in [C
                     // - 0.4 s, C + 0.6 s).
-                    var ticks = checked(offset * 10_000);
+                    var ticks = checked(offset * TimeSpan.TicksPerMillisecond);
                     var (calendarLow, calendarHigh) = CalendarBounds(point, _protocolVersion);
                     _low = Math.Max(_low, calendarLow - ticks);
                     _high = Math.Min(_high, calendarHigh - ticks);
@@ -708,7 +708,7 @@ namespace SelraRo.Client.Services
                     foreach (var point in shape.Points)
                     {
                         var offset = _points[point];
-                        var ticks = checked(offset * 10_000);
+                        var ticks = checked(offset * TimeSpan.TicksPerMillisecond);
                         var (calendarLow, calendarHigh) = CalendarBounds(point, _protocolVersion);
                         headerLow = Math.Max(headerLow, calendarLow - ticks);
                         headerHigh = Math.Min(headerHigh, calendarHigh - ticks);
@@ -759,7 +759,7 @@ namespace SelraRo.Client.Services
                     var before = phases[index - 1];
                     var after = phases[index];
                     ProveIdentityOrder(before.Last.Number, after.First.Number);
-                    if (checked((after.FirstOffset - before.LastOffset) * 10_000) <= 0)
+                    if (checked((after.FirstOffset - before.LastOffset) * TimeSpan.TicksPerMillisecond) <= 0)
                         throw new BufferedRecorderArchiveUnsupportedSourceTimingException("non_monotonic_source_identity_or_clock");
                 }
                 var timings = new Dictionary<Guid, BufferedRecorderArchiveWindowTiming>();
@@ -776,7 +776,7 @@ namespace SelraRo.Client.Services
                     // Each GOP's timing is rebased on its own first frame: anchor and bounds shift
                     // by that frame's offset, and its relative anchor becomes the response anchor
                     // plus that offset.
-                    var firstTicks = checked(phase.FirstOffset * 10_000);
+                    var firstTicks = checked(phase.FirstOffset * TimeSpan.TicksPerMillisecond);
                     var timing = new BufferedRecorderArchiveWindowTiming(
                         phase.First,
                         phase.Last,
@@ -794,7 +794,7 @@ namespace SelraRo.Client.Services
                     // anchor.
                     foreach (var point in shapes[timings.Count].Points)
                     {
-                        var ticks = checked(chosen + _points[point] * 10_000);
+                        var ticks = checked(chosen + _points[point] * TimeSpan.TicksPerMillisecond);
                         var (calendarLow, calendarHigh) = CalendarBounds(point, _protocolVersion);
                         if (ticks < calendarLow || ticks >= calendarHigh)
                             throw new BufferedRecorderArchiveUnsupportedSourceTimingException("outside_calendar_second");
@@ -911,8 +911,8 @@ namespace SelraRo.Client.Services
                     RememberRelativeAnchor(interval.RelativeClockMilliseconds, intervalOffset);
                     // The interval frame's UTC lies in [LowerUtc, UpperUtc), so the anchor lies in
                     // that range shifted back by the frame's offset.
-                    _low = Math.Max(_low, checked(interval.LowerUtc.UtcTicks - intervalOffset * 10_000));
-                    _high = Math.Min(_high, checked(interval.UpperUtc.UtcTicks - intervalOffset * 10_000));
+                    _low = Math.Max(_low, checked(interval.LowerUtc.UtcTicks - intervalOffset * TimeSpan.TicksPerMillisecond));
+                    _high = Math.Min(_high, checked(interval.UpperUtc.UtcTicks - intervalOffset * TimeSpan.TicksPerMillisecond));
                     if (_low >= _high)
                         throw new BufferedRecorderArchiveUnsupportedSourceTimingException("source_reference_phase_discontinuity");
                 }
@@ -926,7 +926,7 @@ namespace SelraRo.Client.Services
                     var referenceOffset = ReferenceOffset(reference);
                     RememberRelativeAnchor(reference.RelativeClockMilliseconds, referenceOffset);
                     // An exact reference fixes the anchor at its UTC minus its offset.
-                    pinnedAnchor = checked(reference.SourceUtc.UtcTicks - referenceOffset * 10_000);
+                    pinnedAnchor = checked(reference.SourceUtc.UtcTicks - referenceOffset * TimeSpan.TicksPerMillisecond);
                     if (pinnedAnchor < _low || pinnedAnchor >= _high)
                         throw new BufferedRecorderArchiveUnsupportedSourceTimingException("source_reference_phase_discontinuity");
                 }
@@ -986,7 +986,7 @@ namespace SelraRo.Client.Services
                             // 40 ms give anchor >= 09:59:59.960 plus one tick.
                             _low = Math.Max(
                                 _low,
-                                checked(currentPins[insertionRank - 1].pin.SourceUtc.UtcTicks - offset * 10_000 + 1));
+                                checked(currentPins[insertionRank - 1].pin.SourceUtc.UtcTicks - offset * TimeSpan.TicksPerMillisecond + 1));
                         }
                         if (insertionRank < currentPins.Length)
                         {
@@ -995,7 +995,7 @@ namespace SelraRo.Client.Services
                             // the exclusive _high enforces.
                             _high = Math.Min(
                                 _high,
-                                checked(currentPins[insertionRank].pin.SourceUtc.UtcTicks - offset * 10_000));
+                                checked(currentPins[insertionRank].pin.SourceUtc.UtcTicks - offset * TimeSpan.TicksPerMillisecond));
                         }
                         if (_low >= _high)
                             throw new BufferedRecorderArchiveUnsupportedSourceTimingException("incompatible_immutable_source_order");
@@ -1034,7 +1034,7 @@ namespace SelraRo.Client.Services
                 // current range and equal any anchor already pinned.
                 void PinCachedUtc(Pin pin, long offset)
                 {
-                    var anchor = checked(pin.SourceUtc.UtcTicks - offset * 10_000);
+                    var anchor = checked(pin.SourceUtc.UtcTicks - offset * TimeSpan.TicksPerMillisecond);
                     if (anchor < _low || anchor >= _high ||
                         (pinnedAnchor is { } previous && previous != anchor))
                         throw new BufferedRecorderArchiveUnsupportedSourceTimingException("immutable_cached_phase_conflict");
