@@ -396,8 +396,8 @@ namespace SelraRo.Client.Services
             // clockDelta is -64,500, (1,000 + 64,500) / 65,536 rounds to 1 wrap, so the offset is
             // 1,036 ms, 36 ms off the calendar, which passes.
             var clockDelta = (long)frame.Clock - first.Clock;
-            var seconds = (long)Math.Round((calendar - clockDelta) / 65_536d, MidpointRounding.AwayFromZero);
-            var offset = checked(clockDelta + seconds * 65_536);
+            var wraps = (long)Math.Round((calendar - clockDelta) / 65_536d, MidpointRounding.AwayFromZero);
+            var offset = checked(clockDelta + wraps * 65_536);
             // Protocol 1 needs the unwrapped offset within 1 s (exclusive) of the calendar
             // difference; protocol 2 allows up to 2 s inclusive, matching its wider calendar
             // window.
