@@ -489,7 +489,7 @@ namespace SelraRo.Client.Services
                     var rate = gop.Metadata.PresentationFramesPerSecond;
                     // Protocol 3 accepts only 25 frames per second, and every later GOP must match
                     // the first.
-                    if (rate != 25 || (_presentationFramesPerSecond != 0 && _presentationFramesPerSecond != rate))
+                    if (rate != RecorderArchiveGopProtocolV3.SupportedFramesPerSecond || (_presentationFramesPerSecond != 0 && _presentationFramesPerSecond != rate))
                         throw new BufferedRecorderArchiveUnsupportedCadenceProfileException("unsupported_presentation_cadence");
                     _presentationFramesPerSecond = rate;
                 }
