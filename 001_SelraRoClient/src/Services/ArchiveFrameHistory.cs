@@ -34,10 +34,10 @@ public sealed class ArchiveFrameHistory
         // frame is removed.
         while (_frames.Count > 1 && (_bytes > budgetBytes || _frames.Count > 180))
         {
-            var first = Math.Abs((_frames[0].TimestampUtc - timestampUtc).Ticks);
+            var firstDistance = Math.Abs((_frames[0].TimestampUtc - timestampUtc).Ticks);
             var lastIndex = _frames.Count - 1;
-            var last = Math.Abs((_frames[^1].TimestampUtc - timestampUtc).Ticks);
-            var removeIndex = first > last ? 0 : lastIndex;
+            var lastDistance = Math.Abs((_frames[^1].TimestampUtc - timestampUtc).Ticks);
+            var removeIndex = firstDistance > lastDistance ? 0 : lastIndex;
             _bytes -= Size(_frames[removeIndex].Image);
             _frames.RemoveAt(removeIndex);
         }
