@@ -103,9 +103,9 @@ public sealed class LiveStreamSubscription : IAsyncDisposable
         var normalizedHeight = Math.Max(0, height);
         // Both exchanges run before the test, so width and height are always stored. Writing `a ||
         // b` in one expression would skip storing the height whenever the width changed.
-        var first = Interlocked.Exchange(ref _presentationWidth, normalizedWidth) != normalizedWidth;
-        var second = Interlocked.Exchange(ref _presentationHeight, normalizedHeight) != normalizedHeight;
-        if (first || second)
+        var widthChanged = Interlocked.Exchange(ref _presentationWidth, normalizedWidth) != normalizedWidth;
+        var heightChanged = Interlocked.Exchange(ref _presentationHeight, normalizedHeight) != normalizedHeight;
+        if (widthChanged || heightChanged)
         {
             Stream.UpdatePresentationRate();
         }
