@@ -276,18 +276,18 @@ public sealed partial class LibAvVideoDecoder
                                 }
                                 if (!PresentationEnabled) continue;
                                 var first = sessionFirst;
-                                var seconds0 = mediaSeconds ?? presentationClock.Elapsed.TotalSeconds;
+                                var frameSeconds = mediaSeconds ?? presentationClock.Elapsed.TotalSeconds;
                                 var discontinuity = false;
                                 if (rate > 0 && _mediaPlaybackDirection < 0)
                                 {
-                                    if (!ReserveReversePreparationSlot(seconds0, rate, PresentationFramesPerSecond, recentBuckets, recentBucketOrder)) continue;
+                                    if (!ReserveReversePreparationSlot(frameSeconds, rate, PresentationFramesPerSecond, recentBuckets, recentBucketOrder)) continue;
                                 }
                                 else if (rate > 0)
                                 {
-                                    var travelled = videoStart is { } start && timestamp != ffmpeg.AV_NOPTS_VALUE ? (timestamp - start) * videoTimeBase : seconds0;
+                                    var travelled = videoStart is { } start && timestamp != ffmpeg.AV_NOPTS_VALUE ? (timestamp - start) * videoTimeBase : frameSeconds;
                                     if (!ReserveArchivePresentationSlot(travelled, first ? ResolveArchiveBootstrapPresentationRate(rate) : rate, PresentationFramesPerSecond, ref nextSlot, out discontinuity)) continue;
                                 }
-                                else if (!first && !ReserveMediaPresentationSlot(seconds0, PresentationFramesPerSecond, ref nextSlot)) continue;
+                                else if (!first && !ReserveMediaPresentationSlot(frameSeconds, PresentationFramesPerSecond, ref nextSlot)) continue;
                                 if (liveBuffered && !first && mediaSeconds is { } liveSeconds && arrivals.Read() is { } live)
                                 {
                                     var mode = (LivePlaybackMode)Volatile.Read(ref _liveBufferMode);
@@ -311,7 +311,7 @@ public sealed partial class LibAvVideoDecoder
                                 prepared.SourceTimestamp = timestamp == ffmpeg.AV_NOPTS_VALUE ? null : timestamp;
                                 if (rate > 0 && _mediaPlaybackDirection < 0)
                                 {
-                                    reversed.Add(new ReversePreparedFrame(prepared, seconds0));
+                                    reversed.Add(new ReversePreparedFrame(prepared, frameSeconds));
                                     continue;
                                 }
                                 prepared.Position = videoStart is { } origin && timestamp != ffmpeg.AV_NOPTS_VALUE
