@@ -139,7 +139,7 @@ public sealed class ArchiveDayRecordedConverter : System.Windows.Data.IMultiValu
     {
         var value = values.FirstOrDefault();
         var displayedDay = value is System.DateTime day
-            ? (System.DateTime?)day
+            ? day
             : value is System.Windows.Controls.Primitives.CalendarDayButton { DataContext: System.DateTime buttonDay }
                 ? (System.DateTime?)buttonDay
                 : null;

@@ -1640,7 +1640,7 @@ internal sealed partial class BufferedRecorderArchivePlayer : IDisposable
                         next = _cursor;
                         relativeNext =
                             _relativeCursor is { } recoveredRelativeCursor ?
-                                recoveredRelativeCursor : (double?)null;
+                                recoveredRelativeCursor : null;
                     }
                     var due = _firstFrame || _stepBudget > 0 ||
                         recordingBoundary ||

@@ -85,7 +85,7 @@ public sealed partial class LibAvVideoDecoder
             for (var format = formats; *format != AVPixelFormat.AV_PIX_FMT_NONE; format++)
                 if (*format == AVPixelFormat.AV_PIX_FMT_D3D11) return *format;
             for (var format = formats; *format != AVPixelFormat.AV_PIX_FMT_NONE; format++)
-                if ((ffmpeg.av_pix_fmt_desc_get(*format)->flags & (ulong)ffmpeg.AV_PIX_FMT_FLAG_HWACCEL) == 0) return *format;
+                if ((ffmpeg.av_pix_fmt_desc_get(*format)->flags & ffmpeg.AV_PIX_FMT_FLAG_HWACCEL) == 0) return *format;
             return AVPixelFormat.AV_PIX_FMT_NONE;
         };
         AVFormatContext* input = ffmpeg.avformat_alloc_context();
