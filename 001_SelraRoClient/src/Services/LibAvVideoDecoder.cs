@@ -767,7 +767,7 @@ public sealed partial class LibAvVideoDecoder : IAsyncDisposable
         // The shared-clock branch applies only after the first frame. The calendar position is
         // origin plus position times direction. With origin T, a position of 10 s and direction -1
         // it is T-10 s. With the cursor at T-5 s the product is positive, so the wait continues.
-        if(basePosition is not null && _archiveCalendarOrigin is {} archiveCalendarOrigin && _sharedArchiveClock?.Read() is {} archiveCalendarCursor)
+        if(basePosition is not null && _archiveCalendarOrigin is {} archiveCalendarOrigin && _sharedArchiveClock?.Read() is not null)
         {
             // With a shared archive clock, wait only while the frame lies ahead of the shared
             // cursor in the playback direction; frames behind it are presented immediately.
