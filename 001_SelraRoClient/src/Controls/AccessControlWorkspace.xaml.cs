@@ -251,7 +251,7 @@ public partial class AccessControlWorkspace : UserControl
         {
             var response = await QueryAsync(new AccessJournalRequest(
                 "children", ParentKind: page.ParentKind, ParentId: page.ParentId,
-                Page: page.Page, Limit: 50), token);
+                Page: page.Page, Limit: AccessJournalValidation.MaxLimit), token);
             token.ThrowIfCancellationRequested();
             // Event types come only with the root response; they replace the filter list, keeping
             // the empty-id "all types" entry first.
@@ -348,7 +348,7 @@ public partial class AccessControlWorkspace : UserControl
             NavigationHint.Text = "Поиск…";
             var response = await QueryAsync(
                 new AccessJournalRequest("search", Query: query,
-                    Page: _searchPage, Limit: 50), token);
+                    Page: _searchPage, Limit: AccessJournalValidation.MaxLimit), token);
             token.ThrowIfCancellationRequested();
             // A newer search or a return to the address tree has bumped the generation, so this
             // response no longer belongs on screen.
@@ -411,7 +411,7 @@ public partial class AccessControlWorkspace : UserControl
             var response = await QueryAsync(new AccessJournalRequest(
                 "children",
                 ParentKind: address.Kind == "entrance" ? "entrance" : "building",
-                ParentId: address.ExternalId, Limit: 50), token);
+                ParentId: address.ExternalId, Limit: AccessJournalValidation.MaxLimit), token);
             token.ThrowIfCancellationRequested();
             // A copy is shown, so the tree node itself keeps its original Doors.
             SelectAddress(address with
@@ -435,7 +435,7 @@ public partial class AccessControlWorkspace : UserControl
         var token = NewSelectionToken();
         try
         {
-            var response = await QueryAsync(new AccessJournalRequest("person", Object: id, Limit: 50), token);
+            var response = await QueryAsync(new AccessJournalRequest("person", Object: id, Limit: AccessJournalValidation.MaxLimit), token);
             token.ThrowIfCancellationRequested();
             var person = response.People.FirstOrDefault(p => p.Id == id);
             if (person is null) { JournalStatus.Text = "Человек не найден."; return; }
@@ -456,7 +456,7 @@ public partial class AccessControlWorkspace : UserControl
         try
         {
             var response = await QueryAsync(new AccessJournalRequest(
-                "premise", Object: address.ExternalId, Limit: 50), token);
+                "premise", Object: address.ExternalId, Limit: AccessJournalValidation.MaxLimit), token);
             token.ThrowIfCancellationRequested();
             SelectAddress(address with
             {
@@ -550,7 +550,7 @@ public partial class AccessControlWorkspace : UserControl
                     ? new DateTimeOffset(from.Date).ToUniversalTime() : null,
                 To: ToDate.SelectedDate is { } to
                     ? new DateTimeOffset(to.Date.AddDays(1)).ToUniversalTime() : null,
-                Page: _eventPage, Limit: 50, Cursor: _eventCursor,
+                Page: _eventPage, Limit: AccessJournalValidation.MaxLimit, Cursor: _eventCursor,
                 Type: (EventTypes.SelectedItem as AccessJournalEventType)?.Id is { Length: > 0 } id
                     ? id : null);
         // The spinner appears only for an empty list; while appending, the existing rows stay
