@@ -186,9 +186,9 @@ public static class RecorderArchiveGopProtocolV2
             var length = BinaryPrimitives.ReadUInt32LittleEndian(span[12..]);
             // Only type 0xF1 with length 24 takes the short form without a trailer; every other
             // record needs at least 32 bytes and a trailer.
-            var isAudio = type == 0xF1 && length == 24;
+            var isShortRecord = type == 0xF1 && length == 24;
             if (type is not ((>= 0xFC and <= 0xFD) or (>= 0xF0 and <= 0xF1))
-                || length > span.Length || !isAudio && length < 32)
+                || length > span.Length || !isShortRecord && length < 32)
             {
                 throw new InvalidDataException("Invalid DHAV GOP record length/type.");
             }
@@ -196,7 +196,7 @@ public static class RecorderArchiveGopProtocolV2
             // The last 8 bytes of a long record must be the lowercase tag followed by the record
             // length again; for example, a 100-byte record ends with the tag at 92 and the value
             // 100 at 96.
-            if (!isAudio && (!span.Slice(total - 8, 4).SequenceEqual("dhav"u8)
+            if (!isShortRecord && (!span.Slice(total - 8, 4).SequenceEqual("dhav"u8)
                 || BinaryPrimitives.ReadUInt32LittleEndian(span.Slice(total - 4, 4)) != length))
             {
                 throw new InvalidDataException("Invalid DHAV GOP record footer.");
@@ -362,16 +362,16 @@ public static class RecorderArchiveGopProtocolV2
     {
         // Holds the whole-second calendar difference in milliseconds, used only to pick how many
         // times the 16-bit clock wrapped.
-        long calendarTicks = (frame.SourceUtcSecond.UtcTicks - first.SourceUtcSecond.UtcTicks)
+        long calendarMilliseconds = (frame.SourceUtcSecond.UtcTicks - first.SourceUtcSecond.UtcTicks)
             / TimeSpan.TicksPerMillisecond;
-        long intervalTicks = frame.Clock16 - (long)first.Clock16;
+        long clockMilliseconds = frame.Clock16 - (long)first.Clock16;
         // Rounds to the wrap count that brings the clock closest to the calendar. For example,
         // Clock16 going from 65000 to 500 with a 1000 ms calendar gap gives interval -64500, (1000
         // + 64500) / 65536 ≈ 0.9995, rounded to 1, so the offset is 1036 ms.
         long rollovers = (long)Math.Round(
-            (calendarTicks - intervalTicks) / 65_536d,
+            (calendarMilliseconds - clockMilliseconds) / 65_536d,
             MidpointRounding.AwayFromZero);
-        return checked(intervalTicks + rollovers * 65_536L);
+        return checked(clockMilliseconds + rollovers * 65_536L);
     }
 
     public static DateTimeOffset MapFrameUtc(
