@@ -1,270 +1,207 @@
-using System;
-using System.Threading;
-using System.Threading.Tasks;
-using SelraRo.Contracts;
-using NAudio.Wave;
+/*
+ * Shares one live decode per camera and quality among every cell that shows it. The first
+ * subscription starts a LibAvVideoDecoder on the connection's media URI, with the live buffering
+ * of the configured playback mode (realtime while a viewer needs ultra-low latency); the decoder
+ * reconnects by itself after a failure, and each outage counts as a restart. The decoder serves
+ * the combined demand of the viewers (LivePresentationDemand). Its newest picture is written into
+ * the stream's WriteableBitmap on the dispatcher, older pictures waiting there are dropped, and
+ * then every viewer is told; telemetry and state are passed on the dispatcher too, audio straight
+ * from the decoder. Disposing the last subscription stops the stream, and DisposeAsync stops all.
+ */
+using System.Windows;
+using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using System.Diagnostics;
+using System.Windows.Threading;
+using SelraRo.Contracts;
 
 namespace SelraRo.Client.Services;
 
-public sealed class LiveStreamSubscription : IAsyncDisposable
+public sealed class LiveStreamHub : IAsyncDisposable
 {
-    private LiveStreamHub? _owner;
-    private int _audioEnabled;
-    private int _presentationWidth;
-    private int _presentationHeight;
-    private int _presentationFramesPerSecond = 30;
-    private int _presentationEnabled = 1;
-
-    internal LiveStreamSubscription(
-        LiveStreamHub owner,
-        LiveStreamHub.SharedLiveStream stream,
-        bool ultraLowLatency)
-    {
-        _owner = owner;
-        Stream = stream;
-        UltraLowLatency = ultraLowLatency;
-    }
-
-    internal LiveStreamHub.SharedLiveStream Stream { get; }
-    public int CameraId => Stream.CameraId;
-    public StreamQuality Quality => Stream.Quality;
-    public WriteableBitmap Bitmap => Stream.Bitmap;
-    public VideoTelemetry Telemetry => Stream.Telemetry;
-    public string State => Stream.State;
-    public string StateDetail => Stream.StateDetail;
-    public int RestartCount => Stream.RestartCount;
-    public bool UltraLowLatency { get; }
-
-    internal int PresentationWidth
-        => Volatile.Read(ref _presentationWidth);
-    internal int PresentationHeight
-        => Volatile.Read(ref _presentationHeight);
-
-    public int PresentationFramesPerSecond
-    {
-        get => Volatile.Read(ref _presentationFramesPerSecond);
-        set
-        {
-            int normalized = Math.Clamp(value, 1, 30);
-            if (Interlocked.Exchange(ref _presentationFramesPerSecond, normalized) != normalized)
-                Stream.UpdatePresentationRate();
-        }
-    }
-
-    public bool PresentationEnabled
-    {
-        get => Volatile.Read(ref _presentationEnabled) != 0;
-        set
-        {
-            int normalized = value ? 1 : 0;
-            if (Interlocked.Exchange(ref _presentationEnabled, normalized) != normalized)
-                Stream.UpdatePresentationRate();
-        }
-    }
-
-    public bool AudioEnabled
-    {
-        get => Volatile.Read(ref _audioEnabled) != 0;
-        set
-        {
-            int normalized = value ? 1 : 0;
-            if (Interlocked.Exchange(ref _audioEnabled, normalized) == normalized)
-                return;
-            Stream.UpdatePresentationRate();
-        }
-    }
-
-    public void SetPresentationSize(int width, int height)
-    {
-        int normalizedWidth = Math.Max(0, width);
-        int normalizedHeight = Math.Max(0, height);
-        bool widthChanged = Interlocked.Exchange(
-            ref _presentationWidth,
-            normalizedWidth) != normalizedWidth;
-        bool heightChanged = Interlocked.Exchange(
-            ref _presentationHeight,
-            normalizedHeight) != normalizedHeight;
-        if (widthChanged || heightChanged)
-            Stream.UpdatePresentationRate();
-    }
-
-    public event Action<LiveStreamSubscription>? FrameUpdated;
-    public event Action<LiveStreamSubscription>? TelemetryUpdated;
-    public event Action<LiveStreamSubscription>? StateUpdated;
-    public event Action<LiveStreamSubscription, DecodedAudioFrame>? AudioFrameReady;
-
-    internal void RaiseFrame()
-    {
-        if (PresentationEnabled)
-            FrameUpdated?.Invoke(this);
-    }
-
-    internal void RaiseTelemetry()
-        => TelemetryUpdated?.Invoke(this);
-
-    internal void RaiseState()
-        => StateUpdated?.Invoke(this);
-
-    internal void RaiseAudio(DecodedAudioFrame frame)
-        => AudioFrameReady?.Invoke(this, frame);
-
-    public ValueTask DisposeAsync()
-    {
-        Interlocked.Exchange(ref _owner, null)?.Unsubscribe(this);
-        FrameUpdated = null;
-        TelemetryUpdated = null;
-        StateUpdated = null;
-        AudioFrameReady = null;
-        return ValueTask.CompletedTask;
-    }
-}
-
-public sealed class PcmAudioOutput : IDisposable
-{
+    private readonly ServerConnection _connection;
+    private readonly Dispatcher _dispatcher;
     private readonly object _gate = new();
-    private readonly AudioDynamicsProcessor _dynamics = new();
-    private WaveOutEvent? _output;
-    private BufferedWaveProvider? _buffer;
-    private int _sampleRate;
-    private int _channels;
-    private long _retryAfterUtcTicks;
+    private readonly Dictionary<(int CameraId, StreamQuality Quality), SharedLiveStream> _streams = [];
+    private LivePlaybackMode _mode = LivePlaybackMode.Balanced;
+    private int _manualBufferMilliseconds;
     private bool _disposed;
-    private string? _route;
-    private double _peak;
-    private long _levelUpdatedTicks;
 
-    public double Level
+    public LiveStreamHub(ServerConnection connection, Dispatcher dispatcher)
     {
-        get
-        {
-            long now = DateTime.UtcNow.Ticks;
-            if (now - Interlocked.Read(ref _levelUpdatedTicks) > 2_500_000)
-                return 0;
-            double value = Volatile.Read(ref _peak);
-            double dB = 20 * Math.Log10(Math.Max(value, 0.000001));
-            return Math.Clamp((dB + 60) / 60, 0.0, 1.0);
-        }
+        _connection = connection;
+        _dispatcher = dispatcher;
     }
 
-    public void SetGain(double gainDb)
+    /// <summary>
+    /// Applies to the streams already running as well as to later ones.
+    /// </summary>
+    public void ConfigurePlayback(string livePlaybackMode, int manualBufferMilliseconds)
     {
-        lock (_gate)
-            _dynamics.GainDb = gainDb;
-    }
-
-    public void SetRoute(string route)
-    {
+        SharedLiveStream[] running;
         lock (_gate)
         {
-            if (_route == route)
-                return;
-            _route = route;
-            Reset();
+            _mode = LivePlaybackProfile.Parse(livePlaybackMode);
+            _manualBufferMilliseconds = manualBufferMilliseconds;
+            running = [.. _streams.Values];
         }
+        foreach (var stream in running) stream.UpdatePresentationRate();
     }
 
-    public void Write(DecodedAudioFrame frame, string route)
+    public LiveStreamSubscription Subscribe(int cameraId, StreamQuality quality, bool ultraLowLatency)
     {
-        if (frame.Samples.Length == 0)
-            return;
+        LiveStreamSubscription subscription;
+        SharedLiveStream? started = null;
         lock (_gate)
         {
-            if (_disposed || _route != route)
-                return;
-            DateTime now = DateTime.UtcNow;
-            if (now.Ticks < _retryAfterUtcTicks)
-                return;
-            try
-            {
-                EnsureOutput(frame.SampleRate, frame.Channels);
-                BufferedWaveProvider? buffer = _buffer;
-                WaveOutEvent? output = _output;
-                if (buffer is null || output is null)
-                    return;
-                byte[] samples = _dynamics.Process(
-                    frame.Samples,
-                    frame.SampleRate,
-                    frame.Channels);
-                buffer.AddSamples(samples, 0, samples.Length);
-                Volatile.Write(ref _peak, _dynamics.Peak);
-                Interlocked.Exchange(ref _levelUpdatedTicks, DateTime.UtcNow.Ticks);
-                if (output.PlaybackState != PlaybackState.Playing)
-                    output.Play();
-            }
-            catch (Exception ex)
-            {
-                DisposeOutput();
-                _retryAfterUtcTicks = DateTime.UtcNow.AddSeconds(5).Ticks;
-                ClientDiagnostics.Write("audio-output", ex);
-            }
+            ObjectDisposedException.ThrowIf(_disposed, this);
+            if (!_streams.TryGetValue((cameraId, quality), out var stream))
+                _streams.Add((cameraId, quality), started = stream = new SharedLiveStream(this, cameraId, quality));
+            subscription = new LiveStreamSubscription(this, stream, ultraLowLatency);
+            stream.Viewers = [.. stream.Viewers, subscription];
+            // Started under the lock, so a last unsubscription racing in always finds the decoder.
+            started?.Start();
         }
+        subscription.Stream.UpdatePresentationRate();
+        return subscription;
     }
 
-    public void Reset()
+    internal void Unsubscribe(LiveStreamSubscription subscription)
     {
+        var stream = subscription.Stream;
+        bool last;
         lock (_gate)
         {
-            if (_disposed)
-                return;
-            _dynamics.Reset();
-            Volatile.Write(ref _peak, 0);
-            try
-            {
-                _buffer?.ClearBuffer();
-            }
-            catch
-            {
-                DisposeOutput();
-            }
+            stream.Viewers = [.. stream.Viewers.Where(viewer => !ReferenceEquals(viewer, subscription))];
+            last = stream.Viewers.Length == 0;
+            if (last && _streams.TryGetValue((stream.CameraId, stream.Quality), out var current) && ReferenceEquals(current, stream))
+                _streams.Remove((stream.CameraId, stream.Quality));
         }
+        if (last) _ = stream.StopAsync();
+        else stream.UpdatePresentationRate();
     }
 
-    private void EnsureOutput(int sampleRate, int channels)
+    public async ValueTask DisposeAsync()
     {
-        if (_output is not null && _sampleRate == sampleRate && _channels == channels)
-            return;
-        DisposeOutput();
-        _sampleRate = sampleRate;
-        _channels = channels;
-        _buffer = new BufferedWaveProvider(new WaveFormat(sampleRate, 16, channels))
-        {
-            BufferDuration = TimeSpan.FromMilliseconds(400),
-            DiscardOnBufferOverflow = true,
-            ReadFully = true
-        };
-        _output = new WaveOutEvent
-        {
-            DesiredLatency = 60,
-            NumberOfBuffers = 3
-        };
-        _output.Init(_buffer);
-    }
-
-    private void DisposeOutput()
-    {
-        try
-        {
-            _output?.Stop();
-        }
-        catch
-        {
-            // Device shutdown races are harmless during recovery.
-        }
-        _output?.Dispose();
-        _output = null;
-        _buffer = null;
-    }
-
-    public void Dispose()
-    {
+        SharedLiveStream[] streams;
         lock (_gate)
         {
-            if (_disposed)
-                return;
             _disposed = true;
-            DisposeOutput();
+            streams = [.. _streams.Values];
+            _streams.Clear();
+        }
+        await Task.WhenAll(streams.Select(stream => stream.StopAsync()));
+    }
+
+    internal sealed class SharedLiveStream
+    {
+        private readonly LiveStreamHub _hub;
+        private LibAvVideoDecoder? _decoder;
+        private DecodedVideoFrame? _pendingFrame;
+        private int _renderQueued;
+        private Task? _stopped;
+
+        public SharedLiveStream(LiveStreamHub hub, int cameraId, StreamQuality quality)
+        {
+            _hub = hub;
+            CameraId = cameraId;
+            Quality = quality;
+        }
+
+        public int CameraId { get; }
+        public StreamQuality Quality { get; }
+        public WriteableBitmap? Bitmap { get; private set; }
+        public VideoTelemetry Telemetry { get; private set; } = VideoTelemetry.Empty;
+        public string State { get; private set; } = "starting";
+        public string StateDetail { get; private set; } = "Подключение к медиасерверу…";
+        public int RestartCount { get; private set; }
+        /// <summary>
+        /// Replaced as a whole under the hub's lock, so events iterate a stable array.
+        /// </summary>
+        public LiveStreamSubscription[] Viewers { get; set; } = [];
+
+        public void Start()
+        {
+            var decoder = new LibAvVideoDecoder(CameraId, Quality, () => _hub._connection.BuildMediaUri(CameraId, Quality));
+            decoder.FrameReady += OnFrame;
+            decoder.AudioFrameReady += frame =>
+            {
+                foreach (var viewer in Viewers)
+                    if (viewer.AudioEnabled) viewer.RaiseAudio(frame);
+            };
+            decoder.TelemetryChanged += telemetry => _hub._dispatcher.BeginInvoke(() =>
+            {
+                Telemetry = telemetry;
+                foreach (var viewer in Viewers) viewer.RaiseTelemetry();
+            });
+            decoder.StateChanged += (state, detail) => _hub._dispatcher.BeginInvoke(() =>
+            {
+                if (state == "reconnecting" && State != "reconnecting") RestartCount++;
+                State = state;
+                StateDetail = detail;
+                foreach (var viewer in Viewers) viewer.RaiseState();
+            });
+            lock (_hub._gate) _decoder = decoder;
+        }
+
+        /// <summary>
+        /// Recomputes what the decoder serves from every viewer and the hub's playback mode.
+        /// </summary>
+        public void UpdatePresentationRate()
+        {
+            LibAvVideoDecoder? decoder;
+            LivePlaybackMode mode;
+            int manual;
+            lock (_hub._gate)
+            {
+                decoder = _decoder;
+                mode = _hub._mode;
+                manual = _hub._manualBufferMilliseconds;
+            }
+            if (decoder is null) return;
+            var demand = LivePresentationDemand.Combine(Viewers.Select(viewer => new LivePresentationDemand(
+                viewer.PresentationEnabled, viewer.PresentationFramesPerSecond, viewer.PresentationWidth,
+                viewer.PresentationHeight, viewer.AudioEnabled, viewer.UltraLowLatency)));
+            decoder.ConfigureLiveBuffer(demand.UltraLowLatency ? LivePlaybackMode.Realtime : mode, manual);
+            decoder.PresentationFramesPerSecond = demand.FramesPerSecond;
+            decoder.SetPresentationSize(demand.Width, demand.Height);
+            decoder.PresentationEnabled = demand.Enabled;
+            decoder.AudioEnabled = demand.Audio;
+        }
+
+        private void OnFrame(DecodedVideoFrame frame)
+        {
+            // Only the newest picture waits for the dispatcher; one render is queued at a time.
+            Interlocked.Exchange(ref _pendingFrame, frame)?.Dispose();
+            if (Interlocked.Exchange(ref _renderQueued, 1) == 0)
+                _hub._dispatcher.BeginInvoke(DispatcherPriority.Render, Render);
+        }
+
+        private void Render()
+        {
+            Volatile.Write(ref _renderQueued, 0);
+            using var frame = Interlocked.Exchange(ref _pendingFrame, null);
+            if (frame is null || Volatile.Read(ref _stopped) is not null) return;
+            if (Bitmap is not { } bitmap || bitmap.PixelWidth != frame.Width || bitmap.PixelHeight != frame.Height)
+                Bitmap = bitmap = new WriteableBitmap(frame.Width, frame.Height, 96, 96, PixelFormats.Bgra32, null);
+            bitmap.WritePixels(new Int32Rect(0, 0, frame.Width, frame.Height), frame.Pixels, frame.Stride, 0);
+            foreach (var viewer in Viewers) viewer.RaiseFrame();
+        }
+
+        public Task StopAsync()
+        {
+            lock (_hub._gate)
+            {
+                if (_stopped is not null) return _stopped;
+                var decoder = _decoder;
+                _decoder = null;
+                return _stopped = StopCoreAsync(decoder);
+            }
+        }
+
+        private async Task StopCoreAsync(LibAvVideoDecoder? decoder)
+        {
+            if (decoder is not null) await decoder.DisposeAsync();
+            Interlocked.Exchange(ref _pendingFrame, null)?.Dispose();
         }
     }
 }
