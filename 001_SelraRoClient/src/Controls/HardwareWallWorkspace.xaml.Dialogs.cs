@@ -97,23 +97,23 @@ public partial class HardwareWallWorkspace
     // Возвращает функцию чтения геометрии из полей диалога.
     private static Func<int[]> RectFields(HardwareWallForm form, int[] initial)
     {
-        var x1 = form.Number("Слева, %", initial[0] * 100.0 / 8192);
-        var y1 = form.Number("Сверху, %", initial[1] * 100.0 / 8192);
-        var width = form.Number("Ширина, %", (initial[2] - initial[0]) * 100.0 / 8192);
-        var height = form.Number("Высота, %", (initial[3] - initial[1]) * 100.0 / 8192);
+        var leftField = form.Number("Слева, %", initial[0] * 100.0 / 8192);
+        var topField = form.Number("Сверху, %", initial[1] * 100.0 / 8192);
+        var widthField = form.Number("Ширина, %", (initial[2] - initial[0]) * 100.0 / 8192);
+        var heightField = form.Number("Высота, %", (initial[3] - initial[1]) * 100.0 / 8192);
         return () =>
         {
-            var left = HardwareWallForm.Decimal(x1, 0, 99.9);
-            var top = HardwareWallForm.Decimal(y1, 0, 99.9);
-            var right = HardwareWallForm.Decimal(width, .1, 100);
-            var bottom = HardwareWallForm.Decimal(height, .1, 100);
-            if (left + right > 100.01 || top + bottom > 100.01)
+            var left = HardwareWallForm.Decimal(leftField, 0, 99.9);
+            var top = HardwareWallForm.Decimal(topField, 0, 99.9);
+            var width = HardwareWallForm.Decimal(widthField, .1, 100);
+            var height = HardwareWallForm.Decimal(heightField, .1, 100);
+            if (left + width > 100.01 || top + height > 100.01)
                 throw new InvalidOperationException("Ячейка выходит за границы экрана.");
             return [
                 (int)Math.Round(left * 81.92),
                 (int)Math.Round(top * 81.92),
-                Math.Min(8192, (int)Math.Round((left + right) * 81.92)),
-                Math.Min(8192, (int)Math.Round((top + bottom) * 81.92))
+                Math.Min(8192, (int)Math.Round((left + width) * 81.92)),
+                Math.Min(8192, (int)Math.Round((top + height) * 81.92))
             ];
         };
     }
