@@ -257,11 +257,11 @@ public partial class HardwareWallWorkspace : UserControl
         state = next;
         revision = nextRevision;
         RenderDiagram();
-        var next_inputs = Items(state["inputs"]).Select(input => new HardwareWallInput(
+        var nextInputs = Items(state["inputs"]).Select(input => new HardwareWallInput(
             WallId, N(input, "channel"), S(input, "name"))).ToArray();
-        if (!inputs.SequenceEqual(next_inputs))
+        if (!inputs.SequenceEqual(nextInputs))
         {
-            inputs = next_inputs;
+            inputs = nextInputs;
             InputsChanged?.Invoke(inputs);
         }
     }
@@ -372,7 +372,7 @@ public partial class HardwareWallWorkspace : UserControl
                 {
                     var rect = Items(cell["rect"]).Select(static n => n.GetValue<int>()).ToArray();
                     if (rect.Length != 4) continue;
-                    var wid = N(cell, "id");
+                    var windowId = N(cell, "id");
                     var source = cell["source"];
                     var enabled = B(source, "enabled");
                     var channel = B(source, "relay") && int.TryParse(S(source, "channel"), out var parsed)
@@ -382,7 +382,7 @@ public partial class HardwareWallWorkspace : UserControl
                             ? found : S(source, "name");
                     if (string.IsNullOrWhiteSpace(name))
                         name = $"Канал {S(source, "channel")} · {S(source, "address")}";
-                    var selectedWindow = selected && wid == window;
+                    var selectedWindow = selected && windowId == window;
                     var border = new Border
                     {
                         BorderBrush = Brush(selectedWindow ? "#36C6FF" : "#35434C"),
@@ -395,10 +395,10 @@ public partial class HardwareWallWorkspace : UserControl
                         ToolTip = $"{name}{(enabled ? $"\n{(B(source, "local") ? "HDMI" : $"{S(source, "profile")} · {S(source, "address")}")}" : "\nПеретащите камеру из дерева")}"
                     };
                     var body = new Grid { Margin = new Thickness(5, 3, 5, 3) };
-                    cells[(id, wid)] = (border, enabled);
+                    cells[(id, windowId)] = (border, enabled);
                     body.Children.Add(new TextBlock
                     {
-                        Text = (wid + 1).ToString(), FontSize = 10,
+                        Text = (windowId + 1).ToString(), FontSize = 10,
                         Foreground = Brush("#7F9AA9"), VerticalAlignment = VerticalAlignment.Top
                     });
                     body.Children.Add(new TextBlock
@@ -418,7 +418,7 @@ public partial class HardwareWallWorkspace : UserControl
                     border.MouseLeftButtonDown += async (_, e) =>
                     {
                         start = e.GetPosition(this);
-                        Select(id, wid, render: false);
+                        Select(id, windowId, render: false);
                         if (e.ClickCount == 2)
                             await FullscreenAsync();
                         e.Handled = true;
@@ -429,7 +429,7 @@ public partial class HardwareWallWorkspace : UserControl
                         if (e.LeftButton != MouseButtonState.Pressed ||
                             (e.GetPosition(this) - start).Length < 8 || !CanEdit || busy) return;
                         DragDrop.DoDragDrop(border, new DataObject(CellFormat,
-                                new CellDrag(WallId, id, wid)), DragDropEffects.Copy | DragDropEffects.Move);
+                                new CellDrag(WallId, id, windowId)), DragDropEffects.Copy | DragDropEffects.Move);
                         RenderDiagram();
                     };
                     border.DragOver += (_, e) =>
@@ -445,13 +445,13 @@ public partial class HardwareWallWorkspace : UserControl
                     };
                     border.Drop += async (_, e) =>
                     {
-                        Select(id, wid, render: true);
+                        Select(id, windowId, render: true);
                         await AcceptDropAsync(e.Data);
                         e.Handled = true;
                     };
                     border.MouseRightButtonUp += (_, e) =>
                     {
-                        Select(id, wid, render: false);
+                        Select(id, windowId, render: false);
                         OpenMenu(border);
                         e.Handled = true;
                     };
@@ -622,11 +622,11 @@ public partial class HardwareWallWorkspace : UserControl
                     "Нужно право редактирования видеостены.");
             var form = Form("Сохранить вид стены", "Расположение камер сохраняется на сервере и доступно пользователям этой стены.");
             var name = form.Text("Название", "Новая раскладка");
-            var one = form.Check("Только выбранный экран", false);
+            var selectedScreenOnly = form.Check("Только выбранный экран", false);
             form.OnSubmit = async () =>
             {
                 if (string.IsNullOrWhiteSpace(name.Text)) throw new InvalidOperationException("Введите название.");
-                await ReadAsync("save", new { Name = name.Text.Trim(), Composite = one.IsChecked == true ? composite : null });
+                await ReadAsync("save", new { Name = name.Text.Trim(), Composite = selectedScreenOnly.IsChecked == true ? composite : null });
                 await LoadScenesAsync();
             };
             form.ShowDialog();
