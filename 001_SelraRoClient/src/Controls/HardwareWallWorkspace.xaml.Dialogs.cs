@@ -252,11 +252,11 @@ public partial class HardwareWallWorkspace
         form.ReadOnly();
         var active = Items(events).ToArray();
         if (active.Length == 0) form.Add(new TextBlock { Text = "Активных событий нет." });
-        foreach (var e in active)
+        foreach (var activeEvent in active)
             form.Add(new TextBlock
             {
-                Text = $"{S(e, "eventId", S(e, "id"))}\n" +
-                    string.Join(" · ", Items(e["actions"]).Select(a =>
+                Text = $"{S(activeEvent, "eventId", S(activeEvent, "id"))}\n" +
+                    string.Join(" · ", Items(activeEvent["actions"]).Select(a =>
                         $"{S(a, "kind")} / {S(a, "screen")}")),
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 6, 0, 6)
