@@ -27,7 +27,7 @@ public partial class HardwareWallWorkspace
         }
         else
         {
-            var relay = modifiable && B(Cell?["source"], "enabled") && B(Cell?["source"], "relay");
+            var relay = modifiable && ReadBool(Cell?["source"], "enabled") && ReadBool(Cell?["source"], "relay");
             Add("Основной поток", () => ChangeQualityAsync("main"), relay, true,
                 relay && Quality == "main");
             Add("Дополнительный поток", () => ChangeQualityAsync("sub"), relay, true,
@@ -59,7 +59,7 @@ public partial class HardwareWallWorkspace
 
     private Task ConfirmClearAsync() => RunAsync(async () =>
     {
-        var form = Form("Очистить экран", $"Убрать все источники с «{S(Screen, "label")}»?", "Очистить");
+        var form = Form("Очистить экран", $"Убрать все источники с «{ReadString(Screen, "label")}»?", "Очистить");
         form.OnSubmit = () => ChangeCoreAsync("clear-screen", new { Composite = composite });
         form.ShowDialog();
         await Task.CompletedTask;
@@ -120,7 +120,7 @@ public partial class HardwareWallWorkspace
 
     private Task GeometryAsync(bool add) => RunAsync(async () =>
     {
-        var form = Form(add ? "Добавить ячейку" : "Положение ячейки", S(Screen, "label"));
+        var form = Form(add ? "Добавить ячейку" : "Положение ячейки", ReadString(Screen, "label"));
         var rect = RectFields(form, add
             ? [2048, 2048, 6144, 6144]
             : [.. Items(Cell?["rect"]).Select(n => n.GetValue<int>())]);
@@ -140,10 +140,10 @@ public partial class HardwareWallWorkspace
     {
         var camera = SelectedCameras().FirstOrDefault()
             ?? throw new InvalidOperationException("Выберите камеру в штатном дереве справа.");
-        var form = Form("Всплывающее видео", $"{camera.Name} → {S(Screen, "label")}. Текущая раскладка сохраняется под видео.", "Показать");
+        var form = Form("Всплывающее видео", $"{camera.Name} → {ReadString(Screen, "label")}. Текущая раскладка сохраняется под видео.", "Показать");
         var source = new[] { new Choice("", "Без подложки") }
             .Concat(Items(state["inputs"]).Select(input =>
-                new Choice(S(input, "channel"), S(input, "name"))))
+                new Choice(ReadString(input, "channel"), ReadString(input, "name"))))
             .ToArray();
         var hdmi = form.Select("Подложка", source);
         var margin = form.Number("Толщина рамки, % экрана", 1.56);
@@ -187,7 +187,7 @@ public partial class HardwareWallWorkspace
 
     private Task AlarmAsync() => RunAsync(async () =>
     {
-        var form = Form("Текст тревоги", $"Сообщение появится только на «{S(Screen, "label")}».", "Показать");
+        var form = Form("Текст тревоги", $"Сообщение появится только на «{ReadString(Screen, "label")}».", "Показать");
         var message = form.Text("Сообщение", "", multiline: true);
         form.OnSubmit = () => ChangeCoreAsync("alarm/show", new
         {
@@ -202,7 +202,7 @@ public partial class HardwareWallWorkspace
     private Task ScreenAsync() => RunAsync(async () =>
     {
         var form = Form("Экран", "Блокировка защищает экран от ручных изменений и смены раскладок.");
-        var name = form.Text("Название", S(Screen, "label"));
+        var name = form.Text("Название", ReadString(Screen, "label"));
         var locked = form.Check("Заблокировать", Locked);
         form.OnSubmit = () => ChangeCoreAsync("screen", new
         {
@@ -216,10 +216,10 @@ public partial class HardwareWallWorkspace
     private Task ImageAsync() => RunAsync(async () =>
     {
         var value = await ReadAsync("image/read", new { Composite = composite, Window = window });
-        var form = Form("Изображение", $"{S(Screen, "label")} · Ячейка {window + 1}", "Применить");
-        var brightness = form.Number("Яркость", N(value, "Brightness", 50));
-        var contrast = form.Number("Контраст", N(value, "Contrast", 50));
-        var saturation = form.Number("Насыщенность", N(value, "Saturation", 50));
+        var form = Form("Изображение", $"{ReadString(Screen, "label")} · Ячейка {window + 1}", "Применить");
+        var brightness = form.Number("Яркость", ReadInt(value, "Brightness", 50));
+        var contrast = form.Number("Контраст", ReadInt(value, "Contrast", 50));
+        var saturation = form.Number("Насыщенность", ReadInt(value, "Saturation", 50));
         form.OnSubmit = () => ChangeCoreAsync("image", new
         {
             Composite = composite,
@@ -232,7 +232,7 @@ public partial class HardwareWallWorkspace
     });
     private Task PreviewAsync() => RunAsync(async () =>
     {
-        if (!int.TryParse(S(Cell?["source"], "channel"), out var channel)) return;
+        if (!int.TryParse(ReadString(Cell?["source"], "channel"), out var channel)) return;
         using var memory = new MemoryStream(await api!.PreviewAsync(WallId, channel, lifetime!.Token));
         var image = new System.Windows.Media.Imaging.BitmapImage();
         image.BeginInit(); image.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
@@ -255,9 +255,9 @@ public partial class HardwareWallWorkspace
         foreach (var activeEvent in active)
             form.Add(new TextBlock
             {
-                Text = $"{S(activeEvent, "eventId", S(activeEvent, "id"))}\n" +
+                Text = $"{ReadString(activeEvent, "eventId", ReadString(activeEvent, "id"))}\n" +
                     string.Join(" · ", Items(activeEvent["actions"]).Select(a =>
-                        $"{S(a, "kind")} / {S(a, "screen")}")),
+                        $"{ReadString(a, "kind")} / {ReadString(a, "screen")}")),
                 TextWrapping = TextWrapping.Wrap,
                 Margin = new Thickness(0, 6, 0, 6)
             });
@@ -281,10 +281,10 @@ public partial class HardwareWallWorkspace
         async Task refreshAsync()
         {
             data = await ReadAsync("tours");
-            list.ItemsSource = Items(data["definitions"]).Select(d => new Choice(S(d, "id"), S(d, "name"))).ToArray();
-            status.Text = S(data, "active") == "" ? "Показ остановлен"
-                : $"{(B(data, "paused") ? "Пауза" : "Выполняется")} · Позиция {N(data, "position") + 1}" +
-                    (S(data, "error") == "" ? "" : $"\n{S(data, "error")}");
+            list.ItemsSource = Items(data["definitions"]).Select(d => new Choice(ReadString(d, "id"), ReadString(d, "name"))).ToArray();
+            status.Text = ReadString(data, "active") == "" ? "Показ остановлен"
+                : $"{(ReadBool(data, "paused") ? "Пауза" : "Выполняется")} · Позиция {ReadInt(data, "position") + 1}" +
+                    (ReadString(data, "error") == "" ? "" : $"\n{ReadString(data, "error")}");
         }
         string selected() => (list.SelectedItem as Choice)?.Id ?? throw new InvalidOperationException("Выберите показ.");
         void action(string label, Func<Task> run, bool enabled = true)
@@ -320,7 +320,7 @@ public partial class HardwareWallWorkspace
         action("Остановить", () => ReadAsync("tours/stop"));
         action("Создать…", () => EditTourAsync(null), CanEdit);
         action("Изменить…", () => EditTourAsync(Items(data["definitions"]).Single(
-            d => S(d, "id") == selected())), CanEdit);
+            d => ReadString(d, "id") == selected())), CanEdit);
         action("Удалить", deleteAsync, CanEdit);
         await refreshAsync();
         form.ShowDialog();
@@ -330,10 +330,10 @@ public partial class HardwareWallWorkspace
     {
         var form = Form(original is null ? "Новый показ" : "Редактирование показа",
             "Камеры берутся из выделения штатного дерева. Для показа видов выберите несколько строк ниже.");
-        var name = form.Text("Название", S(original, "name"));
+        var name = form.Text("Название", ReadString(original, "name"));
         var kind = form.Select("Содержимое",
-            ["Камеры в выбранной ячейке", "Сохранённые виды"], S(original, "kind") == "scenes" ? 1 : 0);
-        var interval = form.Number("Интервал, секунд", N(original, "intervalSeconds", 15));
+            ["Камеры в выбранной ячейке", "Сохранённые виды"], ReadString(original, "kind") == "scenes" ? 1 : 0);
+        var interval = form.Number("Интервал, секунд", ReadInt(original, "intervalSeconds", 15));
         var scenes = new ListBox { ItemsSource = SceneChoices, SelectionMode = SelectionMode.Multiple, Height = 160 };
         form.Field("Виды", scenes);
         var selected = Items(original?["scenes"]).Select(s => s.ToString()).ToHashSet();
@@ -341,15 +341,15 @@ public partial class HardwareWallWorkspace
         var cameras = SelectedCameras().Select(c => c.Id).ToArray();
         var keep = form.Check("Сохранить прежний список камер", original is not null);
         keep.Visibility = original is null ? Visibility.Collapsed : Visibility.Visible;
-        var start = form.Text("Начало (дата и время, необязательно)", S(original, "startAt"));
-        var end = form.Text("Окончание (дата и время, необязательно)", S(original, "endAt"));
+        var start = form.Text("Начало (дата и время, необязательно)", ReadString(original, "startAt"));
+        var end = form.Text("Окончание (дата и время, необязательно)", ReadString(original, "endAt"));
         form.OnSubmit = async () => await ReadAsync("tours/save", new
         {
-            Id = S(original, "id"),
+            Id = ReadString(original, "id"),
             Name = name.Text,
             Kind = kind.SelectedIndex == 0 ? "channels" : "scenes",
-            Composite = S(original, "composite", composite),
-            Window = N(original, "window", window),
+            Composite = ReadString(original, "composite", composite),
+            Window = ReadInt(original, "window", window),
             Channels = keep.IsChecked == true
                 ? Items(original?["channels"]).Select(n => n.GetValue<int>()).ToArray() : cameras,
             Scenes = scenes.SelectedItems.Cast<Choice>().Select(s => s.Id).ToArray(),

@@ -27,22 +27,22 @@ public partial class HardwareWallWorkspace
 
     private long WallId => (WallPicker.SelectedItem as WallChoice
         ?? throw new InvalidOperationException("Выберите видеостену.")).Id;
-    private string Quality => B(Cell?["source"], "enabled") && B(Cell?["source"], "relay") &&
-            S(Cell?["source"], "profile").Equals("Main", StringComparison.OrdinalIgnoreCase)
+    private string Quality => ReadBool(Cell?["source"], "enabled") && ReadBool(Cell?["source"], "relay") &&
+            ReadString(Cell?["source"], "profile").Equals("Main", StringComparison.OrdinalIgnoreCase)
         ? "main" : "sub";
-    private JsonNode? Screen => Items(state["screens"]).FirstOrDefault(s => S(s, "composite") == composite);
-    private JsonNode? Cell => Items(Screen?["windows"]).FirstOrDefault(w => N(w, "id") == window);
-    private bool Protected => B(Screen, "eventProtected");
-    private bool Locked => B(Screen, "locked");
+    private JsonNode? Screen => Items(state["screens"]).FirstOrDefault(s => ReadString(s, "composite") == composite);
+    private JsonNode? Cell => Items(Screen?["windows"]).FirstOrDefault(w => ReadInt(w, "id") == window);
+    private bool Protected => ReadBool(Screen, "eventProtected");
+    private bool Locked => ReadBool(Screen, "locked");
 
     /// <summary>Перечисляет элементы JSON-массива.</summary>
     internal static IEnumerable<JsonNode> Items(JsonNode? node) =>
         node is JsonArray array ? array.OfType<JsonNode>() : [];
-    internal static string S(JsonNode? node, string key, string fallback = "")
+    internal static string ReadString(JsonNode? node, string key, string fallback = "")
         => node?[key]?.ToString() ?? fallback;
-    internal static int N(JsonNode? node, string key, int fallback = 0) =>
-        int.TryParse(S(node, key), out var value) ? value : fallback;
-    internal static bool B(JsonNode? node, string key) =>
+    internal static int ReadInt(JsonNode? node, string key, int fallback = 0) =>
+        int.TryParse(ReadString(node, key), out var value) ? value : fallback;
+    internal static bool ReadBool(JsonNode? node, string key) =>
         node is not null && node[key]?.ToString()
             ?.Equals("true", StringComparison.OrdinalIgnoreCase) == true;
     internal static WinMediaBrush Brush(string hex) => (WinMediaBrush)new BrushConverter().ConvertFromString(hex)!;

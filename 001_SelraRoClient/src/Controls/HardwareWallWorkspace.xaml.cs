@@ -92,8 +92,8 @@ public partial class HardwareWallWorkspace : UserControl
             var response = await api.SendAsync(null, "walls", null, lifetime.Token);
             rendering = true;
             WallPicker.ItemsSource = Items(response).Select(wall => new WallChoice(
-                    long.Parse(S(wall, "id")), S(wall, "name"),
-                    (VideoWallPermission)N(wall, "permission")))
+                    long.Parse(ReadString(wall, "id")), ReadString(wall, "name"),
+                    (VideoWallPermission)ReadInt(wall, "permission")))
                 .ToArray();
             WallPicker.SelectedItem = WallPicker.ItemsSource.Cast<WallChoice>()
                 .FirstOrDefault(wall => wall.Id == selectedWall);
@@ -193,8 +193,8 @@ public partial class HardwareWallWorkspace : UserControl
         if (!ReferenceEquals(session, lifetime) || (session?.IsCancellationRequested ?? true) ||
             selected != SelectedWallId || epoch != commandEpoch)
             return;
-        var choices = Items(response).Select(scene => new Choice(S(scene, "id"),
-            S(scene, "name", S(scene, "label", "Раскладка")))).ToArray();
+        var choices = Items(response).Select(scene => new Choice(ReadString(scene, "id"),
+            ReadString(scene, "name", ReadString(scene, "label", "Раскладка")))).ToArray();
         if (SceneChoices.SequenceEqual(choices)) return;
         SceneChoices = choices;
         ScenesChanged?.Invoke(SceneChoices);
@@ -258,7 +258,7 @@ public partial class HardwareWallWorkspace : UserControl
         revision = nextRevision;
         RenderDiagram();
         var nextInputs = Items(state["inputs"]).Select(input => new HardwareWallInput(
-            WallId, N(input, "channel"), S(input, "name"))).ToArray();
+            WallId, ReadInt(input, "channel"), ReadString(input, "name"))).ToArray();
         if (!inputs.SequenceEqual(nextInputs))
         {
             inputs = nextInputs;
@@ -294,8 +294,8 @@ public partial class HardwareWallWorkspace : UserControl
         try
         {
             var layout = state["configuration"]?["layout"];
-            var rows = Math.Clamp(N(layout, "rows", 1), 1, 20);
-            var columns = Math.Clamp(N(layout, "columns", 1), 1, 20);
+            var rows = Math.Clamp(ReadInt(layout, "rows", 1), 1, 20);
+            var columns = Math.Clamp(ReadInt(layout, "columns", 1), 1, 20);
             Diagram.Children.Clear();
             Diagram.RowDefinitions.Clear();
             Diagram.ColumnDefinitions.Clear();
@@ -309,20 +309,20 @@ public partial class HardwareWallWorkspace : UserControl
             for (var column = 0; column < columns; column++)
                 Diagram.ColumnDefinitions.Add(new ColumnDefinition());
             var screens = Items(state["screens"]).ToDictionary(
-                screen => S(screen, "composite"));
+                screen => ReadString(screen, "composite"));
             var monitors = Items(layout?["monitors"]).ToArray();
-            if (!monitors.Any(monitor => S(monitor, "composite") == composite))
+            if (!monitors.Any(monitor => ReadString(monitor, "composite") == composite))
             {
                 composite = monitors.FirstOrDefault()?["composite"]?.ToString() ?? "";
                 window = 0;
             }
             if (Cell is null)
-                window = N(Items(Screen?["windows"]).FirstOrDefault(), "id");
+                window = ReadInt(Items(Screen?["windows"]).FirstOrDefault(), "id");
 
             var cameras = Cameras().ToDictionary(camera => camera.Id, camera => camera.Name);
             foreach (var monitor in monitors)
             {
-                var id = S(monitor, "composite");
+                var id = ReadString(monitor, "composite");
                 if (!screens.TryGetValue(id, out var screen)) continue;
                 if (zoomScreen && id != composite) continue;
                 var screenGrid = new Grid { Margin = new Thickness(4) };
@@ -336,11 +336,11 @@ public partial class HardwareWallWorkspace : UserControl
                     Padding = new Thickness(10, 4, 8, 4),
                     CornerRadius = new CornerRadius(5, 5, 0, 0)
                 };
-                var protectedScreen = B(screen, "eventProtected");
-                var locked = B(screen, "locked");
+                var protectedScreen = ReadBool(screen, "eventProtected");
+                var locked = ReadBool(screen, "locked");
                 header.Child = new TextBlock
                 {
-                    Text = S(screen, "label", S(screen, "name")) +
+                    Text = ReadString(screen, "label", ReadString(screen, "name")) +
                         (protectedScreen ? "  •  ТРЕВОГА" : locked ? "  •  Заблокирован" : ""),
                     Foreground = Brush(protectedScreen ? "#FFB185" : "#D8E3E8"),
                     FontSize = 13,
@@ -350,7 +350,7 @@ public partial class HardwareWallWorkspace : UserControl
                 header.ToolTip = "Двойной щелчок — приблизить экран";
                 header.MouseLeftButtonDown += (_, e) =>
                 {
-                    Select(id, N(Items(screen["windows"]).FirstOrDefault(), "id"), render: false);
+                    Select(id, ReadInt(Items(screen["windows"]).FirstOrDefault(), "id"), render: false);
                     if (e.ClickCount == 2) ZoomToScreen(id);
                     e.Handled = true;
                 };
@@ -358,8 +358,8 @@ public partial class HardwareWallWorkspace : UserControl
 
                 var canvas = new Canvas
                 {
-                    Width = zoomScreen ? 936 : 308 * N(monitor, "columnSpan", 1),
-                    Height = zoomScreen ? 544 : 166 * N(monitor, "rowSpan", 1),
+                    Width = zoomScreen ? 936 : 308 * ReadInt(monitor, "columnSpan", 1),
+                    Height = zoomScreen ? 544 : 166 * ReadInt(monitor, "rowSpan", 1),
                     Background = Brush("#0B1013"),
                     ClipToBounds = true
                 };
@@ -368,20 +368,20 @@ public partial class HardwareWallWorkspace : UserControl
                 var viewer = new Viewbox { Child = canvas, Stretch = Stretch.Fill };
                 Grid.SetRow(viewer, 1);
                 screenGrid.Children.Add(viewer);
-                foreach (var cell in Items(screen["windows"]).OrderBy(w => N(w, "z")))
+                foreach (var cell in Items(screen["windows"]).OrderBy(w => ReadInt(w, "z")))
                 {
                     var rect = Items(cell["rect"]).Select(static n => n.GetValue<int>()).ToArray();
                     if (rect.Length != 4) continue;
-                    var windowId = N(cell, "id");
+                    var windowId = ReadInt(cell, "id");
                     var source = cell["source"];
-                    var enabled = B(source, "enabled");
-                    var channel = B(source, "relay") && int.TryParse(S(source, "channel"), out var parsed)
+                    var enabled = ReadBool(source, "enabled");
+                    var channel = ReadBool(source, "relay") && int.TryParse(ReadString(source, "channel"), out var parsed)
                         ? parsed : (int?)null;
                     var name = !enabled ? "Нет источника"
                         : channel.HasValue && cameras.TryGetValue(channel.Value, out var found)
-                            ? found : S(source, "name");
+                            ? found : ReadString(source, "name");
                     if (string.IsNullOrWhiteSpace(name))
-                        name = $"Канал {S(source, "channel")} · {S(source, "address")}";
+                        name = $"Канал {ReadString(source, "channel")} · {ReadString(source, "address")}";
                     var selectedWindow = selected && windowId == window;
                     var border = new Border
                     {
@@ -392,7 +392,7 @@ public partial class HardwareWallWorkspace : UserControl
                         Width = Math.Max(1, (rect[2] - rect[0]) * canvas.Width / 8192),
                         Height = Math.Max(1, (rect[3] - rect[1]) * canvas.Height / 8192),
                         AllowDrop = true,
-                        ToolTip = $"{name}{(enabled ? $"\n{(B(source, "local") ? "HDMI" : $"{S(source, "profile")} · {S(source, "address")}")}" : "\nПеретащите камеру из дерева")}"
+                        ToolTip = $"{name}{(enabled ? $"\n{(ReadBool(source, "local") ? "HDMI" : $"{ReadString(source, "profile")} · {ReadString(source, "address")}")}" : "\nПеретащите камеру из дерева")}"
                     };
                     var body = new Grid { Margin = new Thickness(5, 3, 5, 3) };
                     cells[(id, windowId)] = (border, enabled);
@@ -434,7 +434,7 @@ public partial class HardwareWallWorkspace : UserControl
                     };
                     border.DragOver += (_, e) =>
                     {
-                        e.Effects = !busy && !B(screen, "locked") && !B(screen, "eventProtected") && (
+                        e.Effects = !busy && !ReadBool(screen, "locked") && !ReadBool(screen, "eventProtected") && (
                             e.Data.GetDataPresent("SelraRo.Camera") ||
                             e.Data.GetDataPresent("SelraRo.CameraGroup") ||
                             (e.Data.GetData("SelraRo.HardwareWallInput") is HardwareWallInput input
@@ -457,15 +457,15 @@ public partial class HardwareWallWorkspace : UserControl
                     };
                 }
 
-                Grid.SetRow(screenGrid, zoomScreen ? 0 : N(monitor, "row"));
-                Grid.SetColumn(screenGrid, zoomScreen ? 0 : N(monitor, "column"));
-                Grid.SetRowSpan(screenGrid, zoomScreen ? 1 : N(monitor, "rowSpan", 1));
-                Grid.SetColumnSpan(screenGrid, zoomScreen ? 1 : N(monitor, "columnSpan", 1));
+                Grid.SetRow(screenGrid, zoomScreen ? 0 : ReadInt(monitor, "row"));
+                Grid.SetColumn(screenGrid, zoomScreen ? 0 : ReadInt(monitor, "column"));
+                Grid.SetRowSpan(screenGrid, zoomScreen ? 1 : ReadInt(monitor, "rowSpan", 1));
+                Grid.SetColumnSpan(screenGrid, zoomScreen ? 1 : ReadInt(monitor, "columnSpan", 1));
                 Diagram.Children.Add(screenGrid);
             }
 
             ReturnToWallButton.Visibility = zoomScreen ? Visibility.Visible : Visibility.Collapsed;
-            ConnectionText.Text = $"{S(state, "model")} · {monitors.Length} экранов";
+            ConnectionText.Text = $"{ReadString(state, "model")} · {monitors.Length} экранов";
             EmptyText.Visibility = Diagram.Children.Count == 0
                 ? Visibility.Visible : Visibility.Collapsed;
             EmptyText.Text = "Расположение мониторов задаётся в конфигураторе устройства.";
@@ -482,7 +482,7 @@ public partial class HardwareWallWorkspace : UserControl
         composite = screen;
         window = cell;
         var source = Cell?["source"];
-        CameraSelected?.Invoke(B(source, "relay") && int.TryParse(S(source, "channel"), out var channel)
+        CameraSelected?.Invoke(ReadBool(source, "relay") && int.TryParse(ReadString(source, "channel"), out var channel)
             ? channel : null);
         if (render) RenderDiagram();
         else UpdateSelection();
@@ -491,14 +491,14 @@ public partial class HardwareWallWorkspace : UserControl
     private void UpdateSelection()
     {
         SelectionText.Text = Screen is null ? "Выберите экран"
-            : $"{S(Screen, "label", S(Screen, "name"))}  /  Ячейка {window + 1}" +
+            : $"{ReadString(Screen, "label", ReadString(Screen, "name"))}  /  Ячейка {window + 1}" +
                 (Protected ? "  ·  Защищён активной тревогой"
                     : Locked ? "  ·  Заблокирован" : "");
         ActionsPanel.IsEnabled = !busy && Screen is not null;
         SaveButton.IsEnabled = !busy && CanEdit;
-        KeepStreamsToggle.Visibility = B(state, "keepStreamsSupported")
+        KeepStreamsToggle.Visibility = ReadBool(state, "keepStreamsSupported")
             ? Visibility.Visible : Visibility.Collapsed;
-        KeepStreamsToggle.IsChecked = B(state, "keepStreams");
+        KeepStreamsToggle.IsChecked = ReadBool(state, "keepStreams");
         KeepStreamsToggle.IsEnabled = !busy && CanEdit;
         GridPicker.IsEnabled = CanEdit && !Protected && !Locked;
         foreach (var button in ActionsPanel.Children.OfType<Button>())
@@ -568,19 +568,19 @@ public partial class HardwareWallWorkspace : UserControl
         {
             if (quality is not ("main" or "sub")) throw new ArgumentException("Неизвестный поток.");
             var source = Cell?["source"];
-            if (Protected || Locked || !B(source, "enabled") || !B(source, "relay") ||
-                !int.TryParse(S(source, "channel"), out var channel)) return;
+            if (Protected || Locked || !ReadBool(source, "enabled") || !ReadBool(source, "relay") ||
+                !int.TryParse(ReadString(source, "channel"), out var channel)) return;
             if (Quality != quality)
                 await ChangeCoreAsync("assign", new { Composite = composite, Window = window, Channel = channel, Quality = quality });
         });
 
-    private Task FullscreenAsync() => CommandAsync(B(Screen, "fullscreen") ? "return" : "fullscreen");
+    private Task FullscreenAsync() => CommandAsync(ReadBool(Screen, "fullscreen") ? "return" : "fullscreen");
     private async void Clear_Click(object sender, RoutedEventArgs e) => await CommandAsync("clear");
 
     public void ZoomToScreen(string screen)
     {
         if (!Items(state["configuration"]?["layout"]?["monitors"]).Any(
-                monitor => S(monitor, "composite") == screen)) return;
+                monitor => ReadString(monitor, "composite") == screen)) return;
         composite = screen;
         zoomScreen = true;
         RenderDiagram();
@@ -671,7 +671,7 @@ public partial class HardwareWallWorkspace : UserControl
     public async Task HandleKeyAsync(Key key)
     {
         if (key == Key.Delete) await CommandAsync("clear");
-        else if (key == Key.Escape && B(Screen, "fullscreen")) await CommandAsync("return");
+        else if (key == Key.Escape && ReadBool(Screen, "fullscreen")) await CommandAsync("return");
         else if (key == Key.Enter && SelectedInput() is { } input) await AssignInputAsync(input);
         else if (key == Key.Enter) await AssignAsync(SelectedCameras());
     }
