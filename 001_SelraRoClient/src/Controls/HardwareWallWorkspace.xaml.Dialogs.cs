@@ -146,7 +146,7 @@ public partial class HardwareWallWorkspace
                 new Choice(ReadString(input, "channel"), ReadString(input, "name"))))
             .ToArray();
         var hdmi = form.Select("Подложка", source);
-        var margin = form.Number("Толщина рамки, % экрана", 1.56);
+        var borderThickness = form.Number("Толщина рамки, % экрана", 1.56);
         var rect = RectFields(form, [2048, 2048, 6144, 6144]);
         form.OnSubmit = () => ChangeCoreAsync("overlay/open", new
         {
@@ -157,7 +157,7 @@ public partial class HardwareWallWorkspace
             HdmiChannel = int.TryParse(((Choice)hdmi.SelectedItem!).Id, out var channel)
                 ? channel : (int?)null,
             Border = Math.Max(1,
-                (int)Math.Round(HardwareWallForm.Decimal(margin, .02, 12.5) * 81.92))
+                (int)Math.Round(HardwareWallForm.Decimal(borderThickness, .02, 12.5) * 81.92))
         });
         form.ShowDialog();
         await Task.CompletedTask;
@@ -169,7 +169,7 @@ public partial class HardwareWallWorkspace
         var form = Form("Фоновое изображение", "Изображения из памяти декодера.");
         var picture = form.Select("Название изображения", Items(decoration["pictures"])
             .Select(p => p.ToString()));
-        var all = form.Check("На всех экранах", false);
+        var allScreens = form.Check("На всех экранах", false);
         var enabled = form.Check("Показывать фон", true);
         form.OnSubmit = async () =>
         {
@@ -177,7 +177,7 @@ public partial class HardwareWallWorkspace
                 throw new InvalidOperationException("Выберите изображение.");
             await ChangeCoreAsync("background", new
             {
-                Composite = all.IsChecked == true ? null : composite,
+                Composite = allScreens.IsChecked == true ? null : composite,
                 Picture = picture.SelectedItem?.ToString() ?? "",
                 Enabled = enabled.IsChecked == true
             });
@@ -215,11 +215,11 @@ public partial class HardwareWallWorkspace
     });
     private Task ImageAsync() => RunAsync(async () =>
     {
-        var value = await ReadAsync("image/read", new { Composite = composite, Window = window });
+        var settings = await ReadAsync("image/read", new { Composite = composite, Window = window });
         var form = Form("Изображение", $"{ReadString(Screen, "label")} · Ячейка {window + 1}", "Применить");
-        var brightness = form.Number("Яркость", ReadInt(value, "Brightness", 50));
-        var contrast = form.Number("Контраст", ReadInt(value, "Contrast", 50));
-        var saturation = form.Number("Насыщенность", ReadInt(value, "Saturation", 50));
+        var brightness = form.Number("Яркость", ReadInt(settings, "Brightness", 50));
+        var contrast = form.Number("Контраст", ReadInt(settings, "Contrast", 50));
+        var saturation = form.Number("Насыщенность", ReadInt(settings, "Saturation", 50));
         form.OnSubmit = () => ChangeCoreAsync("image", new
         {
             Composite = composite,
