@@ -858,8 +858,8 @@ public sealed class ArchiveTimelineControl : FrameworkElement
         var cursorX = ToX(CursorUtc, width);
         if (cursorX >= 0 && cursorX <= double.MaxValue && cursorX <= width)
         {
-            var cursor = new SolidColorBrush(Color.FromRgb(0x08, 0x58, 0xAA));
-            dc.DrawLine(new Pen(cursor, 2), new Point(cursorX, 0), new Point(cursorX, height));
+            var cursorBrush = new SolidColorBrush(Color.FromRgb(0x08, 0x58, 0xAA));
+            dc.DrawLine(new Pen(cursorBrush, 2), new Point(cursorX, 0), new Point(cursorX, height));
         }
     }
 

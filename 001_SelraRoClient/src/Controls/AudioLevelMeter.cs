@@ -14,8 +14,8 @@ public sealed class AudioLevelMeter : System.Windows.FrameworkElement
     public double Level { get => (double)GetValue(LevelProperty); set => SetValue(LevelProperty, value); }
     private static Brush Frozen(string color)
     {
-        var value = (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFromString(color)!;
-        value.Freeze(); return value;
+        var brush = (System.Windows.Media.SolidColorBrush)new System.Windows.Media.BrushConverter().ConvertFromString(color)!;
+        brush.Freeze(); return brush;
     }
     protected override void OnRender(System.Windows.Media.DrawingContext dc)
     {
