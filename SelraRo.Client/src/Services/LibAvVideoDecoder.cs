@@ -906,9 +906,9 @@ public sealed partial class LibAvVideoDecoder : IAsyncDisposable
         var wanted=player is {IsRunning:true,HasPresented:true} && AudioEnabled && player.Direction>0 &&
             Math.Abs(MediaPlaybackRate-1)<.01 && !player.IsPaused && !_lifetime.IsCancellationRequested;
         var generation=wanted?player!.Generation:Guid.Empty;
+        long version;
         // Comparing under the lock lets concurrent callers that want the same generation queue
         // just one task.
-        long version;
         // Tasks that queued earlier find this version moved on and return without touching the
         // reader.
         lock(_bufferedAudioGate) { if(_bufferedAudioGeneration==generation) return; _bufferedAudioGeneration=generation; version=Interlocked.Increment(ref _bufferedAudioVersion); }
