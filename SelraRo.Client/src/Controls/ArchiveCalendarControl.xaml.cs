@@ -23,11 +23,7 @@ public partial class ArchiveCalendarControl : UserControl
         _displayDate = DeviceToday();
         DataContextChanged += OnDataContextChanged;
         Unloaded += (_, _) => ObserveContext(null);
-        Loaded += (_, _) =>
-        {
-            ObserveContext(DataContext as INotifyPropertyChanged);
-            RefreshDays();
-        };
+        Loaded += (_, _) => ObserveContext(DataContext as INotifyPropertyChanged);
         RefreshDays();
     }
 
