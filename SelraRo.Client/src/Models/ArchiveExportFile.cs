@@ -244,14 +244,15 @@ public sealed class ArchiveExportFile : ObservableObject
         if (status.Attempt < Attempt)
             return;
         Attempt = status.Attempt;
+        // The source transfer is complete when the recorder is merely waiting
+        // for client pickup. Reserve Received for bytes actually saved locally.
+        var stage = status.Stage == ArchiveExportFileStage.Received ? ArchiveExportFileStage.Receiving : status.Stage;
         // The stall clock restarts on new bytes or a stage change.
-        if (status.DownloadedBytes > SourceBytes || Stage != (status.Stage == ArchiveExportFileStage.Received ? ArchiveExportFileStage.Receiving : status.Stage))
+        if (status.DownloadedBytes > SourceBytes || Stage != stage)
             _lastChange = now;
         SourceBytes = status.DownloadedBytes;
         SourceTotal = status.TotalBytes;
-        // The source transfer is complete when the recorder is merely waiting
-        // for client pickup. Reserve Received for bytes actually saved locally.
-        Stage = status.Stage == ArchiveExportFileStage.Received ? ArchiveExportFileStage.Receiving : status.Stage;
+        Stage = stage;
         // Any stage past Queued or Unknown counts as real byte evidence for the recorder columns.
         SourceKnown = status.Stage is not ArchiveExportFileStage.Queued and not ArchiveExportFileStage.Unknown;
         Detail = status.Detail;
