@@ -14,7 +14,7 @@ public static class ArchiveExportProtocol
     public const string ContentType = "application/vnd.selraro.archive-parts";
     public const string Format = "parts-v1";
 
-    public const int ProgressFrame = -1;
+    public const int ProgressFrame = -2;
     public const int EndPartFrame = 0;
     public const int EndExportFrame = -1;
 }
